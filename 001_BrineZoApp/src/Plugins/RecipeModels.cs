@@ -1,0 +1,22 @@
+using System.Collections.Generic;
+
+namespace BrineZo.App.Plugins;
+
+public sealed record RecipeInfo(string Name, string Title, string PluginId, bool Superseded = false);
+public sealed record RecipeState(
+    string Name,
+    bool Installed,
+    bool Running,
+    string State,
+    bool StartsAtSignIn,
+    bool SignInSkipped);
+
+/// <summary>
+/// Record equality compares the Recipes list by reference, so identical contents in separate lists
+/// compare unequal.
+/// </summary>
+public sealed record RecipeList(RecipeToolsStatus Status, IReadOnlyList<RecipeState> Recipes);
+
+public sealed record CommandResult(int ExitCode, string Output, bool TimedOut = false);
+
+public sealed record PythonCommand(string FileName, IReadOnlyList<string> Prefix);

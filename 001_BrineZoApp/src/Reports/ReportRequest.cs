@@ -1,0 +1,9 @@
+namespace BrineZo.App.Reports;
+
+/// <summary>
+/// Parameters of a report submission.
+/// </summary>
+/// <param name="Description">User description.</param>
+/// <param name="Email">Contact email.</param>
+/// <param name="IncludeDiagnostics">Whether to attach diagnostics.</param>
+public sealed record ReportRequest(string Description, string Email, bool IncludeDiagnostics);

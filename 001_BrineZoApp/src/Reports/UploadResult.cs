@@ -1,0 +1,16 @@
+using System.Net.Http;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using BrineZo.Core.Logging;
+using BrineZo.Core.Models;
+using BrineZo.Core.Reporting;
+
+namespace BrineZo.App.Reports;
+
+/// <summary>
+/// The outcome of an upload.
+/// </summary>
+public sealed record UploadResult(
+    UploadOutcome Outcome,
+    string? Id = null,
+    string? Problem = null);

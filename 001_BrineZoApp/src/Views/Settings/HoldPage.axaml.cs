@@ -1,0 +1,12 @@
+namespace BrineZo.App.Views.Settings;
+
+using Avalonia.Controls;
+
+/// <summary>Settings › Hold.</summary>
+public partial class HoldPage : UserControl
+{
+    /// <summary>
+    /// Loads the AXAML; compiled bindings expect a SettingsViewModel DataContext.
+    /// </summary>
+    public HoldPage() => InitializeComponent();
+}

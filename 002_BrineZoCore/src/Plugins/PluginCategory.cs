@@ -1,0 +1,11 @@
+namespace BrineZo.Core.Plugins;
+
+/// <summary>
+/// Values follow declaration order, and Assistants is the default value.
+/// </summary>
+public enum PluginCategory
+{
+    Assistants,
+    Recipes,
+    Programs,
+}

@@ -1,0 +1,13 @@
+namespace BrineZo.Core;
+
+public enum Status
+{
+    Green,
+    Yellow,
+    Red,
+}
+
+/// <summary>
+/// Either status may be null, independently of the other.
+/// </summary>
+public readonly record struct CombineResult(Status? Auto, Status? WithoutCamera);
