@@ -8,8 +8,8 @@ public sealed record EngineSettings
     /// <summary>Level → color(s); <see cref="LevelMap.Default"/> unless set.</summary>
     public LevelMap Map { get; init; } = LevelMap.Default;
 
-    /// <summary>How simultaneous signals resolve: <see cref="CombineMode.Priority"/>
-    /// or <see cref="CombineMode.WorstWins"/>.</summary>
+    /// <summary>How simultaneous signals resolve: <see cref="CombineMode.Ranked"/>
+    /// or <see cref="CombineMode.HighestWins"/>.</summary>
     public CombineMode CombineMode { get; init; }
 
     /// <summary>Priority order by source, most important first.

@@ -5,7 +5,7 @@ namespace BrineZo.Core;
 /// </summary>
 public interface ISecretStore
 {
-    byte[] Read(SecretKind kind);
+    byte[]? Read(SecretKind kind);
 
     void Write(SecretKind kind, byte[] value);
 

@@ -15,6 +15,8 @@ public sealed class ManualHold
     /// <summary>The held status, or null if nothing is held.</summary>
     public Status? Held => _status;
 
+    public bool IsHolding => Held is not null;
+
     /// <summary>
     /// Only ForDuration holds have an end time, and only while something is held.
     /// </summary>

@@ -53,11 +53,11 @@ public static class NightSchedule
             ? new NightEffect(false, false, brightnessPercent)
             : night.Action switch
             {
-                NightAction.Off => new NightEffect(true, true, brightnessPercent),
+                NightAction.Off => new NightEffect(true, true, brightnessPercent, night.Action),
                 NightAction.Dim20 => new NightEffect(true, false,
-                    Math.Min(brightnessPercent, 20)),
+                    Math.Min(brightnessPercent, 20), night.Action),
                 NightAction.Dim50 => new NightEffect(true, false,
-                    Math.Min(brightnessPercent, 50)),
-                _ => new NightEffect(true, false, Math.Min(brightnessPercent, night.DimPercent)),
+                    Math.Min(brightnessPercent, 50), night.Action),
+                _ => new NightEffect(true, false, Math.Min(brightnessPercent, night.DimPercent), night.Action),
             };
 }

@@ -1,12 +1,5 @@
 namespace BrineZo.Core;
 
-public enum Status
-{
-    Green,
-    Yellow,
-    Red,
-}
-
 /// <summary>
 /// Either status may be null, independently of the other.
 /// </summary>

@@ -191,10 +191,10 @@ public sealed class StatusEngine
         }).ToList();
 
         var first = sources.FirstOrDefault(s => s.Level is not null);
-        // After the flash, Strongest always lets the clamped camera through, while Ranked only
+        // After the flash, HighestWins always lets the clamped camera through, while Ranked only
         // does when the top-ranked deciding source is the one with the flashing camera.
         var winsTheCamera = combine.Auto == Status.Camera ||
-            (flashOver && (_settings.CombineMode == CombineMode.Strongest ||
+            (flashOver && (_settings.CombineMode == CombineMode.HighestWins ||
              first is not null && first.Signals.Any(s => flashing.Contains(new SignalKey(first.Source, s.Name)))));
 
         // One camera, one voice (spec §5.7.2): a Manual hold at least as urgent still wins.
@@ -213,7 +213,7 @@ public sealed class StatusEngine
         else if (winsTheCamera && combine.Auto is { } auto)
         {
             shown = auto;
-            mode = manualStatus is null ? EngineMode.Automatic : EngineMode.Manual;
+            mode = manualStatus is null ? EngineMode.Automatic : EngineMode.CameraOverManual;
             winningLevel = auto;
         }
         else if (manualStatus is { } held)
@@ -234,7 +234,7 @@ public sealed class StatusEngine
         // identity, not value, so a ranked runner-up at the same level never steals it (spec §7.3)
         if (winningLevel is not null)
         {
-            // Ranked marks the first deciding source; Strongest marks the first at the winning
+            // Ranked marks the first deciding source; HighestWins marks the first at the winning
             // level. If no row matches, nothing is marked.
             var top = _settings.CombineMode == CombineMode.Ranked
                 ? sources.FindIndex(s => s.Level is not null)

@@ -43,6 +43,7 @@ public enum EditResult
     Failed,
     OnlineOnly,
     Linked,
+    TooLarge,
 }
 
 /// <summary>

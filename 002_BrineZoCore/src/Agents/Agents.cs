@@ -6,7 +6,7 @@ namespace BrineZo.Core.Agents;
 /// <summary>Outcome of editing one tool's agent settings.</summary>
 public readonly record struct DisconnectResult(EditResult Edit, bool MovedOthers = false)
 {
-    public bool Ok => Edit is EditResult.Removed or EditResult.NotMine or EditResult.TookOver;
+    public bool Ok => Edit is EditResult.Changed or EditResult.Unchanged or EditResult.Missing;
 }
 
 /// <summary>

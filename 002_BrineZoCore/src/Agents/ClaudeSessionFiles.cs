@@ -36,9 +36,9 @@ public static class ClaudeSessionFiles
                 return 0;
             var walk = new EnumerationOptions { RecurseSubdirectories = false, IgnoreInaccessible = true };
             // Newest projects first, so the cap on files reaches the busiest ones.
-            foreach (var project in projects.EnumerateDirectories("*", walk).Take(MaxProjects)
+            foreach (var project in projects.EnumerateDirectories("*", walk)
                                             .Where(p => !p.Attributes.HasFlag(FileAttributes.ReparsePoint))
-                                            .OrderByDescending(p => p.LastWriteTimeUtc).ToList())
+                                            .OrderByDescending(p => p.LastWriteTimeUtc).Take(MaxProjects).ToList())
                 foreach (var file in project.EnumerateFiles("*.jsonl", walk))
                     {
                         // Names that aren't clean ids are skipped and do not count against

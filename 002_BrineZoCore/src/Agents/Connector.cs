@@ -32,8 +32,8 @@ public sealed record AgentPaths(string ClaudeFolder, string CodexFolder, string 
 public readonly record struct ConnectResult(EditResult Edit, HookProblem Problem = HookProblem.None)
 {
     /// <summary>
-    /// Ok needs no problem and an edit that connected or disconnected; any other EditResult fails
-    /// even without a problem.
+    /// Ok needs no problem and an edit that changed the file or found it already right; any other
+    /// EditResult fails even without a problem.
     /// </summary>
-    public bool Ok => Problem == HookProblem.None && Edit is EditResult.Connected or EditResult.Disconnected;
+    public bool Ok => Problem == HookProblem.None && Edit is EditResult.Changed or EditResult.Unchanged;
 }

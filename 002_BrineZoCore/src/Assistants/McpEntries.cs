@@ -180,14 +180,3 @@ public static class McpEntries
         return true;
     }
 }
-
-public enum McpEntryKind { None, Ours, Other }
-
-/// <summary>How each client spells a local stdio server.</summary>
-public enum McpEntryStyle
-{
-    /// <summary>{ "type": "stdio", "command", "args", "env" } — Claude Code's .mcp.json.</summary>
-    ClaudeCode,
-    /// <summary>{ "command": "…" } — a bare command.</summary>
-    Command,
-}

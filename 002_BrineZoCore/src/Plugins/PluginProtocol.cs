@@ -92,6 +92,7 @@ public static partial class PluginRules
     /// </summary>
     public const int DefaultPort = 47820;
     public const int MinPort = 1024;
+    public const int MaxPort = 65535;
     public const int MaxPlugins = 32;
     public const int MaxSignals = 32;
     public const int MaxNameLength = 64;

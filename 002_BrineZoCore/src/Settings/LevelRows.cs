@@ -1,5 +1,3 @@
-using BrineZo.Core.Levels;
-
 namespace BrineZo.Core.Settings;
 
 /// <summary>
@@ -30,12 +28,12 @@ public static class LevelRows
     {
         // Each key resolves to its override if one exists, otherwise to its default. When all keys
         // agree, the row shows that shared level. When the keys disagree, the row shows a null
-        // level with Changed true, so a mixed row reads as changed without any check against the
+        // level with Mixed true, so a mixed row reads as changed without any check against the
         // defaults.
         var distinct = row.Keys.Select(k => Effective(k, overrides, defaults)).Distinct().ToList();
-        // On the single-level branch, Changed is false even when that level differs from the stock
+        // On the single-level branch, Mixed is false even when that level differs from the stock
         // one. Use IsChanged to detect a departure from the defaults.
-        return distinct.Count == 1 ? new RowValue(distinct[0], Changed: false) : new RowValue(null, Changed: true);
+        return distinct.Count == 1 ? new RowValue(distinct[0], Mixed: false) : new RowValue(null, Mixed: true);
     }
 
     /// <summary>True when any of the row’s keys differ from the stock level.</summary>

@@ -21,7 +21,7 @@ public sealed record LookSection
     public double FadeSeconds { get; init; } = 0.3;
     public int BrightnessPercent { get; init; } = 40;
 
-    public FacesMode Faces { get; init; } = FacesMode.DayOnly;
+    public FacesMode Faces { get; init; } = FacesMode.Mirror;
     public FaceColors Rear { get; init; } = new();
     public NightSection Night { get; init; } = new();
 }
@@ -43,6 +43,6 @@ public sealed record NightSection
     /// </summary>
     public TimeOnly From { get; init; } = new(19, 0);
     public TimeOnly To { get; init; } = new(7, 0);
-    public NightAction Action { get; init; } = NightAction.DimVibe;
+    public NightAction Action { get; init; } = NightAction.Dim;
     public int DimPercent { get; init; } = 20;
 }

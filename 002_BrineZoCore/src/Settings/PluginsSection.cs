@@ -1,12 +1,14 @@
+using BrineZo.Core.Plugins;
+
 namespace BrineZo.Core.Settings;
 
 public sealed record PluginsSection
 {
     public bool Enabled { get; init; }
     /// <summary>
-    /// 0xBAC4 is 47812, inside the 0–65535 port range.
+    /// The same default the normalizer falls back to, so a fresh and a repaired file agree.
     /// </summary>
-    public int Port { get; init; } = 0xBAC4;
+    public int Port { get; init; } = PluginRules.DefaultPort;
     /// <summary>
     /// Defaults to empty rather than null.
     /// </summary>

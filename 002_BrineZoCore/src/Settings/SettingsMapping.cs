@@ -1,5 +1,4 @@
 using BrineZo.Core.Calendar;
-using BrineZo.Core.Hooks;
 using BrineZo.Core.Plugins;
 using BrineZo.Core.Wled;
 
@@ -126,7 +125,7 @@ public static class SettingsMapping
             return LevelLabels.Default;
         }
         Dictionary<Status, string> words = [];
-        foreach ((string key, string name) in labels.Names ?? [])
+        foreach ((string key, string name) in labels.Names ?? new Dictionary<string, string>())
         {
             // Keys that FromKey does not recognise are ignored; with duplicate levels, the last
             // name read wins.

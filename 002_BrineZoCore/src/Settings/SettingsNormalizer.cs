@@ -50,7 +50,7 @@ public static class SettingsNormalizer
             kept.Add(m with
             {
                 Mac = mac,
-                Edition = Enum.IsDefined(m.Edition) ? m.Edition : Edition.FourByTwelve,
+                Edition = Enum.IsDefined(m.Edition) ? m.Edition : Edition.Unknown,
                 // The cached connection stays valid only while it's well-formed.
                 LastIp = Validation.IsIpv4(m.LastIp) ? m.LastIp!.Trim() : null,
                 LastPort = Validation.IsComPort(m.LastPort) ? m.LastPort!.ToUpperInvariant() : null,
@@ -94,7 +94,7 @@ public static class SettingsNormalizer
         var tools = a.Tools ?? new AgentToolsSection();
         // Any mode other than Hooks, including null or Off, becomes the tool's default, so Claude
         // can never be saved as Off here.
-        var claude = tools.Claude?.Mode == AgentConnection.Hooks ? AgentConnection.Hooks : AgentConnection.Transcripts;
+        var claude = tools.Claude?.Mode == AgentConnection.Hooks ? AgentConnection.Hooks : AgentConnection.Files;
         var codex = tools.Codex?.Mode == AgentConnection.Hooks ? AgentConnection.Hooks : AgentConnection.Off;
         return a with
         {
@@ -103,9 +103,9 @@ public static class SettingsNormalizer
                 Claude = new AgentToolSection { Mode = claude },
                 Codex = new AgentToolSection { Mode = codex },
             },
-            Nudge = Enum.IsDefined(a.Nudge) ? a.Nudge : AgentNudge.Dot,
+            Nudge = Enum.IsDefined(a.Nudge) ? a.Nudge : AgentNudge.Repeat,
             Color = Validation.NormalizeColor(a.Color) ?? "#8A2BE2",
-            Stack = a.Stack == AgentStack.Lip ? AgentStack.Lip : AgentStack.Star,
+            Stack = a.Stack == AgentStack.Lip ? AgentStack.Lip : AgentStack.Off,
         };
     }
 
@@ -115,7 +115,7 @@ public static class SettingsNormalizer
         return c with
         {
             FlashSeconds = CameraSection.FlashSecondsChoices.Contains(c.FlashSeconds) ? c.FlashSeconds : fresh.FlashSeconds,
-            AfterFlash = (int)c.AfterFlash is >= 0 and <= (int)Status.Blocked ? c.AfterFlash : fresh.AfterFlash,
+            AfterFlash = (int)c.AfterFlash is >= 0 and <= (int)Status.DoNotDisturb ? c.AfterFlash : fresh.AfterFlash,
         };
     }
 
@@ -150,7 +150,7 @@ public static class SettingsNormalizer
         {
             Overrides = overrides,
             // A file from a build with more combine modes falls back to the default.
-            CombineMode = Enum.IsDefined(l.CombineMode) ? l.CombineMode : CombineMode.RaceWinner,
+            CombineMode = Enum.IsDefined(l.CombineMode) ? l.CombineMode : CombineMode.HighestWins,
             Ranking = ranking,
         };
     }
@@ -169,7 +169,7 @@ public static class SettingsNormalizer
         }
         return new LabelsSection
         {
-            Pack = Enum.IsDefined(l.Pack) ? l.Pack : LabelPack.BrineZo,
+            Pack = Enum.IsDefined(l.Pack) ? l.Pack : LabelPack.Meeting,
             Names = names,
         };
     }
@@ -233,7 +233,7 @@ public static class SettingsNormalizer
     {
         return new HoldSection
         {
-            Mode = Enum.IsDefined(h.Mode) ? h.Mode : HoldMode.Off,
+            Mode = Enum.IsDefined(h.Mode) ? h.Mode : HoldMode.UntilNextChange,
             DurationMinutes = Math.Clamp((int)Math.Round(h.DurationMinutes / 5d) * 5, 5, 480),
             FlashSeconds = HoldSection.FlashSecondsChoices.Contains(h.FlashSeconds) ? h.FlashSeconds : 0,
         };
@@ -273,7 +273,7 @@ public static class SettingsNormalizer
             BrightnessPercent = Math.Clamp(
                 (int)Math.Round(k.BrightnessPercent / 5.0) * 5,
                 10, 100),
-            Faces = Enum.IsDefined(k.Faces) ? k.Faces : FacesMode.All,
+            Faces = Enum.IsDefined(k.Faces) ? k.Faces : FacesMode.Mirror,
             Rear = new FaceColors
             {
                 StarColors = Colors(rear.StarColors, fresh.Rear.StarColors),

@@ -3,22 +3,6 @@ using System.Text.Json;
 
 namespace BrineZo.Core.Settings;
 
-/// How a load ended. Lets callers log recovery without scraping messages.
-public enum SettingsLoadOutcome
-{
-    Defaults,
-    /// <summary>
-    /// The file existed and parsed without errors.
-    /// </summary>
-    Loaded,
-    /// <summary>
-    /// The file failed to parse and was moved aside; BackupPath names where it went.
-    /// </summary>
-    Recovered
-}
-
-public sealed record SettingsLoad(AppSettings Settings, SettingsLoadOutcome Outcome, string? BackupPath);
-
 /// Reads and writes the settings file, by default %APPDATA%\BrineZo\settings.json.
 public sealed class SettingsStore
 {

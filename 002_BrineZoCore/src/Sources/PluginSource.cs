@@ -21,7 +21,7 @@ public sealed class PluginSource(string id, IEnumerable<string> declaredSignals,
 
     public string Id { get; } = PluginRules.IsValidId(id) ? id : throw new ArgumentException("Not a plugin id.", nameof(id));
 
-    public event Action<Sources.SourceId, IReadOnlyCollection<string>>? Reported;
+    public event Action<SourceId, IReadOnlyCollection<string>>? Reported;
 
     public SourceKind Kind => SourceKind.Plugins;
 

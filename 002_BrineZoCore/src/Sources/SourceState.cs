@@ -6,5 +6,5 @@ public sealed record SourceState(SourceKind Kind, SourceHealth Health, string De
     /// <summary>
     /// Only these three health states need attention; all others count as fine.
     /// </summary>
-    public bool NeedsAttention => Health is SourceHealth.Unavailable or SourceHealth.AccessDenied or SourceHealth.Failed;
+    public bool NeedsAttention => Health is SourceHealth.NeedsSignIn or SourceHealth.Blocked or SourceHealth.Error;
 }

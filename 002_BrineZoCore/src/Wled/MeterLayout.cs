@@ -38,7 +38,7 @@ public sealed record MeterLayout(Edition Edition, int LedCount, IReadOnlyList<Se
     /// <summary>How many of a face's <see cref="StarsPerFace"/> stars are lit for a status.</summary>
     public static int Stars(Status status) => status switch
     {
-        >= Status.Off and <= Status.Red => (int)status,
+        >= Status.Free and <= Status.DoNotDisturb => (int)status,
         Status.Camera => StarsPerFace,
         _ => 0,
     };

@@ -48,14 +48,14 @@ public static class PluginEffects
 
     /// <summary>
     /// Composes the effect ON THE CURRENT STATUS: the render of <paramref name="current"/>, recolored and
-    /// recast per the effect. An unknown status renders as Idle.
+    /// recast per the effect. An unknown status renders as Free.
     /// </summary>
     public static JsonObject State(MeterLayout layout, LookSettings look, Status current, PluginEffect effect,
         Rgb? color, int? capPercent)
     {
-        // A status outside the Idle..Freeze range is rendered as Idle, so the preview is always
+        // A status outside the Free..DoNotDisturb range is rendered as Free, so the preview is always
         // built from a defined look.
-        var status = current is >= Status.Idle and <= Status.Freeze ? current : Status.Idle;
+        var status = current is >= Status.Free and <= Status.DoNotDisturb ? current : Status.Free;
         var state = PresetWriter.PreviewState(layout, look, status);
         var playColor = color ?? LookSettings.Gold;
         // These are sets so each segment's id lookup inside the loop is a single membership test.
@@ -111,7 +111,7 @@ public static class PluginEffects
     public static JsonObject NudgeState(MeterLayout layout, LookSettings look, Status current, Rgb color,
         bool lit, int? capPercent)
     {
-        var status = current is >= Status.Idle and <= Status.Freeze ? current : Status.Idle;
+        var status = current is >= Status.Free and <= Status.DoNotDisturb ? current : Status.Free;
         var state = PresetWriter.PreviewState(layout, look, status);
         var lips = layout.Lips.Select(l => l.Id).ToHashSet();
 

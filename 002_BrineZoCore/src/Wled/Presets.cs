@@ -26,7 +26,7 @@ public static class Presets
     /// the camera preset.</summary>
     public static int? For(Status status) => status switch
     {
-        >= Status.Free and <= Status.Compiling => Free + (int)status,
+        >= Status.Free and <= Status.DoNotDisturb => Free + (int)status,
         Status.Camera => Camera,
         _ => null,
     };

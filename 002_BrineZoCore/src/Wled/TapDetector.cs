@@ -1,17 +1,6 @@
 namespace BrineZo.Core.Wled;
 
 /// <summary>
-/// The gesture behind a status change read from the device.
-/// </summary>
-public enum MeterTouch
-{
-    Tap,
-    Hold,
-    DoubleTap,
-    Set,
-}
-
-/// <summary>
 /// Maps a reported WLED preset to the intended status. The host echoes presets we sent
 /// ourselves; those echoes must not be reported as an external change.
 /// </summary>
@@ -248,10 +237,10 @@ public sealed class TapDetector
         return shown is >= 1 and < 7 ? shown + 1 : Presets.Free;
     }
 
-    /// <summary>The level one up from this one, wrapping past Compiling back to Free; levels
+    /// <summary>The level one up from this one, wrapping past DoNotDisturb back to Free; levels
     /// off the cycle also go to Free.</summary>
     public static Status Next(Status shown)
     {
-        return shown is >= Status.Free and < Status.Compiling ? shown + 1 : Status.Free;
+        return shown is >= Status.Free and < Status.DoNotDisturb ? shown + 1 : Status.Free;
     }
 }
