@@ -36,7 +36,7 @@ namespace BrineZo.App;
 /// </summary>
 public class App : Application, IShell
 {
-    private const string RunKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
+    internal const string RunKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
 
     /// <summary>Where the report preview is written; leftovers are cleared at startup.</summary>
     private static string ReportPreviewFolder { get; } = Path.Combine(
@@ -113,7 +113,7 @@ public class App : Application, IShell
             // a thread-pool thread and opening a window from it throws — the same rule that keeps the
             // event handlers above this one on the Dispatcher.
             Program.Instance?.Listen(
-                onArgs: () => Avalonia.Threading.Dispatcher.UIThread.Post(() => OpenSettings()),
+                onShow: () => Avalonia.Threading.Dispatcher.UIThread.Post(() => OpenSettings()),
                 onQuit: () => Avalonia.Threading.Dispatcher.UIThread.Post(Quit));
 
             // Fire and forget is fine — both log their own failures, so an unexpected
@@ -309,7 +309,7 @@ public class App : Application, IShell
             runValueName: "BrineZo"));
         services.AddSingleton(sp => new MeterScanner(
             mdns: new ZeroconfMdnsSource(),
-            com: new WindowsComPortSource()));
+            ports: new WindowsComPortSource()));
         services.AddSingleton<IMeterLocator>(sp =>
             new ScannerLocator(sp.GetRequiredService<MeterScanner>()));
         services.AddSingleton(sp => new MeterHub(
@@ -377,8 +377,8 @@ public class App : Application, IShell
                 microphone,
                 new TeamsLocalSource(
                     sp.GetRequiredService<ISecretStore>(),
-                    clientVersion: Services.Diagnostics.AppVersion,
-                    logger: sp.GetRequiredService<ILogger<TeamsLocalSource>>())
+                    appVersion: Services.Diagnostics.AppVersion,
+                    log: sp.GetRequiredService<ILogger<TeamsLocalSource>>())
                 {
                     LogFolder = TeamsLogReader.DefaultFolder,
                     MicInUse = () => micInUse,
@@ -393,19 +393,19 @@ public class App : Application, IShell
                     sp.GetRequiredService<ISecretStore>(),
                     controller.Calendar,
                     controller.Settings,
-                    logger: sp.GetRequiredService<ILogger<CalendarLinkSource>>()),
+                    log: sp.GetRequiredService<ILogger<CalendarLinkSource>>()),
                 microsoft,
             };
             sources.Add(new SlackSource(
-                new SlackClient(new HttpClient { Timeout = TimeSpan.FromSeconds(20) }, ""),
+                new SlackClient(new HttpClient { Timeout = TimeSpan.FromSeconds(20) }, AppConfig.SlackClientId, AppConfig.SlackApi, AppConfig.SlackAuthorize),
                 sp.GetRequiredService<ISecretStore>(),
                 uri => AppLinks.Open(uri),
-                logger: sp.GetRequiredService<ILogger<SlackSource>>()));
+                log: sp.GetRequiredService<ILogger<SlackSource>>()));
             sources.Add(new AgentSource(
                 AgentPaths.ForUser(),
                 Agents.AgentSettings.HelperPath,
                 IsInstalled,
-                logger: sp.GetRequiredService<ILogger<AgentSource>>()));
+                log: sp.GetRequiredService<ILogger<AgentSource>>()));
             // Only present when Google credentials are configured.
             if (AppConfig.Google is { } google)
             {
@@ -418,7 +418,7 @@ public class App : Application, IShell
                     controller.Calendar,
                     controller.Settings,
                     uri => AppLinks.Open(uri),
-                    logger: sp.GetRequiredService<ILogger<GoogleCalendarSource>>()));
+                    log: sp.GetRequiredService<ILogger<GoogleCalendarSource>>()));
             }
             return new SourceManager(controller, sources, sp.GetRequiredService<ILogger<SourceManager>>());
         });
@@ -447,9 +447,9 @@ public class App : Application, IShell
                     _controller,
                     _commands,
                     new MeterSetup(_host!.Services.GetRequiredService<IMeterLocator>(), null),
-                    windowProvider: () => _settings),
+                    owner: () => _settings),
                 new SourcesPageViewModel(_controller, _sourceManager, () => _settings, RecipeTools.ForThisPc(), AssistantSetup.ForThisPc(_host!.Services.GetRequiredService<ILogger<AssistantSetup>>())),
-                new LevelsPageViewModel(_controller, windowProvider: () => _settings),
+                new LevelsPageViewModel(_controller, owner: () => _settings),
                 new HoldPageViewModel(_controller),
                 new LookPageViewModel(_controller,
                     pickColor: (title, current) => LookDialogs.PickColorAsync(_settings!, title, current),
@@ -511,7 +511,7 @@ public class App : Application, IShell
             // Off the UI thread.
             build: (request, ct) => Task.Run(() => builder.BuildAsync(request, ct), ct),
             services.GetRequiredService<IReportUploader>(),
-            pickPath: name => window is null ? Task.FromResult<string?>(null) : ReportProblemWindow.PickSavePathAsync(window, name),
+            pickSavePath: name => window is null ? Task.FromResult<string?>(null) : ReportProblemWindow.PickSavePathAsync(window, name),
             openFolder: AppLinks.OpenFolder,
             previewFolder: ReportPreviewFolder,
             crashFile: crashFile);
@@ -582,7 +582,7 @@ public class App : Application, IShell
             finish,
             showFlyout,
             connectMac,
-            nearby: new WlanNearbyNetworks());
+            networks: new WlanNearbyNetworks());
 
         window = new WizardWindow { DataContext = model };
         window.Closed += (_, _) =>

@@ -155,7 +155,7 @@ public sealed class UpdatePackageCheck(ISignatureReader signatures, string publi
         }
         // Third-party programs also need a chain that verified to a trusted root, not just a
         // signature that isn't invalid.
-        if (!ours && signature.Status != SignatureStatus.Valid) return "signature doesn't chain to a trusted root";
+        if (!ours && signature.Status != SignatureStatus.Trusted) return "signature doesn't chain to a trusted root";
         // The organization must match a ThirdParty entry exactly, case included. A missing
         // organization fails.
         if (!ours && (signature.Organization is null || !ThirdParty.Contains(signature.Organization)))

@@ -8,12 +8,12 @@ namespace BrineZo.App.Services;
 public enum SignatureStatus
 {
     /// <summary>
-    /// As the first member this is 0, the enum default, so an unset Status reads as None.
+    /// As the first member this is 0, the enum default, so an unset Status reads as Invalid.
     /// </summary>
-    None,
-    Signed,
-    NoSignHasSha,
-    Unknown,
+    Invalid,
+    /// <summary>The signature verifies but its chain ends at a root Windows doesn't trust.</summary>
+    UntrustedRoot,
+    Trusted,
 }
 
 /// <summary>What the downloader learned about a package's provenance.</summary>
@@ -25,8 +25,8 @@ public enum SignatureStatus
 public sealed record SignatureInfo(
     SignatureStatus Status,
     string SignerName,
-    string Organization,
-    string RootThumbprint,
+    string? Organization,
+    string? RootThumbprint,
     IReadOnlyList<string> Ekus);
 
 /// <summary>The downloader's go/no-go for a package.</summary>

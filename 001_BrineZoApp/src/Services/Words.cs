@@ -23,11 +23,11 @@ public static class Words
         Status.Free => "Come on in",
         Status.Away => "Stepped out, back soon",
         Status.Focus => "Heads down, knock first",
-        Status.TextOnly => "Quick questions by text",
-        Status.Busy => "Wait until it clears",
+        Status.OnACall => "Quick questions by text",
+        Status.InAMeeting => "Wait until it clears",
         Status.Presenting => "Screen is shared",
         Status.DoNotDisturb => "Emergencies only",
-        Status.Flash => "Please don't come in",
+        Status.Camera => "Please don't come in",
         _ => "Meter off",
     };
 
@@ -37,7 +37,7 @@ public static class Words
 
     /// <summary>"4 · Busy" for levels, the bare name for Flash.</summary>
     public static string MenuItem(Status status, LevelLabels? labels = null)
-        => status == Status.Flash ? Name(status, labels) : $"{(int)status} · {Name(status, labels)}";
+        => status == Status.Camera ? Name(status, labels) : $"{(int)status} · {Name(status, labels)}";
 
     /// <summary>The five levels, in order, for an inline picker.</summary>
     public static IReadOnlyList<Status> Pickable => LevelLabels.Levels;
@@ -48,21 +48,21 @@ public static class Words
         {
             null => "Ignore",
             Status.Off => "Off (meter dark)",
-            Status.Flash => Name(Status.Flash, labels),
+            Status.Camera => Name(Status.Camera, labels),
             var s => $"{(int)s!} · {Name(s!.Value, labels)}",
         };
 
     /// <summary>What the source is called, matching what the app calls it.</summary>
     public static string SourceName(SourceId source) => source switch
     {
-        SourceId.Camera => "Camera",
+        SourceId.Webcam => "Camera",
         SourceId.Microphone => "Microphone",
-        SourceId.TeamsProcess => "Teams app",
-        SourceId.TeamsSession => "Teams (signed in)",
-        SourceId.TeamsStatus => "Teams app (status)",
+        SourceId.TeamsLocal => "Teams app",
+        SourceId.TeamsPresence => "Teams (signed in)",
+        SourceId.TeamsLog => "Teams app (status)",
         SourceId.Slack => "Slack",
         SourceId.Calendar => "Calendar",
-        SourceId.ExternalConnections => "External connections",
+        SourceId.Plugin => "External connections",
         SourceId.Agents => "AI coding agents",
         _ => source.ToString(),
     };
@@ -72,7 +72,7 @@ public static class Words
     {
         // Flash is left out because a tap never lands on it; names[0] is the first level after
         // that filter, so the sentence names the wrap-around point.
-        var names = LevelLabels.Levels.Where(l => l != Status.Flash).Select(l => Name(l, labels)).ToList();
+        var names = LevelLabels.Levels.Where(l => l != Status.Camera).Select(l => Name(l, labels)).ToList();
         // With no levels left after the filter, names[0] would throw, so this relies on
         // LevelLabels.Levels holding at least one non-Flash level.
         return $"Next level: {string.Join(", ", names)}, then back to {names[0]}.";
@@ -105,7 +105,7 @@ public static class Words
     public static string Eyebrow(Status shown) => shown switch
     {
         Status.Off => "Now showing · off",
-        Status.Flash => "Now showing · flash",
+        Status.Camera => "Now showing · flash",
         _ => $"Now showing · {(int)shown} of 6",
     };
 
@@ -117,12 +117,12 @@ public static class Words
         if (!hasMeter) return "Plug in your meter or check its Wi-Fi.";
         return why.Mode switch
         {
-            EngineMode.Off => "The meter is off. Picking a level or tapping the meter resumes.",
-            EngineMode.Hold => $"Your {Name(why.ManualLevel.GetValueOrDefault(), labels)} level comes back when it turns off.",
+            EngineMode.Paused => "The meter is off. Picking a level or tapping the meter resumes.",
+            EngineMode.CameraOverManual => $"Your {Name(why.ManualLevel.GetValueOrDefault(), labels)} level comes back when it turns off.",
             EngineMode.Manual => why.HoldMode switch
             {
-                HoldMode.Timed when why.HoldEndsAt is { } until => $"Holds until {Time(until)}.",
-                HoldMode.Ongoing => "Holds until you resume.",
+                HoldMode.ForDuration when why.HoldEndsAt is { } until => $"Holds until {Time(until)}.",
+                HoldMode.UntilCleared => "Holds until you resume.",
                 _ => "Holds until the next automatic change.",
             },
             _ => why.CombineMode == CombineMode.Ranked ? "Showing your top-ranked active source." : "Showing the busiest active source.",
@@ -135,7 +135,7 @@ public static class Words
         // Same order as StatusLine: no meter first, then paused, so a paused engine with no meter
         // still reads "No meter connected".
         if (!hasMeter) return "No meter connected";
-        if (why.Mode == EngineMode.Off) return "Paused · meter off";
+        if (why.Mode == EngineMode.Paused) return "Paused · meter off";
         return Name(why.Shown, labels) + " · " + (why.Mode == EngineMode.Manual ? "manual" : "automatic");
     }
 
@@ -145,20 +145,20 @@ public static class Words
         // Checks run from broadest to narrowest; moving the Flash or Off checks above the mode
         // checks would hide "paused" or the missing meter.
         if (!hasMeter) return "BrineZo: no meter connected";
-        if (why.Mode == EngineMode.Off) return "BrineZo: paused, meter off";
-        if (why.Shown == Status.Flash) return "BrineZo: " + Name(Status.Flash, labels);
+        if (why.Mode == EngineMode.Paused) return "BrineZo: paused, meter off";
+        if (why.Shown == Status.Camera) return "BrineZo: " + Name(Status.Camera, labels);
         // Off shown while Teams is the winning source is worded as Away, so the tooltip explains
         // why the meter went dark on its own.
         if (why.Shown == Status.Off)
-            return why.Winner == SourceId.TeamsSession ? "BrineZo: Off (Away)" : "BrineZo: Off";
+            return why.Winner == SourceId.TeamsPresence ? "BrineZo: Off (Away)" : "BrineZo: Off";
         return $"BrineZo: {Name(why.Shown, labels)} ({(why.Mode == EngineMode.Manual ? "manual" : "automatic")})";
     }
 
     /// <summary>"AUTO"/"MANUAL"/"PAUSED": one word for the state.</summary>
     public static string ModePill(EngineMode mode) => mode switch
     {
-        EngineMode.Manual or EngineMode.Hold => "MANUAL",
-        EngineMode.Off => "PAUSED",
+        EngineMode.Manual or EngineMode.CameraOverManual => "MANUAL",
+        EngineMode.Paused => "PAUSED",
         _ => "AUTO",
     };
 
