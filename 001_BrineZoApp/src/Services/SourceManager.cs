@@ -46,18 +46,20 @@ public sealed class SourceManager : IAsyncDisposable
     public T? Find<T>() where T : class, IStatusSource => _sources.OfType<T>().FirstOrDefault();
 
     /// <summary>
-    /// Media and Battery have no setting and always run. An unknown kind never runs.
+    /// Microsoft 365 runs while it is used for presence or the calendar; Google has no setting
+    /// and runs whenever it is set up (it is only there then). An unknown kind never runs.
     /// </summary>
     public static bool Enabled(SourceKind kind, AppSettings settings) => kind switch
     {
         SourceKind.Camera => settings.Sources.Camera.Enabled,
         SourceKind.Microphone => settings.Sources.Microphone.Enabled,
-        SourceKind.TeamsLocal => settings.Sources.TeamsLocal.Enabled,
+        SourceKind.TeamsApp => settings.Sources.TeamsLocal.Enabled,
+        SourceKind.Microsoft365 => settings.Sources.Microsoft.UsePresence || settings.Sources.Microsoft.UseCalendar,
         SourceKind.Slack => settings.Sources.Slack.Enabled,
         SourceKind.CalendarLink => settings.Sources.CalendarLink.Enabled,
+        SourceKind.Google => true,
+        SourceKind.Plugins => settings.Plugins.Enabled,
         SourceKind.Agents => settings.Sources.Agents.Enabled,
-        SourceKind.Media => true,
-        SourceKind.Battery => true,
         _ => false,
     };
 
