@@ -218,7 +218,7 @@ public sealed class AppController : IAsyncDisposable
         var s = Snapshot;
         if (s.Why.Mode == EngineMode.Paused) return AlertOutcome.Paused;
         if (s.Why.Shown == Status.Camera) return AlertOutcome.Flash;
-        if (s.Why.Shown == Status.Off || s.Night.Effect.MeterOff || _stopped || _suspended) return AlertOutcome.Off;
+        if (s.Why.Shown == Status.Off || s.Night.Effect.MeterOff || !_hub.AnyConnected || _stopped || _suspended) return AlertOutcome.Off;
         var shown = await _hub.ShowEffectAsync((layout, look, current, cap) =>
             PluginEffects.State(layout, look, current, effect, color, cap), duration);
         return shown ? AlertOutcome.Shown : AlertOutcome.Busy;
