@@ -309,7 +309,7 @@ public class App : Application, IShell
             runValueName: "BrineZo"));
         services.AddSingleton(sp => new MeterScanner(
             mdns: new ZeroconfMdnsSource(),
-            com: new WindowsComPortSource()));
+            ports: new WindowsComPortSource()));
         services.AddSingleton<IMeterLocator>(sp =>
             new ScannerLocator(sp.GetRequiredService<MeterScanner>()));
         services.AddSingleton(sp => new MeterHub(

@@ -24,7 +24,7 @@ public interface IMeterLink : IAsyncDisposable
     /// What the most recent loss of connection was. Read the instant <see cref="ConnectionChanged"/>
     /// reports the drop, since it's replaced when the next attempt begins.
     /// </summary>
-    string LastDisconnectReason { get; }
+    string? LastDisconnectReason { get; }
 
     /// <summary>
     /// Carries what the device actually applied, including the result of each SendAsync.

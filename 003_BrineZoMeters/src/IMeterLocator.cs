@@ -7,9 +7,9 @@ public interface IMeterLocator
     /// </summary>
     IReadOnlyList<string> UsbPorts();
 
-    Task<DiscoveredMeter> ProbeUsbAsync(string port, CancellationToken ct);
+    Task<DiscoveredMeter?> ProbeUsbAsync(string port, CancellationToken ct);
 
-    Task<DiscoveredMeter> ProbeWifiAsync(string ip, CancellationToken ct);
+    Task<DiscoveredMeter?> ProbeWifiAsync(string ip, CancellationToken ct);
 
     Task<IReadOnlyList<DiscoveredMeter>> BrowseWifiAsync(CancellationToken ct);
 

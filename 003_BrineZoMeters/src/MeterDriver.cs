@@ -246,10 +246,10 @@ public sealed class MeterDriver : IAsyncDisposable
     }
 
     /// <summary>
-    /// Relies on the enum order: every status from Busy to TechnicalFault, inclusive, can carry a
+    /// Relies on the enum order: every status from Free to DoNotDisturb, inclusive, can carry a
     /// scene.
     /// </summary>
-    private static bool Overlays(Status status) => status is >= Status.Busy and <= Status.TechnicalFault;
+    private static bool Overlays(Status status) => status is >= Status.Free and <= Status.DoNotDisturb;
 
     /// <summary>
     /// <paramref name="percent"/> is the normal brightness the user has
@@ -618,7 +618,7 @@ public sealed class MeterDriver : IAsyncDisposable
             var message = (JsonObject)preview.DeepClone();
             // Borrows the nightlight part of an ordinary show so a preview times out the same way;
             // the status chosen does not affect it.
-            message["nl"] = Commands.Show(Status.Busy, NightlightDuration)["nl"]!.DeepClone();
+            message["nl"] = Commands.Show(Status.Free, NightlightDuration)["nl"]!.DeepClone();
             await _link.SendAsync(message, ct);
             lock (_tapLock)
             {
@@ -719,9 +719,9 @@ public sealed class MeterDriver : IAsyncDisposable
                 _needsOverlay = true;
             }
 
-            // Preset 11 reported while a Busy with a scene was sent: the scene is owed again.
+            // Preset 11 reported while a Free with a scene was sent: the scene is owed again.
             if (manual is null && state.Preset == 11 && _overlay is not null
-                && _lastSent == Status.Busy && Volatile.Read(ref _preview) is null)
+                && _lastSent == Status.Free && Volatile.Read(ref _preview) is null)
             {
                 _overlayOver = null;
                 _needsOverlay = true;

@@ -1,5 +1,6 @@
 using System.Text.Json.Nodes;
 using BrineZo.Core;
+using BrineZo.Core.Settings;
 using BrineZo.Core.Wled;
 
 namespace BrineZo.Meters;
@@ -110,7 +111,7 @@ public sealed partial class MeterHub : IAsyncDisposable
     }
 
     /// <summary>Applies the claimed list: new meters get a session, dropped ones lose their driver.</summary>
-    public async Task SetMetersAsync(IReadOnlyList<ClaimedMeter> meters)
+    public async Task SetMetersAsync(IReadOnlyList<MeterEntry> meters)
     {
         List<Session> removed;
         lock (_lock)
@@ -183,9 +184,8 @@ public sealed partial class MeterHub : IAsyncDisposable
                 _lipOverlay = lipOverlay;
             targets = _sessions.Values.Where(s => s.Driver != null)
                 .Select(s => (Driver: s.Driver!, Overlay: OverlayFor(s.Layout))).ToList();
-            // Off and Disconnected end any running preview or effect, since neither may start
-            // under them.
-            endPreview = (_previewing || _effect) && status is Status.Off or Status.Disconnected;
+            // Off ends any running preview or effect, since neither may start under it.
+            endPreview = (_previewing || _effect) && status is Status.Off;
         }
         await Task.WhenAll(targets.Select(t => SafeAsync(() => t.Driver.ApplyAsync(status, t.Overlay, ct))));
         if (endPreview)
@@ -227,7 +227,7 @@ public sealed partial class MeterHub : IAsyncDisposable
         lock (_lock)
         {
             // A null status does not match, so a preview can run before any status was applied.
-            if (_desired is Status.Off or Status.Disconnected)
+            if (_desired is Status.Off)
                 return;
             _previewing = true;
             sessions = _sessions.Values.ToList();
@@ -258,9 +258,9 @@ public sealed partial class MeterHub : IAsyncDisposable
         List<(MeterDriver Driver, MeterLayout Layout)> targets;
         lock (_lock)
         {
-            // Only one preview or effect runs at a time, and none while the meters are off,
-            // disconnected or have no status yet.
-            if (frames.Count == 0 || _desired is not Status desired || desired is Status.Off or Status.Disconnected
+            // Only one preview or effect runs at a time, and none while the meters are off or
+            // have no status yet.
+            if (frames.Count == 0 || _desired is not Status desired || desired is Status.Off
                 || _previewing || _effect)
                 return false;
             targets = _sessions.Values.Where(s => s.Driver is { IsConnected: true } && s.Layout != null)
@@ -287,9 +287,9 @@ public sealed partial class MeterHub : IAsyncDisposable
                     int? cap;
                     lock (_lock)
                     {
-                        // Each frame rereads the status, so a switch to Off or Disconnected stops
+                        // Each frame rereads the status, so a switch to Off stops
                         // the effect, and a change to another level shows from the next frame.
-                        if (_desired is not Status desired || desired is Status.Off or Status.Disconnected)
+                        if (_desired is not Status desired || desired is Status.Off)
                             break;
                         look = _look ?? new LookSettings();
                         shown = desired;
@@ -413,7 +413,7 @@ public sealed partial class MeterHub : IAsyncDisposable
             driver = _sessions.GetValueOrDefault(mac)?.Driver;
         if (driver == null)
             return;
-        await SafeAsync(() => driver.ApplyAsync(Status.Disconnected, ct));
+        await SafeAsync(() => driver.ApplyAsync(Status.Camera, ct));
         await Task.Delay(duration, _time, ct);
         Status? back;
         lock (_lock)
@@ -591,7 +591,7 @@ public sealed partial class MeterHub : IAsyncDisposable
             _ = CancelEffectAsync();
             if (IsPreviewing)
                 _ = EndPreviewAsync();
-            ManualLevelRequested?.Invoke(mac, level, driver.LastTouchPreset, driver.LastTouch);
+            ManualLevelRequested?.Invoke(mac, level, driver.LastTouchPreset, driver.LastTouch.GetValueOrDefault());
         };
         driver.ConnectionChanged += connected =>
         {
@@ -710,13 +710,13 @@ public sealed partial class MeterHub : IAsyncDisposable
         private DateTimeOffset _startedAt;
         private DateTimeOffset? _downSince;
 
-        public Session(ClaimedMeter meter, DateTimeOffset startedAt)
+        public Session(MeterEntry meter, DateTimeOffset startedAt)
         {
             Meter = meter;
             _startedAt = startedAt;
         }
 
-        public ClaimedMeter Meter { get; set; }
+        public MeterEntry Meter { get; set; }
         public MeterDriver? Driver { get; private set; }
         public IMeterLink? Link { get; private set; }
         public LinkKind? Kind { get; private set; }

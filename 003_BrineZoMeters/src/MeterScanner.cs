@@ -2,8 +2,6 @@ namespace BrineZo.Meters;
 
 using BrineZo.Core.Wled;
 
-using Zeroconf;
-
 /// <summary>
 /// Discovers BrineZos over both transports. USB enumerates every serial port and probes
 /// each with a real handshake — that also pins down <i>which</i> port leads to which meter,
@@ -133,20 +131,25 @@ public sealed class MeterScanner(
 		return result;
 	}
 
+	/// <summary>A link of the meter's preferred kind, from the factories this scanner was given.</summary>
+	internal IMeterLink CreateLink(DiscoveredMeter meter) => meter.Port is { } port
+		? _usbLink(port)
+		: _wifiLink?.Invoke(meter.Address!) ?? new WifiLink(meter.Address!);
+
 	private async Task<DiscoveredMeter?> ProbeWifiAsync(Uri uri, CancellationToken ct)
 	{
 		try
 		{
 			// An injected WiFi factory bypasses _probeTimeout entirely, so it must set its own
 			// request timeout.
-			IMeterLink link = _wifiLink?.Invoke(uri) ?? new WifiLink(uri, requestTimeout: _probeTimeout);
+			IMeterLink link = _wifiLink?.Invoke(uri) ?? new WifiLink(uri, timeout: _probeTimeout);
 			await using (link)
 			{
 				MeterInfo info = await link.GetInfoAsync(ct);
 				// Merge keys on the MAC, so a device without one could never be matched across
 				// transports and is dropped.
 				return info.IsBrineZo && info.Mac.Length > 0
-					? new DiscoveredMeter(info, uri, null)
+					? new DiscoveredMeter(info, uri, null) { Scanner = this }
 					: null;
 			}
 		}
@@ -176,7 +179,7 @@ public sealed class MeterScanner(
 
 				MeterInfo info = await link.GetInfoAsync(ct);
 				return info.IsBrineZo && info.Mac.Length > 0
-					? new DiscoveredMeter(info, null, port)
+					? new DiscoveredMeter(info, null, port) { Scanner = this }
 					: null;
 			}
 		}

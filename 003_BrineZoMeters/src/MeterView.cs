@@ -13,9 +13,9 @@ public sealed record MeterView(
     MeterConnection Connection,
     DateTimeOffset? OfflineSince,
     LinkKind?       Link,
-    string  Ip,
-    string  Port,
-    string  Version,
+    string? Ip,
+    string? Port,
+    string? Version,
     Status? Showing,
     int?    Signal = null,
     bool?   PresetsUpToDate = null)

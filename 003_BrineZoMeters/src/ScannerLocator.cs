@@ -25,8 +25,11 @@ public sealed class ScannerLocator(
     public Task<DiscoveredMeter?> ProbeWifiAsync(string ip, CancellationToken ct) =>
         scanner.ProbeAddressAsync(ip, ct);
 
-    public Task<IReadOnlyList<DiscoveredMeter>> BrowseWifiAsync(CancellationToken ct) =>
-        scanner.ScanWifiAsync(_scanTime, ct);
+    /// <summary>
+    /// The meters announced on the Wi-Fi, each merged with its USB port when it is also plugged in.
+    /// </summary>
+    public async Task<IReadOnlyList<DiscoveredMeter>> BrowseWifiAsync(CancellationToken ct) =>
+        (await scanner.ScanAsync(_scanTime, ct)).Where(m => m.Address != null).ToList();
 
     /// <summary>
     /// The link comes from the meter found, so each transport builds its own kind.

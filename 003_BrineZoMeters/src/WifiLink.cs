@@ -89,7 +89,7 @@ public sealed class WifiLink : IMeterLink, IAsyncDisposable
     public async Task SendAsync(JsonObject command, CancellationToken cancellationToken = default)
     {
         using var content = new StringContent(Commands.ToWire(command), Encoding.UTF8, "application/json");
-        await RequestAsync(ct => _http.PostAsync(new Uri(_baseAddress, "json/state"), content, ct), cancellationToken);
+        (await RequestAsync(ct => _http.PostAsync(new Uri(_baseAddress, "json/state"), content, ct), cancellationToken)).Dispose();
     }
 
     public async Task UploadPresetsAsync(JsonObject presets, CancellationToken cancellationToken = default)
@@ -102,8 +102,8 @@ public sealed class WifiLink : IMeterLink, IAsyncDisposable
         form.Add(file, "data", "/presets.json");
         // Longer than the usual deadline because the meter writes the whole file before it
         // answers.
-        await RequestAsync(ct => _http.PostAsync(new Uri(_baseAddress, "upload"), form, ct), cancellationToken,
-            timeout: TimeSpan.FromSeconds(15));
+        (await RequestAsync(ct => _http.PostAsync(new Uri(_baseAddress, "upload"), form, ct), cancellationToken,
+            timeout: TimeSpan.FromSeconds(15))).Dispose();
     }
 
     public async Task SavePresetsAsync(JsonObject presets, CancellationToken cancellationToken = default)
@@ -158,7 +158,7 @@ public sealed class WifiLink : IMeterLink, IAsyncDisposable
 
     // --- HTTP ------------------------------------------------------------------------
 
-    private async Task<JsonNode> GetJsonAsync(string path, CancellationToken ct)
+    internal async Task<JsonNode> GetJsonAsync(string path, CancellationToken ct)
     {
         string text = await GetTextAsync(path, ct);
         try

@@ -19,4 +19,35 @@ public sealed class WifiSetup
         // The factory gets the COM port name and returns an open stream.
         _openPort = openPort ?? UsbSerialLink.OpenPort;
     }
+
+    /// <summary>
+    /// Hands the meter on <paramref name="port"/> a network over Improv and waits for it to join.
+    /// The port must be free: the hub lets go of it while this runs. Address is where the meter
+    /// said it now sits, as <c>ip</c> or <c>ip:port</c>, when it said.
+    /// </summary>
+    public async Task<WifiSetupResult> ProvisionAsync(string port, string ssid, string password, CancellationToken ct = default)
+    {
+        Stream stream;
+        try
+        {
+            stream = _openPort(port);
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException or InvalidOperationException or ArgumentException)
+        {
+            return new WifiSetupResult(WifiSetupOutcome.PortBusy);
+        }
+
+        await using (stream)
+        {
+            var result = await new ImprovClient(stream).ProvisionAsync(ssid, password, _timeout, ct: ct);
+            if (result.Provisioned)
+                return new WifiSetupResult(WifiSetupOutcome.Connected, result.NextUrl is { } url ? MeterHub.AddressText(url) : null);
+            return new WifiSetupResult(result.Failure switch
+            {
+                ImprovFailure.NoAnswer => WifiSetupOutcome.NoAnswer,
+                ImprovFailure.InvalidInput => WifiSetupOutcome.InvalidInput,
+                _ => WifiSetupOutcome.CouldNotConnect,
+            });
+        }
+    }
 }

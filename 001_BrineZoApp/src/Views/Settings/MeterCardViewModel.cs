@@ -92,8 +92,8 @@ public sealed partial class MeterCardViewModel : ObservableObject
         Badge = Words.ConnectionText(meter);
         BadgeKind = meter.Connection switch
         {
-            MeterConnection.Linked => BadgeKind.Ok,
-            MeterConnection.Problem => BadgeKind.Problem,
+            MeterConnection.Connected => BadgeKind.Ok,
+            MeterConnection.Offline => BadgeKind.Problem,
             _ => BadgeKind.Neutral,
         };
         Edition = meter.Edition switch
@@ -115,7 +115,7 @@ public sealed partial class MeterCardViewModel : ObservableObject
         Look = look;
         // Anything but Linked, including Problem or neutral states, leaves the meter unconnected,
         // which also turns off Flash.
-        Connected = meter.Connection == MeterConnection.Linked;
+        Connected = meter.Connection == MeterConnection.Connected;
         OnUsb = meter.Link == LinkKind.Usb;
         // Wi-Fi only counts as ready on USB with a known address; otherwise the button offers
         // setup instead of a change.

@@ -130,9 +130,9 @@ public sealed partial class WifiMetersViewModel : ObservableObject
         }
         AddressError = result.Outcome switch
         {
-            AddressOutcome.InvalidAddress => "Type an address like 192.168.1.48.",
-            AddressOutcome.NotAMeter => $"No BrineZo answered at {Address.Trim()}. Check the address and that this PC is on the same Wi-Fi.",
-            AddressOutcome.AlreadyClaimed => "That meter is already in your list.",
+            AddressOutcome.Invalid => "Type an address like 192.168.1.48.",
+            AddressOutcome.NoMeter => $"No BrineZo answered at {Address.Trim()}. Check the address and that this PC is on the same Wi-Fi.",
+            AddressOutcome.AlreadyAdded => "That meter is already in your list.",
             _ => null,
         };
         if (result.Meter is not { } meter)
@@ -186,7 +186,7 @@ public sealed partial class WifiMetersViewModel : ObservableObject
                     await _controller.AddMeterAsync(result.Meter!);
                     Claimed?.Invoke(result.Meter!, row.Name);
                     break;
-                case ClaimOutcome.NoTap:
+                case ClaimOutcome.TimedOut:
                     row.State = ClaimState.Failed;
                     row.Message = "Didn't see a tap. Try again, and touch the pad while the meter flashes.";
                     break;
@@ -214,7 +214,7 @@ public sealed partial class WifiMetersViewModel : ObservableObject
     internal void CancelClaim() => _claim?.Cancel();
 
     /// <summary>Raised once a meter is claimed and added, with the name its row showed.</summary>
-    public event Action<ClaimedMeter, string>? Claimed;
+    public event Action<MeterEntry, string>? Claimed;
 
     partial void OnSearchingChanged(bool value) => OnPropertyChanged(nameof(NothingFound));
     partial void OnSearchedChanged(bool value) => OnPropertyChanged(nameof(NothingFound));

@@ -113,8 +113,8 @@ public sealed partial class WizardViewModel : ObservableObject, IAsyncDisposable
     public string UsbShort => UsbMeter is { } m ? m.Mac[^4..].ToUpperInvariant() : "";
     public string UsbEdition => UsbMeter?.Info.Edition switch
     {
-        Core.Wled.Edition.Single => "Desk, single-sided",
-        Core.Wled.Edition.Dual => "Doorway, stars on both faces",
+        Core.Wled.Edition.Desk => "Desk, single-sided",
+        Core.Wled.Edition.Doorway => "Doorway, stars on both faces",
         _ => "BrineZo",
     };
     public string UsbLink => UsbMeter?.Port is { } p ? "USB · " + p : "";
@@ -395,7 +395,7 @@ public sealed partial class WizardViewModel : ObservableObject, IAsyncDisposable
         Update(_controller.Snapshot);
     }
 
-    private void OnClaimedOverWifi(ClaimedMeter meter, string name)
+    private void OnClaimedOverWifi(Core.Settings.MeterEntry meter, string name)
     {
         // A Wi-Fi claim replaces any USB meter, so Connect is skipped and the USB card hides.
         _meterMac = null;
@@ -427,9 +427,9 @@ public sealed partial class WizardViewModel : ObservableObject, IAsyncDisposable
         (ConnectState, ConnectMessage) = result.Outcome switch
         {
             WifiSetupOutcome.Connected => (ConnectState.Connected, result.Address is not null ? "Connected as " + result.Address : "Connected"),
-            WifiSetupOutcome.TimedOut => (ConnectState.Failed, "Couldn't connect. Check the password, and that it's a 2.4 GHz network."),
-            WifiSetupOutcome.BadSsid => (ConnectState.Failed, "Network names are up to 32 characters and passwords up to 63."),
-            WifiSetupOutcome.Busy => (ConnectState.Failed, "Another app is using the meter's USB port. Close it and try again."),
+            WifiSetupOutcome.CouldNotConnect => (ConnectState.Failed, "Couldn't connect. Check the password, and that it's a 2.4 GHz network."),
+            WifiSetupOutcome.InvalidInput => (ConnectState.Failed, "Network names are up to 32 characters and passwords up to 63."),
+            WifiSetupOutcome.PortBusy => (ConnectState.Failed, "Another app is using the meter's USB port. Close it and try again."),
             _ => (ConnectState.Failed, "The meter didn't answer. Check the cable, unplug it and plug it back in, then try again."),
         };
         // The password is cleared once it has been delivered; on failure it stays so "Try again"
