@@ -377,8 +377,8 @@ public class App : Application, IShell
                 microphone,
                 new TeamsLocalSource(
                     sp.GetRequiredService<ISecretStore>(),
-                    clientVersion: Services.Diagnostics.AppVersion,
-                    logger: sp.GetRequiredService<ILogger<TeamsLocalSource>>())
+                    appVersion: Services.Diagnostics.AppVersion,
+                    log: sp.GetRequiredService<ILogger<TeamsLocalSource>>())
                 {
                     LogFolder = TeamsLogReader.DefaultFolder,
                     MicInUse = () => micInUse,
@@ -393,14 +393,14 @@ public class App : Application, IShell
                     sp.GetRequiredService<ISecretStore>(),
                     controller.Calendar,
                     controller.Settings,
-                    logger: sp.GetRequiredService<ILogger<CalendarLinkSource>>()),
+                    log: sp.GetRequiredService<ILogger<CalendarLinkSource>>()),
                 microsoft,
             };
             sources.Add(new SlackSource(
                 new SlackClient(new HttpClient { Timeout = TimeSpan.FromSeconds(20) }, ""),
                 sp.GetRequiredService<ISecretStore>(),
                 uri => AppLinks.Open(uri),
-                logger: sp.GetRequiredService<ILogger<SlackSource>>()));
+                log: sp.GetRequiredService<ILogger<SlackSource>>()));
             sources.Add(new AgentSource(
                 AgentPaths.ForUser(),
                 Agents.AgentSettings.HelperPath,
@@ -418,7 +418,7 @@ public class App : Application, IShell
                     controller.Calendar,
                     controller.Settings,
                     uri => AppLinks.Open(uri),
-                    logger: sp.GetRequiredService<ILogger<GoogleCalendarSource>>()));
+                    log: sp.GetRequiredService<ILogger<GoogleCalendarSource>>()));
             }
             return new SourceManager(controller, sources, sp.GetRequiredService<ILogger<SourceManager>>());
         });

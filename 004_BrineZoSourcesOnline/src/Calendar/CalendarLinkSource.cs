@@ -342,8 +342,8 @@ public sealed class CalendarLinkSource : IStatusSource, IAsyncDisposable, ISetti
         lock (_lock)
             merged = _state.Where(s => ids.Contains(s.Key)).SelectMany(s => s.Value.Events).ToList();
 
-        if (ids.Count == 0) _feed.Remove(CalendarProvider.LinkedCalendar);
-        else _feed.Update(CalendarProvider.LinkedCalendar, merged);
+        if (ids.Count == 0) _feed.Remove(CalendarProvider.Link);
+        else _feed.Update(CalendarProvider.Link, merged);
     }
 
     private void Ok(LinkState state)
@@ -392,32 +392,32 @@ public sealed class CalendarLinkSource : IStatusSource, IAsyncDisposable, ISetti
     {
         var links = Links;
         if (links.Count == 0)
-            return new SourceState(Kind, SourceHealth.Disabled, "Not set");
+            return new SourceState(Kind, SourceHealth.NotSetUp, "Not set");
 
         // Name the trouble.  One stale calendar somewhere in a list of ten is the support call
         // to avoid, and the whole point of telling several calendars apart is to say which failed.
-        var trouble = links.FirstOrDefault(l => l.Health == SourceHealth.Degraded);
+        var trouble = links.FirstOrDefault(l => l.Health == SourceHealth.Error);
         if (trouble is not null)
         {
             var first = links.Count == 1 ? trouble.Status : $"{trouble.Label}: {trouble.Status}";
-            return new SourceState(Kind, SourceHealth.Degraded, first, $"Calendar \"{trouble.Label}\": {trouble.Status}");
+            return new SourceState(Kind, SourceHealth.Error, first, $"Calendar \"{trouble.Label}\": {trouble.Status}");
         }
         // Warming is shown only when every link is warming. A mix of warming and connected links
         // reports the merged status.
-        if (links.All(l => l.Health == SourceHealth.Warming)) return new SourceState(Kind, SourceHealth.Warming, "Checking…");
+        if (links.All(l => l.Health == SourceHealth.Waiting)) return new SourceState(Kind, SourceHealth.Waiting, "Checking…");
 
         // Show what one merged calendar would answer now, not the first link's opinion.
         List<CalendarEvent> all;
         // A throwaway feed evaluates the merged events without touching the shared _feed.
         lock (_lock) all = _state.Values.SelectMany(s => s.Events).ToList();
         var preview = new CalendarFeed();
-        preview.Update(CalendarProvider.LinkedCalendar, all);
+        preview.Update(CalendarProvider.Link, all);
         var now = preview.Evaluate(_time.GetUtcNow(), _settings.ToCalendarRules());
         // Remark: "busy until busy" read as a bug; the meaning is "until the busy meeting ends".
         var status = now.Until is { } u
             ? (now.Signals.Contains("Focus") ? "Focus" : now.Signals.Contains("OutOfOffice") ? "Out of office" : "Busy") + " until " + Clock(u)
             : "Free now";
-        return new SourceState(Kind, SourceHealth.Connected, status);
+        return new SourceState(Kind, SourceHealth.Ok, status);
     }
 
     /// <summary>Health for one link, which is what the management window shows per row.</summary>
@@ -427,11 +427,11 @@ public sealed class CalendarLinkSource : IStatusSource, IAsyncDisposable, ISetti
         // A link with no state yet, or one that has neither succeeded nor failed, is still
         // warming.
         if (state is null || (state.LastOk is null && state.FailingSince is null))
-            return new CalendarLinkInfo(link.Id, link.Label, host, SourceHealth.Warming, "Checking…");
+            return new CalendarLinkInfo(link.Id, link.Label, host, SourceHealth.Waiting, "Checking…");
         if (state.FailingSince is { } since)
-            return new CalendarLinkInfo(link.Id, link.Label, host, SourceHealth.Degraded,
+            return new CalendarLinkInfo(link.Id, link.Label, host, SourceHealth.Error,
                 state.NotCalendar ? "Not a calendar link" : "Can't reach since " + Clock(since));
-        return new CalendarLinkInfo(link.Id, link.Label, host, SourceHealth.Connected,
+        return new CalendarLinkInfo(link.Id, link.Label, host, SourceHealth.Ok,
             "Connected, last checked " + Clock(state.LastOk.Value));
     }
 
@@ -449,7 +449,7 @@ public sealed class CalendarLinkSource : IStatusSource, IAsyncDisposable, ISetti
     /// </summary>
     private List<StoredLink> LoadLinks()
     {
-        var raw = _secrets.ReadText(SecretKind.IcalFeedUrl);
+        var raw = _secrets.ReadText(SecretKind.CalendarLinkUrl);
         if (string.IsNullOrWhiteSpace(raw)) return [];
 
         // Any text not starting with '[' after leading whitespace is read as one bare URL under
@@ -472,8 +472,8 @@ public sealed class CalendarLinkSource : IStatusSource, IAsyncDisposable, ISetti
 
     private void SaveLinks(IReadOnlyList<StoredLink> links)
     {
-        if (links.Count == 0) _secrets.Delete(SecretKind.IcalFeedUrl);
-        else _secrets.WriteText(SecretKind.IcalFeedUrl, JsonSerializer.Serialize(links, Json));
+        if (links.Count == 0) _secrets.Delete(SecretKind.CalendarLinkUrl);
+        else _secrets.WriteText(SecretKind.CalendarLinkUrl, JsonSerializer.Serialize(links, Json));
     }
 
     /// <summary>

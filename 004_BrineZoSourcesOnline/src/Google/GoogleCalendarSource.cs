@@ -15,7 +15,7 @@ namespace BrineZo.Sources.Online.Google;
 /// they're busy into a state.
 ///
 /// Everything the source remembers about the account lives in the secret store as one piece
-/// of JSON under <see cref="SecretKind.GoogleRefreshToken"/>: the refresh token and the name
+/// of JSON under <see cref="SecretKind.GoogleTokens"/>: the refresh token and the name
 /// of the calendar.
 ///
 /// The access token is only ever held in memory and is refreshed 5 minutes before expiry.
@@ -69,7 +69,7 @@ public sealed partial class GoogleCalendarSource : IStatusSource, IAsyncDisposab
         State = Describe();
     }
 
-    public SourceKind Kind => SourceKind.GoogleCalendar;
+    public SourceKind Kind => SourceKind.Google;
 
     public SourceState State { get; private set; }
 
@@ -143,7 +143,7 @@ public sealed partial class GoogleCalendarSource : IStatusSource, IAsyncDisposab
             // SaveIfCurrent check instead of restoring the token.
             Interlocked.Increment(ref _generation);
             stored = Load();
-            _secrets.Delete(SecretKind.GoogleRefreshToken);
+            _secrets.Delete(SecretKind.GoogleTokens);
         }
 
         _accessToken = null;
@@ -247,7 +247,7 @@ public sealed partial class GoogleCalendarSource : IStatusSource, IAsyncDisposab
 
     private GoogleStoredTokens? Load()
     {
-        var json = _secrets.ReadText(SecretKind.GoogleRefreshToken);
+        var json = _secrets.ReadText(SecretKind.GoogleTokens);
         if (json is null)
         {
             return null;
@@ -288,7 +288,7 @@ public sealed partial class GoogleCalendarSource : IStatusSource, IAsyncDisposab
 
     private void Save(GoogleStoredTokens tokens)
     {
-        _secrets.WriteText(SecretKind.GoogleRefreshToken, JsonSerializer.Serialize(tokens));
+        _secrets.WriteText(SecretKind.GoogleTokens, JsonSerializer.Serialize(tokens));
     }
 
     private static string Safe(string text)
@@ -320,26 +320,26 @@ public sealed partial class GoogleCalendarSource : IStatusSource, IAsyncDisposab
     {
         if (!_auth.Configured)
         {
-            return new SourceState(Kind, SourceHealth.NotConfigured, "Not available yet", null);
+            return new SourceState(Kind, SourceHealth.NotSetUp, "Not available yet", null);
         }
 
         // NotGranted is checked before the stored tokens, so it shows even when no refresh token
         // is stored.
         if (Problem == GoogleProblem.NotGranted)
         {
-            return new SourceState(Kind, SourceHealth.NeedsAttention, "Calendar permission not given",
+            return new SourceState(Kind, SourceHealth.NeedsSignIn, "Calendar permission not given",
                 "Sign in to Google again and allow BrineZo to see your calendar events");
         }
 
         var stored = Load();
         if (stored is null)
         {
-            return new SourceState(Kind, SourceHealth.NotConfigured, "Not signed in", null);
+            return new SourceState(Kind, SourceHealth.NotSetUp, "Not signed in", null);
         }
 
         if (Problem == GoogleProblem.NeedsSignInAgain)
         {
-            return new SourceState(Kind, SourceHealth.NeedsAttention, "Needs sign-in again",
+            return new SourceState(Kind, SourceHealth.NeedsSignIn, "Needs sign-in again",
                 "Google Calendar needs you to sign in again");
         }
 

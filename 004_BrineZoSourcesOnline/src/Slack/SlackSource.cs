@@ -1,4 +1,5 @@
 using System.Text.Json;
+using BrineZo.Core;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 
@@ -45,7 +46,7 @@ public sealed partial class SlackSource : Core.Sources.IStatusSource, IAsyncDisp
         State = Describe();
     }
 
-    public Core.Sources.SourceKind Kind => Core.Sources.SourceKind.Online;
+    public Core.Sources.SourceKind Kind => Core.Sources.SourceKind.Slack;
     public Core.Sources.SourceState State { get; private set; }
     public bool Configured => _client.Configured;
     public string? Workspace => Load()?.Team;
@@ -142,7 +143,7 @@ public sealed partial class SlackSource : Core.Sources.IStatusSource, IAsyncDisp
     {
         // Clearing the problem as well lets polling resume after the next sign-in, and the empty
         // report clears any shown signals.
-        _secrets.Delete(Core.SecretKind.SlackAccount);
+        _secrets.Delete(Core.SecretKind.SlackTokens);
         _problem = SlackProblem.None;
         _status = null;
         Report([]);
@@ -245,7 +246,7 @@ public sealed partial class SlackSource : Core.Sources.IStatusSource, IAsyncDisp
     /// </summary>
     private SlackTokens? Load()
     {
-        var text = _secrets.ReadText(Core.SecretKind.SlackAccount);
+        var text = _secrets.ReadText(Core.SecretKind.SlackTokens);
         if (text is null)
         {
             return null;
@@ -261,7 +262,7 @@ public sealed partial class SlackSource : Core.Sources.IStatusSource, IAsyncDisp
     }
 
     private void Save(SlackTokens tokens) =>
-        _secrets.WriteText(Core.SecretKind.SlackAccount, JsonSerializer.Serialize(tokens));
+        _secrets.WriteText(Core.SecretKind.SlackTokens, JsonSerializer.Serialize(tokens));
 
     private void Report(IReadOnlyCollection<string> signals)
     {
@@ -292,17 +293,17 @@ public sealed partial class SlackSource : Core.Sources.IStatusSource, IAsyncDisp
         // Without an app id nobody can sign in.
         if (!_client.Configured)
         {
-            return new Core.Sources.SourceState(Kind, Core.Sources.SourceHealth.Unavailable, "Not available yet");
+            return new Core.Sources.SourceState(Kind, Core.Sources.SourceHealth.NotSetUp, "Not available yet");
         }
         var tokens = Load();
         // Arm order matters: an Error without tokens falls through to "Not signed in".
         return _problem switch
         {
-            SlackProblem.NeedsSignInAgain => new Core.Sources.SourceState(Kind, Core.Sources.SourceHealth.SignInNeeded, "Needs sign-in again", Detail: "Slack needs you to sign in again"),
-            SlackProblem.NeedsAdminApproval => new Core.Sources.SourceState(Kind, Core.Sources.SourceHealth.AdminActionNeeded, "Needs workspace admin approval", Detail: "Your Slack workspace admin has to approve BrineZo"),
-            SlackProblem.Error when tokens is not null => new Core.Sources.SourceState(Kind, Core.Sources.SourceHealth.Error, "Error", Detail: "Slack couldn't be read; it will retry"),
-            _ when tokens is null => new Core.Sources.SourceState(Kind, Core.Sources.SourceHealth.Unavailable, "Not signed in"),
-            _ => new Core.Sources.SourceState(Kind, Core.Sources.SourceHealth.Running, _status is null ? $"Signed in to {tokens.Team}"
+            SlackProblem.NeedsSignInAgain => new Core.Sources.SourceState(Kind, Core.Sources.SourceHealth.NeedsSignIn, "Needs sign-in again", Problem: "Slack needs you to sign in again"),
+            SlackProblem.NeedsAdminApproval => new Core.Sources.SourceState(Kind, Core.Sources.SourceHealth.Blocked, "Needs workspace admin approval", Problem: "Your Slack workspace admin has to approve BrineZo"),
+            SlackProblem.Error when tokens is not null => new Core.Sources.SourceState(Kind, Core.Sources.SourceHealth.Error, "Error", Problem: "Slack couldn't be read; it will retry"),
+            _ when tokens is null => new Core.Sources.SourceState(Kind, Core.Sources.SourceHealth.NotSetUp, "Not signed in"),
+            _ => new Core.Sources.SourceState(Kind, Core.Sources.SourceHealth.Ok, _status is null ? $"Signed in to {tokens.Team}"
                 : _status.InHuddle ? "In a huddle" : _status.DoNotDisturb ? "Do not disturb" : "No huddle"),
         };
     }

@@ -37,7 +37,7 @@ public sealed class TeamsLocalSource : IStatusSource, IAsyncDisposable
         State = Describe(false);
     }
 
-    public SourceKind Kind => SourceKind.Online;
+    public SourceKind Kind => SourceKind.TeamsApp;
     public SourceState State { get; private set; }
 
     /// <summary>Teams' own log folder, read for the presence it records.
@@ -94,17 +94,19 @@ public sealed class TeamsLocalSource : IStatusSource, IAsyncDisposable
 
     public async Task StopAsync()
     {
-        // Cancelled under the lock so this can't interleave with StartAsync creating _stop.
-        lock (_lock) _stop?.Cancel();
+        Task? loop, logLoop;
+        // Cancelled and cleared under the lock so this can't interleave with StartAsync creating
+        // _stop, and a later StartAsync starts fresh loops.
+        lock (_lock) { _stop?.Cancel(); loop = _loop; logLoop = _logLoop; _stop = null; _loop = null; _logLoop = null; }
         // Without the socket the receive and the reconnect delay ignore the cancellation,
         // so a stop (and disposal) could hang for as long as the connection lives.
         _socket?.Abort();
-        if (_loop is not null)
+        if (loop is not null)
         {
             // RunAsync returns normally when cancelled, but don't let us rethrow someone else's failure
-            try { await _loop; } catch { }
+            try { await loop; } catch { }
         }
-        if (_logLoop is not null) try { await _logLoop; } catch { }
+        if (logLoop is not null) try { await logLoop; } catch { }
         // Clears the Teams signals. Listeners hear it only if the last report wasn't already
         // empty.
         Report([]);
@@ -136,7 +138,7 @@ public sealed class TeamsLocalSource : IStatusSource, IAsyncDisposable
     /// <summary>Forget the token, so pairing starts again from zero.</summary>
     public Task UnpairAsync()
     {
-        _secrets.Delete(SecretKind.ApiToken);
+        _secrets.Delete(SecretKind.TeamsPairingToken);
         _pairRequested = false;
         _log.LogInformation("Teams unpaired");
         // Drops the current connection so the loop reconnects without the deleted token.
@@ -171,7 +173,7 @@ public sealed class TeamsLocalSource : IStatusSource, IAsyncDisposable
                 // Nothing to connect to until Teams is there.
                 _apiOff = false;
                 Report([]);
-                Publish(new(Kind, SourceHealth.Idle, "Teams isn't running"));
+                Publish(new(Kind, SourceHealth.Waiting, "Teams isn't running"));
                 refusedReported = false;
                 await Delay(RetryDelay, ct);
                 continue;
@@ -188,7 +190,7 @@ public sealed class TeamsLocalSource : IStatusSource, IAsyncDisposable
                 // attempt at once.
                 connectTimeout.CancelAfter(TimeSpan.FromSeconds(5));
                 await socket.ConnectAsync(
-                    TeamsProtocol.ConnectUri(_secrets.ReadText(SecretKind.ApiToken), _appVersion, _port),
+                    TeamsProtocol.ConnectUri(_secrets.ReadText(SecretKind.TeamsPairingToken), _appVersion, _port),
                     connectTimeout.Token);
             }
             catch (Exception ex) when (ex is WebSocketException or OperationCanceledException or HttpRequestException)
@@ -277,7 +279,7 @@ public sealed class TeamsLocalSource : IStatusSource, IAsyncDisposable
         if (message.NewToken is { } token)
         {
             // The token is stored before anything is published, so Describe already sees Paired.
-            _secrets.WriteText(SecretKind.ApiToken, token);
+            _secrets.WriteText(SecretKind.TeamsPairingToken, token);
             _pairRequested = false;
             _log.LogInformation("Paired with Teams");
             Publish(Describe(true));
@@ -335,7 +337,7 @@ public sealed class TeamsLocalSource : IStatusSource, IAsyncDisposable
     {
         TeamsPairing.NotPaired => new SourceState(Kind, SourceHealth.Ok,
             connected ? "Not paired · sees meetings" : "Not paired"),
-        TeamsPairing.Waiting => new SourceState(Kind, SourceHealth.Idle, "Waiting for you in Teams"),
+        TeamsPairing.Waiting => new SourceState(Kind, SourceHealth.Waiting, "Waiting for you in Teams"),
         TeamsPairing.Paired => new SourceState(Kind, SourceHealth.Ok,
             connected ? "Paired" : "Paired · connecting"),
         _ => State
@@ -347,7 +349,7 @@ public sealed class TeamsLocalSource : IStatusSource, IAsyncDisposable
         // With a status from the log, the API being off is not reported as unavailable: the state
         // shows that status with Ok health.
         return status is null
-            ? new SourceState(Kind, SourceHealth.Unavailable, "Third-party app API is off in Teams")
+            ? new SourceState(Kind, SourceHealth.Blocked, "Third-party app API is off in Teams")
             : new SourceState(Kind, SourceHealth.Ok, Readable(status) + " · from Teams' log");
     }
 
@@ -402,7 +404,7 @@ public sealed class TeamsLocalSource : IStatusSource, IAsyncDisposable
     string? _logStatus;
     bool _apiOff;
 
-    void Report(IReadOnlyCollection<string> signals) => ReportTo(SourceId.Teams, signals, ref _lastSignals);
+    void Report(IReadOnlyCollection<string> signals) => ReportTo(SourceId.TeamsLocal, signals, ref _lastSignals);
 
     void ReportTo(SourceId id, IReadOnlyCollection<string> signals, ref string? last)
     {
@@ -427,7 +429,7 @@ public sealed class TeamsLocalSource : IStatusSource, IAsyncDisposable
         catch (OperationCanceledException) { }
     }
 
-    bool HasToken => !string.IsNullOrEmpty(_secrets.ReadText(SecretKind.ApiToken));
+    bool HasToken => !string.IsNullOrEmpty(_secrets.ReadText(SecretKind.TeamsPairingToken));
 
     readonly ISecretStore _secrets;
     readonly string _appVersion;
