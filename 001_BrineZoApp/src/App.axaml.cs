@@ -355,7 +355,7 @@ public class App : Application, IShell
                 UsageStore("microphone"),
                 () => controller.Settings.Sources.Microphone.ExcludedApps
                     .Select(a => a.Id).ToHashSet(StringComparer.OrdinalIgnoreCase),
-                ignoreEcho: () => controller.Settings.Sources.Microphone.IgnoreObs);
+                ignoreObs: () => controller.Settings.Sources.Microphone.IgnoreObs);
             // Shared between the microphone and Teams sources. It is true while the last
             // microphone report held at least one signal, and false before the first report.
             var micInUse = false;
@@ -373,7 +373,7 @@ public class App : Application, IShell
                 logger: sp.GetRequiredService<ILogger<Microsoft365Source>>());
             var sources = new List<Core.Sources.IStatusSource>
             {
-                new DeviceInUseSource(SourceKind.Webcam, UsageStore("webcam")),
+                new DeviceInUseSource(SourceKind.Camera, UsageStore("webcam")),
                 microphone,
                 new TeamsLocalSource(
                     sp.GetRequiredService<ISecretStore>(),

@@ -63,7 +63,7 @@ public sealed class DeviceInUseSource : IStatusSource, IAsyncDisposable, ISettin
     public IReadOnlyList<DeviceUser> SeenApps { get; private set; } = Array.Empty<DeviceUser>();
 
     /// <summary>The engine's source id for this device.</summary>
-    private SourceId Engine => Kind == SourceKind.Camera ? SourceId.UsageCamera : SourceId.UsageMic;
+    private SourceId Engine => Kind == SourceKind.Camera ? SourceId.Webcam : SourceId.Microphone;
 
     public event Action<SourceId, IReadOnlyCollection<string>>? Reported;
 
@@ -124,12 +124,12 @@ public sealed class DeviceInUseSource : IStatusSource, IAsyncDisposable, ISettin
         // Distinct means two records with the same display name appear once in the text, while the
         // key below still lists both ids.
         if (!snapshot.Readable)
-            state = new SourceState(Kind, SourceHealth.Unsupported, "Can't read",
+            state = new SourceState(Kind, SourceHealth.Blocked, "Can't read",
                 "Windows privacy settings stop BrineZo seeing this");
         else if (users.Count == 0)
-            state = new SourceState(Kind, SourceHealth.Off, "Not in use");
+            state = new SourceState(Kind, SourceHealth.Ok, "Not in use");
         else
-            state = new SourceState(Kind, SourceHealth.Off,
+            state = new SourceState(Kind, SourceHealth.Ok,
                 "In use by " + string.Join(", ", users.Select(u => u.Name).Distinct()));
 
         // The state and the ids of the apps in use: an app that stops and
