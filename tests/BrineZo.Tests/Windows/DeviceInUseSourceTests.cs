@@ -6,6 +6,7 @@ using Microsoft.Extensions.Time.Testing;
 namespace BrineZo.Tests.Windows;
 
 /// <summary>Camera and microphone in use, read from the consent store in the registry stand-in.</summary>
+[Collection(StandInCollection.Name)]
 public sealed class DeviceInUseSourceTests : StandInTest
 {
     private static readonly long Opened = new DateTime(2025, 3, 3, 9, 0, 0, DateTimeKind.Utc).ToFileTimeUtc();

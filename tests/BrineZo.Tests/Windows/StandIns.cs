@@ -13,8 +13,8 @@ public sealed class StandInCollection
     public const string Name = "Windows stand-ins";
 }
 
-/// <summary>Points the stand-ins at files in a fresh temp folder for one test.</summary>
-[Collection(StandInCollection.Name)]
+/// <summary>Points the stand-ins at files in a fresh temp folder for one test; subclasses join
+/// <see cref="StandInCollection"/>.</summary>
 public abstract class StandInTest : IDisposable
 {
     protected const string ConsentStore =

@@ -4,6 +4,7 @@ using BrineZo.Sources.Windows;
 namespace BrineZo.Tests.Windows;
 
 /// <summary>Start at sign-in through the Run key in the registry stand-in.</summary>
+[Collection(StandInCollection.Name)]
 public sealed class WindowsAutoStartTests : StandInTest
 {
     private const string RunKey = @"Software\Microsoft\Windows\CurrentVersion\Run";

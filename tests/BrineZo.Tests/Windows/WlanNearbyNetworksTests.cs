@@ -3,6 +3,7 @@ using BrineZo.Sources.Windows;
 namespace BrineZo.Tests.Windows;
 
 /// <summary>The wizard's nearby networks, through wlanapi (the C stand-in built beside the tests).</summary>
+[Collection(StandInCollection.Name)]
 public sealed class WlanNearbyNetworksTests : StandInTest
 {
     [Fact]
