@@ -143,7 +143,9 @@ public sealed class ConfigFileEditor
             return new Loaded(ConfigReadState.Ok, new JsonObject(), bytes);
         try
         {
-            return JsonNode.Parse(bytes, documentOptions: ParseOptions) is JsonObject root
+            // The JSON reader refuses a byte order mark, which Windows editors often write first.
+            var json = bytes.AsSpan(bytes.AsSpan().StartsWith("\uFEFF"u8) ? 3 : 0);
+            return JsonNode.Parse(json, documentOptions: ParseOptions) is JsonObject root
                 ? new Loaded(ConfigReadState.Ok, root, bytes)
                 : new Loaded(ConfigReadState.Unparseable, null, bytes);
         }

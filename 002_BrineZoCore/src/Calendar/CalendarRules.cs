@@ -61,8 +61,9 @@ public static class CalendarRules
         // focus.
         if (string.IsNullOrWhiteSpace(subject)) return false;
         // Each keyword is escaped and trimmed, so a keyword holding regex characters is matched
-        // literally; blank keywords are ignored so they never match everything.
+        // literally; blank keywords are ignored so they never match everything. A whole word has no
+        // word character beside it, so a keyword that starts or ends with a symbol matches too.
         return keywords.Where(k => !string.IsNullOrWhiteSpace(k))
-                       .Any(k => Regex.IsMatch(subject, $@"\b{Regex.Escape(k.Trim())}\b", RegexOptions.IgnoreCase));
+                       .Any(k => Regex.IsMatch(subject, $@"(?<!\w){Regex.Escape(k.Trim())}(?!\w)", RegexOptions.IgnoreCase));
     }
 }

@@ -18,6 +18,7 @@ public sealed class CalendarTests
     [InlineData(ShowAs.Busy, null, true, ResponseStatus.None, false, true, "Busy")]
     [InlineData(ShowAs.Busy, "Deep WORK (no calls)", false, ResponseStatus.None, false, false, "Focus")]
     [InlineData(ShowAs.Free, "focus block", false, ResponseStatus.None, false, false, "Focus")]
+    [InlineData(ShowAs.Busy, "🎧 Heads down", false, ResponseStatus.None, false, false, "Focus")]
     [InlineData(ShowAs.Busy, "Unfocused sync", false, ResponseStatus.None, false, false, "Busy")]
     [InlineData(ShowAs.Busy, "Focus", false, ResponseStatus.Declined, false, false, null)]
     [InlineData(ShowAs.Unknown, null, false, ResponseStatus.None, false, false, null)]
@@ -26,7 +27,7 @@ public sealed class CalendarTests
     {
         var rules = new AppSettings
         {
-            Calendar = new CalendarSection { IncludeTentative = tentative, IncludeAllDay = includeAllDay, FocusKeywords = ["focus", "deep work", " "] },
+            Calendar = new CalendarSection { IncludeTentative = tentative, IncludeAllDay = includeAllDay, FocusKeywords = ["focus", "deep work", "🎧", " "] },
         }.ToCalendarRules();
         var e = new CalendarEvent(Ten.AddMinutes(-30), Ten.AddMinutes(30), showAs, subject, allDay, response);
 

@@ -47,7 +47,8 @@ public sealed class ConfigFileEditorTests : IDisposable
         Assert.Equal(result, _editor.Edit(path, SetTheme, create));
         Assert.Equal(create, File.Exists(path));
         Assert.False(File.Exists(path + ".brinezo-backup"));
-        Assert.Equal(EditResult.Missing, _editor.Edit(_dir.File("no-tool/settings.json"), SetTheme, createIfMissing: true));
+        if (create)
+            Assert.Equal(EditResult.Missing, _editor.Edit(_dir.File("no-tool/settings.json"), SetTheme, createIfMissing: true));
     }
 
     [Theory]
@@ -56,6 +57,7 @@ public sealed class ConfigFileEditorTests : IDisposable
     [InlineData("[ 1, 2 ]", 4096, EditResult.Unparseable, ConfigReadState.Unparseable)]
     [InlineData("{ \"theme\": 7 }", 4096, EditResult.Unparseable, ConfigReadState.Ok)]
     [InlineData("\uFEFF  ", 4096, EditResult.Changed, ConfigReadState.Ok)]
+    [InlineData("\uFEFF{ \"model\": \"opus\" }", 4096, EditResult.Changed, ConfigReadState.Ok)]
     public void A_file_that_cannot_be_edited_safely_is_left_as_it_is(string text, int limit, EditResult result, ConfigReadState read)
     {
         var path = _dir.File("settings.json");
@@ -133,6 +135,7 @@ public sealed class ConfigFileEditorTests : IDisposable
     [InlineData("codex", "/opt/it's/bm-agent.exe", HookProblem.UnsafePath)]
     [InlineData("claude", "/opt/\"x\"/bm-agent.exe", HookProblem.UnsafePath)]
     [InlineData("claude", "/opt/it's/bm-agent.exe", HookProblem.None)]
+    [InlineData("codex", Helper, HookProblem.None)]
     public void A_helper_path_the_hook_command_cannot_carry_is_refused_and_nothing_written(string tool, string helper, HookProblem problem)
     {
         var paths = new AgentPaths(_dir.Path, _dir.Path, _dir.Path);
@@ -141,6 +144,7 @@ public sealed class ConfigFileEditorTests : IDisposable
 
         Assert.Equal((problem, problem == HookProblem.None), (result.Problem, result.Ok));
         Assert.Equal(problem == HookProblem.None, File.Exists(paths.SettingsFile(tool)));
+        Assert.Equal(problem == HookProblem.None ? HookStatus.Connected : HookStatus.NotConnected, new AgentHooks(paths).Status(tool, helper));
     }
 
     [Fact]
