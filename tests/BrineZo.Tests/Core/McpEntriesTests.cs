@@ -77,15 +77,15 @@ public sealed class McpEntriesTests : IDisposable
     }
 
     [Theory]
-    [InlineData("app/bm-mcp.exe", true)]
-    [InlineData("elsewhere/../app/bm-mcp.exe", true)]
-    [InlineData("APP/BM-MCP.EXE", true)]
-    [InlineData("app/other.exe", false)]
-    [InlineData("app/sub/bm-mcp.exe", false)]
-    public void Only_a_full_path_to_our_program_in_our_folder_is_ours(string relative, bool ours)
+    [InlineData("app/bm-mcp.exe", true, true)]
+    [InlineData("elsewhere/../app/bm-mcp.exe", true, true)]
+    [InlineData("APP/BM-MCP.EXE", true, true)]
+    [InlineData("app/other.exe", true, false)]
+    [InlineData("app/sub/bm-mcp.exe", true, false)]
+    [InlineData("bm-mcp.exe", false, false)]
+    [InlineData("//server/share/app/bm-mcp.exe", false, false)]
+    public void Only_a_full_local_path_to_our_program_in_our_folder_is_ours(string command, bool inTemp, bool ours)
     {
-        Assert.Equal(ours, McpEntries.IsOurCommand(_dir.File(relative), Ours));
-        Assert.False(McpEntries.IsOurCommand(relative, Ours));
-        Assert.False(McpEntries.IsOurCommand("//server/share/app/bm-mcp.exe", ["//server/share/app"]));
+        Assert.Equal(ours, McpEntries.IsOurCommand(inTemp ? _dir.File(command) : command, [.. Ours, "//server/share/app"]));
     }
 }

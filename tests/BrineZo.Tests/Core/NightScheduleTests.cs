@@ -7,18 +7,20 @@ namespace BrineZo.Tests.Core;
 public sealed class NightScheduleTests
 {
     [Theory]
-    [InlineData("22:00", "06:00", "23:30", true)]
-    [InlineData("22:00", "06:00", "05:59", true)]
-    [InlineData("22:00", "06:00", "06:00", false)]
-    [InlineData("22:00", "06:00", "21:59", false)]
-    [InlineData("09:00", "17:00", "09:00", true)]
-    [InlineData("09:00", "17:00", "17:00", false)]
-    [InlineData("08:00", "08:00", "08:00", false)]
-    public void The_window_opens_at_from_and_closes_at_to_across_midnight(string from, string to, string at, bool active)
+    [InlineData("22:00", "06:00", "23:30", true, 390)]
+    [InlineData("22:00", "06:00", "05:59", true, 1)]
+    [InlineData("22:00", "06:00", "06:00", false, 1440)]
+    [InlineData("22:00", "06:00", "21:59", false, 481)]
+    [InlineData("09:00", "17:00", "09:00", true, 480)]
+    [InlineData("09:00", "17:00", "17:00", false, 1440)]
+    [InlineData("08:00", "08:00", "08:00", false, 1440)]
+    public void The_window_opens_at_from_and_closes_at_to_across_midnight(string from, string to, string at, bool active, int endsIn)
     {
         var night = new NightSection { Enabled = true, From = TimeOnly.Parse(from), To = TimeOnly.Parse(to) };
+        var local = new DateTime(2025, 3, 4) + TimeOnly.Parse(at).ToTimeSpan();
 
-        Assert.Equal(active, NightSchedule.IsActive(night, TimeOnly.Parse(at)));
+        Assert.Equal(active, NightSchedule.IsActive(night, local));
+        Assert.Equal(local.AddMinutes(endsIn), NightSchedule.EndsAt(night, local));
         Assert.False(NightSchedule.IsActive(night with { Enabled = false }, TimeOnly.Parse(at)));
     }
 
@@ -34,7 +36,6 @@ public sealed class NightScheduleTests
 
         Assert.Equal(new NightEffect(true, off, shown, action), NightSchedule.Effect(night, new TimeOnly(23, 0), brightness));
         Assert.Equal(new NightEffect(false, false, brightness), NightSchedule.Effect(night, new TimeOnly(12, 0), brightness));
-        Assert.Equal(new DateTime(2025, 3, 5, 7, 0, 0), NightSchedule.EndsAt(night, new DateTime(2025, 3, 4, 7, 0, 0)));
     }
 
     [Theory]

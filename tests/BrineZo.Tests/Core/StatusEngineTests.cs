@@ -111,6 +111,10 @@ public sealed class StatusEngineTests
         engine.Report(SourceId.Webcam, []);
         engine.Report(SourceId.Webcam, ["InUse"]);
         Assert.Equal(Status.Camera, engine.Evaluate(clock.GetUtcNow()));
+
+        engine.Settings = engine.Settings with { CameraFlashFor = null };     // the flash timer off
+        clock.Advance(TimeSpan.FromHours(1));
+        Assert.Equal(Status.Camera, engine.Evaluate(clock.GetUtcNow()));
     }
 
     [Theory]
