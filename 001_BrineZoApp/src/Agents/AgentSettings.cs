@@ -24,16 +24,15 @@ public static class AgentSettings
         var tools = tool == "codex"
             ? agents.Tools with { Codex = new AgentToolSection { Mode = mode } }
             : agents.Tools with { Claude = new AgentToolSection { Mode = mode } };
-        copy.Tools = tools;
-        return copy;
+        return copy with { Tools = tools };
     }
 
-    /// Steps the named tools down: codex off, the others to partial.
+    /// Steps the named tools down: codex off, the others to files.
     public static AgentsSection Disconnected(AgentsSection agents,
         IEnumerable<string> tools)
         => tools.Aggregate(agents,
             (a, tool) => WithMode(a, tool,
-                tool == "codex" ? AgentConnection.Off : AgentConnection.Partial));
+                tool == "codex" ? AgentConnection.Off : AgentConnection.Files));
 
     /// Best-effort teardown: BrineZo's hook entries and the agents folder.
     public static void RemoveOnUninstall(AgentPaths? paths = null)

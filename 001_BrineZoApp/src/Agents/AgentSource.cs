@@ -119,18 +119,18 @@ public sealed partial class AgentSource : IStatusSource, IAsyncDisposable, ISett
         lock (_seen) return _seen.Contains(tool);
     }
 
-    /// <summary>The tool's connection as shown: the chosen mode, or Connected where brinezo's
+    /// <summary>The tool's connection as shown: the chosen mode, or Hooks where brinezo's
     /// hooks are current, or ours and heard from.</summary>
     public AgentConnection Connection(AgentsSection agents, string tool)
     {
         var mode = AgentSettings.Mode(agents, tool);
-        // A chosen Connected always wins. Otherwise current hooks show as Connected whatever the
+        // A chosen Hooks always wins. Otherwise current hooks show as Hooks whatever the
         // mode, and hooks that are ours only once the tool has been heard from.
-        if (mode == AgentConnection.Connected) return mode;
+        if (mode == AgentConnection.Hooks) return mode;
         return HookStatus(tool) switch
         {
-            BrineZo.Core.Agents.HookStatus.Current => AgentConnection.Connected,
-            BrineZo.Core.Agents.HookStatus.Ours => HasHeardFrom(tool) ? AgentConnection.Connected : mode,
+            BrineZo.Core.Agents.HookStatus.Connected => AgentConnection.Hooks,
+            BrineZo.Core.Agents.HookStatus.Stale => HasHeardFrom(tool) ? AgentConnection.Hooks : mode,
             _ => mode,
         };
     }
@@ -167,13 +167,13 @@ public sealed partial class AgentSource : IStatusSource, IAsyncDisposable, ISett
         catch (Exception ex)
         {
             _log.LogWarning(ex, "Connect {Tool} failed", tool);
-            result = new ConnectResult(EditResult.Error);
+            result = new ConnectResult(EditResult.Failed);
         }
         _log.LogInformation("Connect {Tool}: {Result}{Problem}{Dev}", tool, result.Edit,
             result.Problem == HookProblem.None ? "" : $" ({result.Problem})",
             InstalledCopy ? "" : " (development build: hooks point at this build)");
         // the tool is heard afresh: sessions from before the hooks went in don't count
-        if (result.Edit == EditResult.Applied) Forget(tool);
+        if (result.Edit == EditResult.Changed) Forget(tool);
         RefreshHooks(tool);
         Changed?.Invoke();
         return result;
@@ -186,7 +186,7 @@ public sealed partial class AgentSource : IStatusSource, IAsyncDisposable, ISett
         catch (Exception ex)
         {
             _log.LogWarning(ex, "Disconnect {Tool} failed", tool);
-            result = new DisconnectResult(EditResult.Error, false);
+            result = new DisconnectResult(EditResult.Failed, false);
         }
         _log.LogInformation("Disconnect {Tool}: {Result}{Moved}", tool, result.Edit,
             result.MovedOthers ? " (the user's own entries moved up)" : "");
@@ -201,8 +201,8 @@ public sealed partial class AgentSource : IStatusSource, IAsyncDisposable, ISett
         return result;
     }
 
-    /// <summary>Repairs the hooks of the tools set to Connected; returns the tools whose
-    /// repair was blocked.</summary>
+    /// <summary>Repairs the hooks of the tools set to Hooks; returns the tools whose
+    /// agent is gone.</summary>
     public IReadOnlyList<string> Repair(AppSettings settings)
     {
         var failed = new List<string>();
@@ -210,21 +210,21 @@ public sealed partial class AgentSource : IStatusSource, IAsyncDisposable, ISett
         {
             // Any tool other than "codex" takes Claude's mode.
             if ((tool == "codex" ? settings.Sources.Agents.Tools.Codex.Mode
-                 : settings.Sources.Agents.Tools.Claude.Mode) != AgentConnection.Connected) continue;
+                 : settings.Sources.Agents.Tools.Claude.Mode) != AgentConnection.Hooks) continue;
             RepairResult r;
             try { r = Hooks.Repair(tool, HelperPath, InstalledCopy); }
             catch (Exception ex)
             {
                 _log.LogWarning(ex, "Repairing {Tool}'s hooks failed", tool);
-                // A repair that throws is logged and skipped. It isn't listed as blocked, and its
+                // A repair that throws is logged and skipped. It isn't listed as gone, and its
                 // cached status isn't refreshed.
                 continue;
             }
-            if (r != RepairResult.Unchanged)
+            if (r != RepairResult.NothingToDo)
                 _log.LogInformation("Hooks for {Tool}: {Result}{Dev}", tool, r, InstalledCopy ? "" : " (development build)");
             // A fixed hook starts the tool afresh, as in Connect.
-            if (r == RepairResult.Fixed) Forget(tool);
-            else if (r == RepairResult.Blocked) failed.Add(tool);
+            if (r == RepairResult.Repaired) Forget(tool);
+            else if (r == RepairResult.Gone) failed.Add(tool);
             RefreshHooks(tool);
         }
         return failed;
@@ -265,7 +265,7 @@ public sealed partial class AgentSource : IStatusSource, IAsyncDisposable, ISett
 
             // While Claude's hooks count as connected, its file count is held at 0, so hook
             // sessions and session files aren't counted twice.
-            var claudeFiles = Connection(agents, "claude") == AgentConnection.Connected ? 0
+            var claudeFiles = Connection(agents, "claude") == AgentConnection.Hooks ? 0
                 : ClaudeSessionFiles.CountWorking(Paths.ClaudeFolder, now);
             changed |= claudeFiles != _fileSessions;
             _fileSessions = claudeFiles;
@@ -273,7 +273,7 @@ public sealed partial class AgentSource : IStatusSource, IAsyncDisposable, ISett
 
         // Sessions last updated before a tool was forgotten are dropped. A session stamped exactly
         // at the floor still counts.
-        var sessions = AgentFolder.Read(Paths.AgentsFolder, now, sweepStale: true).Sessions
+        var sessions = AgentFolder.Read(Paths.AgentsFolder, now, tidy: true).Sessions
                                   .Where(s => s.LastUpdate >= Since(s.Tool)).ToList();
 
         // a tool whose sessions appear is heard from
@@ -287,7 +287,7 @@ public sealed partial class AgentSource : IStatusSource, IAsyncDisposable, ISett
         }
 
         // without connected hooks, Claude is counted from its own session files
-        var claudeFallback = Connection(agents, "claude") != AgentConnection.Connected;
+        var claudeFallback = Connection(agents, "claude") != AgentConnection.Hooks;
         var heard = claudeFallback
             ? new HashSet<string> { "claude" } : null;
         var summary = AgentRules.Summarize(sessions, now, agents.WaitingOnFinish, heard,
@@ -305,7 +305,7 @@ public sealed partial class AgentSource : IStatusSource, IAsyncDisposable, ISett
         if (signalKey != _lastReport)
         {
             _lastReport = signalKey;
-            Reported?.Invoke(SourceId.AgentsBusy, summary.Signals);
+            Reported?.Invoke(SourceId.Agents, summary.Signals);
         }
 
         var state = new SourceState(SourceKind.Agents, SourceHealth.Ok, summary.Detail);

@@ -625,14 +625,14 @@ public sealed class AssistantSetup
     }
 
     /// <summary>
-    /// NotJson and NotAnObject count as Unreadable, so the menu reports the file rather than a
-    /// failure.
+    /// Unparseable (not JSON, or not an object) and TooLarge count as Unreadable, so the menu
+    /// reports the file rather than a failure.
     /// </summary>
     private static AssistantResult FromEdit(EditResult result) => result switch
     {
         EditResult.Changed => AssistantResult.Done,
-        EditResult.Unchanged or EditResult.AlreadyThere  => AssistantResult.AlreadyDone,
-        EditResult.TooBig or EditResult.NotJson or EditResult.NotAnObject  => AssistantResult.Unreadable,
+        EditResult.Unchanged  => AssistantResult.AlreadyDone,
+        EditResult.TooLarge or EditResult.Unparseable  => AssistantResult.Unreadable,
         EditResult.Conflict  => AssistantResult.Conflict,
         _  => AssistantResult.Failed,
     };

@@ -56,7 +56,7 @@ public sealed partial class FirstPartyPrograms
     public bool? IsExpected(string pluginId, string programPath)
     {
         var category = PluginCategories.Of(pluginId);
-        if (category == PluginCategory.Plugin)
+        if (category == PluginCategory.Programs)
         {
             return null;
         }
@@ -76,7 +76,7 @@ public sealed partial class FirstPartyPrograms
                                  && _pythonFolders().Any(f => SameFolder(f, folder));
 
         bool expected;
-        if (category == PluginCategory.Python)
+        if (category == PluginCategory.Recipes)
         {
             expected = pythonRegistration;
         }

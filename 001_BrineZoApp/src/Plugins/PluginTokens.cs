@@ -106,7 +106,7 @@ public sealed class PluginTokens
     {
         try
         {
-            byte[]? blob = _secrets.Read(SecretKind.PluginTokens);
+            byte[]? blob = _secrets.Read(SecretKind.PluginTokenHashes);
             if (blob is null)
             {
                 // Ordinal keys so plugin ids match byte for byte, regardless of culture or case.
@@ -130,12 +130,12 @@ public sealed class PluginTokens
         if (_hashes.Count == 0)
         {
             // Storing an empty object would be pointless.
-            _secrets.Delete(SecretKind.PluginTokens);
+            _secrets.Delete(SecretKind.PluginTokenHashes);
             return;
         }
         // Lowercase hex of a 32-byte hash is 64 chars, which is the length Load accepts.
         Dictionary<string, string> hex = _hashes.ToDictionary(kv => kv.Key, kv => Convert.ToHexStringLower(kv.Value));
-        _secrets.Write(SecretKind.PluginTokens, JsonSerializer.SerializeToUtf8Bytes(hex));
+        _secrets.Write(SecretKind.PluginTokenHashes, JsonSerializer.SerializeToUtf8Bytes(hex));
     }
 
     private static string Base64Url(byte[] bytes) =>

@@ -17,6 +17,26 @@ public sealed record RecipeState(
 /// </summary>
 public sealed record RecipeList(RecipeToolsStatus Status, IReadOnlyList<RecipeState> Recipes);
 
+/// <summary>What the recipe buttons ask the recipe command line to do.</summary>
+public enum RecipeAction
+{
+    Install,
+    Stop,
+    Remove,
+    StartAtSignIn,
+    DontStartAtSignIn,
+}
+
+/// <summary>How a run of the recipe command line went: answered, no Python with the brinezo
+/// package, a package too old (exit 2), or an answer that wasn't a success.</summary>
+public enum RecipeToolsStatus
+{
+    Ready,
+    NeedsTools,
+    NeedsUpdate,
+    Failed,
+}
+
 public sealed record CommandResult(int ExitCode, string Output, bool TimedOut = false);
 
 public sealed record PythonCommand(string FileName, IReadOnlyList<string> Prefix);

@@ -278,7 +278,7 @@ public sealed class RecipeTools
 
     private sealed class NoRunner : ICommandRunner
     {
-        public Task<CommandResult> RunAsync(string fileName, IReadOnlyList<string> arguments, string workingDirectory,
+        public Task<CommandResult> RunAsync(string fileName, IReadOnlyList<string> arguments, string? workingDirectory,
             TimeSpan timeout, bool killTree = true, CancellationToken ct = default) =>
             throw new InvalidOperationException("No tools.");
 
@@ -287,9 +287,3 @@ public sealed class RecipeTools
         }
     }
 }
-
-public sealed record RecipeInfo(string Name, string Label, string ShowAppId, bool Required);
-
-// What `recipes --json` reported: either the read succeeded and every recipe is
-// listed, or it did not and the list is empty.
-public sealed record RecipeList(RecipeToolsStatus Status, IReadOnlyList<RecipeState> Recipes);

@@ -4,7 +4,7 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using BrineZo.App.Services;
-using BrineZo.Core.Meters;
+using BrineZo.Meters;
 
 namespace BrineZo.App.Reports;
 

@@ -179,7 +179,7 @@ public sealed partial class ReportRedactor
     /// </summary>
     /// <returns>The scrubbed state, and each name it removed in the order it met them — NOT
     /// de-duplicated.</returns>
-    public static (SourceState State, IReadOnlyList<string> RemovedNames) ForReport(SourceState state)
+    public static (SourceState Sanitized, IReadOnlyList<string> Names) ForReport(SourceState state)
     {
         var names = new List<string>();
         // Detail and Problem get the same two substitutions, in the same order. Names are recorded
@@ -197,7 +197,7 @@ public sealed partial class ReportRedactor
 
         // An online source's Detail opens with a label, never "Signed in as …", so the line above
         // does nothing for it (#738).
-        if (state.Kind == SourceKind.Online)
+        if (state.Kind is SourceKind.Slack or SourceKind.TeamsApp)
         {
             // A null Detail is matched as an empty string, which never matches, so text stays
             // null.

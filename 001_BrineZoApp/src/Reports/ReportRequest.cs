@@ -4,6 +4,6 @@ namespace BrineZo.App.Reports;
 /// Parameters of a report submission.
 /// </summary>
 /// <param name="Description">User description.</param>
-/// <param name="Email">Contact email.</param>
+/// <param name="Email">Contact email, or null for none.</param>
 /// <param name="IncludeDiagnostics">Whether to attach diagnostics.</param>
-public sealed record ReportRequest(string Description, string Email, bool IncludeDiagnostics);
+public sealed record ReportRequest(string Description, string? Email, bool IncludeDiagnostics);

@@ -1,9 +1,6 @@
 using System.Net.Http;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using BrineZo.Core.Logging;
-using BrineZo.Core.Models;
-using BrineZo.Core.Reporting;
 
 namespace BrineZo.App.Reports;
 

@@ -120,8 +120,8 @@ public sealed partial class RecipeRowViewModel : ObservableObject
 
     partial void OnStartsAtSignInChanged(bool value)
     {
-        // Only user toggles get here. True sends EnableSignInStart and false sends
-        // DisableSignInStart.
-        if (!_loading) _run(this, value ? RecipeAction.EnableSignInStart : RecipeAction.DisableSignInStart);
+        // Only user toggles get here. True sends StartAtSignIn and false sends
+        // DontStartAtSignIn.
+        if (!_loading) _run(this, value ? RecipeAction.StartAtSignIn : RecipeAction.DontStartAtSignIn);
     }
 }
