@@ -138,7 +138,7 @@ public sealed partial class PluginService : IAsyncDisposable
                 // are left to finish.
                 CancelPending();
                 await _controller.ClearSourceAsync(SourceId.Plugin);
-                _controller.RemoveSourceState(SourceKind.Plugin);
+                _controller.RemoveSourceState(SourceKind.Plugins);
                 SetState(PluginApiState.Off);
                 return;
             }
@@ -244,7 +244,7 @@ public sealed partial class PluginService : IAsyncDisposable
                 return Outcome.Error(409, "already_pending", "A request for this plugin id is already waiting for the user.");
             if (_requests.Values.Count(r => r.State == RegistrationState.Pending) >= MaxPending)
                 return Outcome.Error(429, "too_many_pending", "Too many requests are waiting for the user.");
-            if (_settings.Plugins.Approved.Count >= 32 &&
+            if (_settings.Plugins.Approved.Count >= PluginRules.MaxPlugins &&
                 _settings.Plugins.Approved.All(p => p.Id != entry.Id))
                 return Outcome.Error(409, "too_many_plugins", "The user has already allowed the most plugins BrineZo takes.");
 
@@ -497,9 +497,9 @@ public sealed partial class PluginService : IAsyncDisposable
 
     internal static string Kind(SourceId? source) => source switch
     {
-        SourceId.Camera => "camera",
+        SourceId.Webcam => "camera",
         SourceId.Microphone => "microphone",
-        SourceId.TeamsCallPane or SourceId.TeamsLog or SourceId.TeamsWebView2 => "teams",
+        SourceId.TeamsLocal or SourceId.TeamsLog or SourceId.TeamsPresence => "teams",
         SourceId.Slack => "slack",
         SourceId.Calendar => "calendar",
         SourceId.Plugin => "plugin",
@@ -512,8 +512,8 @@ public sealed partial class PluginService : IAsyncDisposable
         var why = snapshot.Why;
         // While paused the level is reported as Status -1, which PluginRules.ApiLevel maps to the
         // API's paused value. The source is reported as "none".
-        var paused = why.Mode == EngineMode.Dnd;
-        var source = why.Mode switch { EngineMode.Manual => "manual", EngineMode.Dnd => "none", _ => Kind(why.Winner) };
+        var paused = why.Mode == EngineMode.Paused;
+        var source = why.Mode switch { EngineMode.Manual => "manual", EngineMode.Paused => "none", _ => Kind(why.Winner) };
         var body = new JsonObject
         {
             ["level"] = LevelNode(paused ? (Status)(-1) : why.Shown), ["paused"] = paused, ["source"] = source,
@@ -594,7 +594,7 @@ public sealed partial class PluginService : IAsyncDisposable
             1 => names.GetValueOrDefault(active[0].Id, active[0].Id) + ": " + string.Join(", ", active[0].Active),
             var n => $"{n} programs active",
         };
-        _controller.SetSourceState(new SourceState(SourceKind.Plugin, SourceHealth.Listening, detail));
+        _controller.SetSourceState(new SourceState(SourceKind.Plugins, SourceHealth.Ok, detail));
     }
 
     string? Publisher(RequestingProgram? program)

@@ -77,7 +77,7 @@ public sealed class PluginTokens
     }
 
     // Constant-time compare against every hash (no early exit that would leak which plugin).
-    public string? Find(string token)
+    public string? Find(string? token)
     {
         // Tokens longer than 200 chars are rejected before hashing; a real token from NewToken is
         // 43 chars (32 bytes in unpadded base64url).
