@@ -309,7 +309,7 @@ public class App : Application, IShell
             runValueName: "BrineZo"));
         services.AddSingleton(sp => new MeterScanner(
             mdns: new ZeroconfMdnsSource(),
-            com: new WindowsComPortSource()));
+            ports: new WindowsComPortSource()));
         services.AddSingleton<IMeterLocator>(sp =>
             new ScannerLocator(sp.GetRequiredService<MeterScanner>()));
         services.AddSingleton(sp => new MeterHub(
@@ -355,7 +355,7 @@ public class App : Application, IShell
                 UsageStore("microphone"),
                 () => controller.Settings.Sources.Microphone.ExcludedApps
                     .Select(a => a.Id).ToHashSet(StringComparer.OrdinalIgnoreCase),
-                ignoreEcho: () => controller.Settings.Sources.Microphone.IgnoreObs);
+                ignoreObs: () => controller.Settings.Sources.Microphone.IgnoreObs);
             // Shared between the microphone and Teams sources. It is true while the last
             // microphone report held at least one signal, and false before the first report.
             var micInUse = false;
@@ -373,12 +373,12 @@ public class App : Application, IShell
                 logger: sp.GetRequiredService<ILogger<Microsoft365Source>>());
             var sources = new List<Core.Sources.IStatusSource>
             {
-                new DeviceInUseSource(SourceKind.Webcam, UsageStore("webcam")),
+                new DeviceInUseSource(SourceKind.Camera, UsageStore("webcam")),
                 microphone,
                 new TeamsLocalSource(
                     sp.GetRequiredService<ISecretStore>(),
-                    clientVersion: Services.Diagnostics.AppVersion,
-                    logger: sp.GetRequiredService<ILogger<TeamsLocalSource>>())
+                    appVersion: Services.Diagnostics.AppVersion,
+                    log: sp.GetRequiredService<ILogger<TeamsLocalSource>>())
                 {
                     LogFolder = TeamsLogReader.DefaultFolder,
                     MicInUse = () => micInUse,
@@ -393,14 +393,14 @@ public class App : Application, IShell
                     sp.GetRequiredService<ISecretStore>(),
                     controller.Calendar,
                     controller.Settings,
-                    logger: sp.GetRequiredService<ILogger<CalendarLinkSource>>()),
+                    log: sp.GetRequiredService<ILogger<CalendarLinkSource>>()),
                 microsoft,
             };
             sources.Add(new SlackSource(
                 new SlackClient(new HttpClient { Timeout = TimeSpan.FromSeconds(20) }, ""),
                 sp.GetRequiredService<ISecretStore>(),
                 uri => AppLinks.Open(uri),
-                logger: sp.GetRequiredService<ILogger<SlackSource>>()));
+                log: sp.GetRequiredService<ILogger<SlackSource>>()));
             sources.Add(new AgentSource(
                 AgentPaths.ForUser(),
                 Agents.AgentSettings.HelperPath,
@@ -418,7 +418,7 @@ public class App : Application, IShell
                     controller.Calendar,
                     controller.Settings,
                     uri => AppLinks.Open(uri),
-                    logger: sp.GetRequiredService<ILogger<GoogleCalendarSource>>()));
+                    log: sp.GetRequiredService<ILogger<GoogleCalendarSource>>()));
             }
             return new SourceManager(controller, sources, sp.GetRequiredService<ILogger<SourceManager>>());
         });
