@@ -13,7 +13,7 @@ public static class ConfirmDialog
 
     /// <summary>Shows a modal with <paramref name="title"/> <paramref name="text"/> and a confirm/cancel pair; the confirm button is destructive-styled by default.</summary>
     public static async Task<bool> AskAsync(Window? owner, string title, string text,
-        string confirm, bool destructive = true, string cancel = "Cancel")
+        string confirmText, bool destructive = true, string cancel = "Cancel")
     {
         // When a test answer is set it decides the result from the title alone and no window is
         // created, so the owner may be null.
@@ -31,7 +31,7 @@ public static class ConfirmDialog
             ShowInTaskbar = true,
             WindowStartupLocation = WindowStartupLocation.CenterOwner,
         };
-        var confirmButton = new Button { Content = confirm };
+        var confirmButton = new Button { Content = confirmText };
         confirmButton.Classes.Add(destructive ? "destructive" : "primary");
         var cancelButton = new Button { Content = cancel, IsCancel = true };
         // Only the confirm button sets the result; closing by any other route leaves it false, so

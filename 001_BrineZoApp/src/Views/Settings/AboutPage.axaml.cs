@@ -6,7 +6,7 @@ namespace BrineZo.App.Views.Settings;
 public partial class AboutPage : UserControl
 {
     /// <summary>
-    /// Loads the markup; compiled bindings expect a SettingsViewModel as DataContext.
+    /// Loads the markup; compiled bindings expect an AboutPageViewModel as DataContext.
     /// </summary>
     public AboutPage() => InitializeComponent();
 }

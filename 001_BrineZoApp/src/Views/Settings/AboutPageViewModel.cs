@@ -69,7 +69,7 @@ public sealed partial class AboutPageViewModel : PageViewModel
         // check.
         _loading = true;
         StartWithWindows = _autoStart.IsEnabled;
-        ChannelIndex = _controller.Settings.App.UpdateChannel == UpdateChannel.Preview ? 1 : 0;
+        ChannelIndex = _controller.Settings.App.UpdateChannel == UpdateChannel.Beta ? 1 : 0;
         _loading = false;
     }
 
@@ -121,8 +121,8 @@ public sealed partial class AboutPageViewModel : PageViewModel
             return;
         }
 
-        // Index 1 maps to Preview and any other value to Stable, matching the mapping in Opened.
-        _ = ChangeChannelAsync(value == 1 ? UpdateChannel.Preview : UpdateChannel.Stable);
+        // Index 1 maps to Beta and any other value to Stable, matching the mapping in Opened.
+        _ = ChangeChannelAsync(value == 1 ? UpdateChannel.Beta : UpdateChannel.Stable);
     }
 
     [RelayCommand]

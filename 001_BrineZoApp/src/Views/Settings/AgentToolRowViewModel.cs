@@ -111,12 +111,12 @@ public sealed partial class AgentToolRowViewModel : ObservableObject
             return;
         }
 
-        if (mode == AgentConnection.Connected)
+        if (mode == AgentConnection.Hooks)
         {
             CanDisconnect = true;
             switch (status)
             {
-                case HookStatus.Installed:
+                case HookStatus.Connected:
                     // Hooks are written, but Codex hasn't reported yet, so they are read as still
                     // waiting for approval in /hooks.
                     if (Tool == "codex" && !source.HasHeardFrom(Tool))
@@ -207,18 +207,18 @@ public sealed partial class AgentToolRowViewModel : ObservableObject
             {
                 SetProblem(null);
                 // The Connected choice is saved only after the edit succeeds.
-                await _controller.UpdateSettingsAsync(s => s with { Sources = s.Sources with { Agents = AgentSettings.WithMode(s.Sources.Agents, Tool, AgentConnection.Connected) } });
+                await _controller.UpdateSettingsAsync(s => s with { Sources = s.Sources with { Agents = AgentSettings.WithMode(s.Sources.Agents, Tool, AgentConnection.Hooks) } });
             }
             else
             {
-                SetProblem(result.Problem == HookProblem.NeedsRegistrationEntry
+                SetProblem(result.Problem == HookProblem.UnsafePath
                     ? Name + " can't safely run BrineZo from this folder (its name has %, &, $ or a similar character). Here's how to do it by hand."
                     : Message(result.Edit));
             }
         }
         catch
         {
-            SetProblem(Message(EditResult.WriteFailed));
+            SetProblem(Message(EditResult.Failed));
         }
         finally
         {
@@ -246,7 +246,7 @@ public sealed partial class AgentToolRowViewModel : ObservableObject
                 // After a disconnect that moved other hooks, this note is kept without the by-hand
                 // guide.
                 SetProblem(result.MovedOthers ? MovedNote : null);
-                await _controller.UpdateSettingsAsync(s => s with { Sources = s.Sources with { Agents = AgentSettings.Disconnected(s.Sources.Agents, Tool) } });
+                await _controller.UpdateSettingsAsync(s => s with { Sources = s.Sources with { Agents = AgentSettings.Disconnected(s.Sources.Agents, [Tool]) } });
             }
             else
             {
@@ -255,7 +255,7 @@ public sealed partial class AgentToolRowViewModel : ObservableObject
         }
         catch
         {
-            SetProblem(Message(EditResult.WriteFailed));
+            SetProblem(Message(EditResult.Failed));
         }
         finally
         {
@@ -268,11 +268,11 @@ public sealed partial class AgentToolRowViewModel : ObservableObject
 
     private string Message(EditResult result) => result switch
     {
-        EditResult.NotAvailableOffline => Settings + " file is stored online only. Open it once so it's on this PC, then Connect again, or here's how to do it by hand.",
-        EditResult.IsLink => Settings + " file is a link to another file, so BrineZo leaves it alone; here's how to do it by hand.",
-        EditResult.ToolMissing => Name + " isn't installed for this Windows user (no settings folder found).",
-        EditResult.AlreadyBeingEdited => Name + " was saving its settings at the same moment. Try again.",
-        EditResult.WriteFailed => "Couldn't write " + Settings + " (locked or read-only). Try again, or here's how to do it by hand.",
+        EditResult.OnlineOnly => Settings + " file is stored online only. Open it once so it's on this PC, then Connect again, or here's how to do it by hand.",
+        EditResult.Linked => Settings + " file is a link to another file, so BrineZo leaves it alone; here's how to do it by hand.",
+        EditResult.Missing => Name + " isn't installed for this Windows user (no settings folder found).",
+        EditResult.Conflict => Name + " was saving its settings at the same moment. Try again.",
+        EditResult.Failed => "Couldn't write " + Settings + " (locked or read-only). Try again, or here's how to do it by hand.",
         _ => "Couldn't edit " + Settings + "; here's how to do it by hand.",
     };
 

@@ -55,7 +55,7 @@ public sealed partial class AgentsRowViewModel : SourceRowViewModel
     [ObservableProperty, NotifyPropertyChangedFor(nameof(AiColorOn))]
     private int _stackIndex;
     // AI color on: the light shows the AI color at all (pulse or stack).
-    public bool AiColorOn => NudgeOn || StackIndex == (int)AgentStack.LightAsWell;
+    public bool AiColorOn => NudgeOn || StackIndex == (int)AgentStack.Lip;
 
     [ObservableProperty] private string _aiColor = "#8A2BE2";
 
@@ -74,8 +74,8 @@ public sealed partial class AgentsRowViewModel : SourceRowViewModel
         StackIndex = (int)agents.Stack;
         AiColor = agents.Color;
         _loading = false;
-        // A Missing source reads as Off even while the switch is on.
-        if (!enabled || state is null || state.Health == SourceHealth.Missing)
+        // A source not set up reads as Off even while the switch is on.
+        if (!enabled || state is null || state.Health == SourceHealth.NotSetUp)
         {
             Badge = "Off";
             BadgeKind = BadgeKind.Neutral;
@@ -115,7 +115,7 @@ public sealed partial class AgentsRowViewModel : SourceRowViewModel
         // Uses the live source's view of each tool's connection when there is one, otherwise the
         // mode stored in settings.
         var connected = AgentHooks.Tools.Where(t => (_source()?.Connection(agents, t)
-            ?? AgentSettings.Mode(agents, t)) == AgentConnection.On).ToList();
+            ?? AgentSettings.Mode(agents, t)) == AgentConnection.Hooks).ToList();
         var disconnected = new List<string>();
         try
         {

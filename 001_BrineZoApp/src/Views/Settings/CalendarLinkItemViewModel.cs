@@ -1,5 +1,4 @@
 using Avalonia.Controls;
-using BrineZo.App.ViewModels;
 
 namespace BrineZo.App.Views.Settings;
 

@@ -89,7 +89,7 @@ public sealed partial class CalendarLinkRowViewModel : SourceRowViewModel
             // update.
             ShowRetry = true;
         }
-        else if (state.Health == SourceHealth.Checking)
+        else if (state.Health == SourceHealth.Waiting)
         {
             Badge = "Checking…";
             BadgeKind = BadgeKind.Neutral;

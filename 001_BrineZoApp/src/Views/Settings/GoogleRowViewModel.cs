@@ -31,23 +31,23 @@ public sealed partial class GoogleRowViewModel(Func<GoogleCalendarSource> source
         SignedIn = s?.SignedIn ?? false;
         // Hidden while a sign-in is in progress, so Busy must be cleared before this runs again.
         ShowSignIn = Visible && !SignedIn && !Busy;
-        // "Try again" appears only when the last attempt left a problem or error and no account is
+        // "Try again" appears only when the last attempt left a sign-in problem or error and no account is
         // signed in.
-        SignInLabel = state?.Health is SourceHealth.Problem or SourceHealth.Error && !SignedIn
+        SignInLabel = state?.Health is SourceHealth.NeedsSignIn or SourceHealth.Error && !SignedIn
             ? "Try again" : "Sign in with Google";
         // A hidden row and a missing state each end here with a neutral badge and no problem text.
         if (!Visible) { Badge = ""; BadgeKind = BadgeKind.Neutral; return; }
         if (state is null) { Badge = "Not signed in"; BadgeKind = BadgeKind.Neutral; return; }
         (Badge, BadgeKind) = state.Health switch
         {
-            SourceHealth.Connected => (state.Detail, BadgeKind.Ok),
-            SourceHealth.Problem => (state.Detail, BadgeKind.Problem),
+            SourceHealth.Ok => (state.Detail, BadgeKind.Ok),
+            SourceHealth.NeedsSignIn => (state.Detail, BadgeKind.Problem),
             SourceHealth.Error => ("Error", BadgeKind.Problem),
             _ => (state.Detail, BadgeKind.Neutral)
         };
         // Problem text is shown only for these two health values; Update clears it first
         // otherwise.
-        if (state.Health is SourceHealth.Problem or SourceHealth.Error)
+        if (state.Health is SourceHealth.NeedsSignIn or SourceHealth.Error)
             Problem = state.Problem;
     }
 

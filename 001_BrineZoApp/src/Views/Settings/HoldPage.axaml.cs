@@ -6,7 +6,7 @@ using Avalonia.Controls;
 public partial class HoldPage : UserControl
 {
     /// <summary>
-    /// Loads the AXAML; compiled bindings expect a SettingsViewModel DataContext.
+    /// Loads the AXAML; compiled bindings expect a HoldPageViewModel DataContext.
     /// </summary>
     public HoldPage() => InitializeComponent();
 }

@@ -64,10 +64,10 @@ public sealed partial class HoldPageViewModel : PageViewModel
 
         LevelLabels labels = snapshot.Labels;
         ResumeHelp =
-            $"Stays until you choose Resume in the tray, or hold the touch pad for {Words.Name(Status.Available, labels)}.";
+            $"Stays until you choose Resume in the tray, or hold the touch pad for {Words.Name(Status.Free, labels)}.";
         TapHelp = Words.TapCycle(labels);
-        HoldHelp = $"{Words.Name(Status.Available, labels)}. Rest a finger about half a second.";
-        DoubleTapHelp = $"{Words.Name(Status.Manual, labels)}: all six stars flash " +
+        HoldHelp = $"{Words.Name(Status.Free, labels)}. Rest a finger about half a second.";
+        DoubleTapHelp = $"{Words.Name(Status.Camera, labels)}: all six stars flash " +
                         $"{Words.ManualFlashLasts(snapshot.Settings.Hold.FlashSeconds)}.";
         _loading = false;
     }

@@ -21,9 +21,9 @@ public sealed partial class LevelNameViewModel(Status level, Action<Status, stri
     [ObservableProperty] public partial string? Error { get; set; }
 
     /// The level's number, or Flash for that one.
-    public string Number => Level == Status.Flash ? "Flash" : ((int)Level).ToString(System.Globalization.CultureInfo.InvariantCulture);
+    public string Number => Level == Status.Camera ? "Flash" : ((int)Level).ToString(System.Globalization.CultureInfo.InvariantCulture);
     public int MaxLength => 24;
-    public string AccessibleName => Level == Status.Flash ? $"Name for Flash, default {Placeholder}" : $"Name for level {Number}, default {Placeholder}";
+    public string AccessibleName => Level == Status.Camera ? $"Name for Flash, default {Placeholder}" : $"Name for level {Number}, default {Placeholder}";
 
     public void Update(LabelsSection labels)
     {

@@ -155,7 +155,7 @@ public sealed partial class LevelsPageViewModel : PageViewModel
         foreach (var group in rows
                      .Select(r => new LevelRowViewModel(r, SetRow))
                      .GroupBy(r => r.Row.Keys[0].Name.Split('/')[0]))
-            Groups.Add(new LevelGroupViewModel(group.First().Row.Group, [.. group], IsPlugin: true));
+            Groups.Add(new LevelGroupViewModel(group.First().Row.Group, [.. group], isPlugin: true));
     }
 
     [RelayCommand]

@@ -8,7 +8,6 @@ using Avalonia.Data;
 using Avalonia.Media;
 using Avalonia.Styling;
 using BrineZo.App.Services;
-using BrineZo.App.ViewModels.Settings;
 using BrineZo.Core;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
@@ -18,7 +17,7 @@ namespace BrineZo.App.Views.Settings;
 public partial class LookPage : UserControl
 {
     /// <summary>Template for one accent color swatch: a button holding a filled circle.</summary>
-    private static readonly FuncDataTemplate<SwatchViewModel> SwatchTemplate = new((_, _) =>
+    public static readonly FuncDataTemplate<SwatchViewModel> SwatchTemplate = new((_, _) =>
     {
         var button = new Button();
         button.Classes.Add("swatch");
@@ -87,8 +86,8 @@ public sealed partial class PreviewChipViewModel : ObservableObject
 
     public Status Status { get; }
 
-    /// <summary>Label shown on the chip — the level number, or the configured word for off and no data.</summary>
-    public string Label => Status is Status.Off or Status.NoData ? Words.Chip(Status, Labels) : ((int)Status).ToString(CultureInfo.InvariantCulture);
+    /// <summary>Label shown on the chip — the level number, or the configured word for off and Flash.</summary>
+    public string Label => Status is Core.Status.Off or Core.Status.Camera ? Words.Chip(Status, Labels) : ((int)Status).ToString(CultureInfo.InvariantCulture);
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(AccessibleName))]

@@ -67,7 +67,7 @@ public sealed partial class DeviceRowViewModel : SourceRowViewModel
     {
         Help = this.Kind == SourceKind.Camera
             ? "Flashes red and blue when any app turns your camera on."
-            : $"Shows {Words.Name(Status.InUse, Labels)} whenever any app uses your microphone: Teams, Zoom, Meet, Discord.";
+            : $"Shows {Words.Name(Status.OnACall, Labels)} whenever any app uses your microphone: Teams, Zoom, Meet, Discord.";
         // Every Update starts from a cleared problem and hidden button, so a resolved permission
         // issue does not leave stale text behind.
         ShowOpenWindowsSettings = false;
@@ -75,13 +75,13 @@ public sealed partial class DeviceRowViewModel : SourceRowViewModel
 
         // Being switched off or having no state outranks every health check, so a disabled row
         // never shows a permission problem.
-        if (!enabled || state == null || state.Health == SourceHealth.Disabled)
+        if (!enabled || state == null || state.Health == SourceHealth.NotSetUp)
         {
             Badge = "Off"; BadgeKind = BadgeKind.Neutral;
             return;
         }
 
-        if (state.Health == SourceHealth.MissingPermission)
+        if (state.Health == SourceHealth.Blocked)
         {
             Badge = "Can't read"; BadgeKind = BadgeKind.Problem;
             Problem = $"Windows privacy settings are stopping BrineZo from seeing this.";
@@ -109,7 +109,7 @@ public sealed partial class TeamsRowViewModel : SourceRowViewModel
 {
     private readonly System.Func<BrineZo.Sources.Online.Teams.TeamsLocalSource?> _source;
 
-    public TeamsRowViewModel(System.Func<BrineZo.Sources.Online.Teams.TeamsLocalSource?> source) : base(SourceKind.Meeting, "Teams app", "TeamsApp")
+    public TeamsRowViewModel(System.Func<BrineZo.Sources.Online.Teams.TeamsLocalSource?> source) : base(SourceKind.TeamsApp, "Teams app", "TeamsApp")
     {
         _source = source;
         GuideId = "S3";
@@ -129,12 +129,12 @@ public sealed partial class TeamsRowViewModel : SourceRowViewModel
         GuideId = "S3";
         Help = "Follows your Teams status (Available, Away, Busy, Do not disturb) and sees when you're in a meeting, with no sign-in. Pair to also see your camera and screen sharing: press Pair, join or start a meeting, then click Allow in Teams.";
         CanPair = enabled && pairing == BrineZo.Sources.Online.Teams.TeamsPairing.NotPaired;
-        CanCancel = enabled && pairing == BrineZo.Sources.Online.Teams.TeamsPairing.Awaiting;
+        CanCancel = enabled && pairing == BrineZo.Sources.Online.Teams.TeamsPairing.Waiting;
         // Unpair ignores the switch, so a paired source can still be unpaired after the row is
         // turned off. Pair and Cancel need the row enabled.
         CanUnpair = pairing == BrineZo.Sources.Online.Teams.TeamsPairing.Paired;
 
-        if (!enabled || state == null || state.Health == SourceHealth.Disabled) { Badge = "Off"; BadgeKind = BadgeKind.Neutral; return; }
+        if (!enabled || state == null || state.Health == SourceHealth.NotSetUp) { Badge = "Off"; BadgeKind = BadgeKind.Neutral; return; }
 
         // Things that don't need pairing.
         if (state.Detail == "Teams isn't running") { Badge = "Teams isn't running"; BadgeKind = BadgeKind.Neutral; return; }
@@ -153,12 +153,12 @@ public sealed partial class TeamsRowViewModel : SourceRowViewModel
 
         // What the pairing itself is doing. It must outrank "paired" and the state-specific text,
         // otherwise the row reads finished while Teams is still waiting for your approval.
-        if (pairing == BrineZo.Sources.Online.Teams.TeamsPairing.Awaiting) { Badge = "Waiting for you in Teams"; BadgeKind = BadgeKind.Active; return; }
+        if (pairing == BrineZo.Sources.Online.Teams.TeamsPairing.Waiting) { Badge = "Waiting for you in Teams"; BadgeKind = BadgeKind.Active; return; }
         if (pairing == BrineZo.Sources.Online.Teams.TeamsPairing.Paired) { Badge = "Paired"; BadgeKind = BadgeKind.Ok; return; }
 
         // This is reached only when not awaiting and not paired, so a paired source never shows
         // this error.
-        if (state.Health == SourceHealth.MissingPermission) { var problem = state.Problem; Badge = "Error"; BadgeKind = BadgeKind.Problem; Problem = problem; return; }
+        if (state.Health == SourceHealth.Blocked) { var problem = state.Problem; Badge = "Error"; BadgeKind = BadgeKind.Problem; Problem = problem; return; }
 
         Badge = "Not paired"; BadgeKind = BadgeKind.Neutral;
     }

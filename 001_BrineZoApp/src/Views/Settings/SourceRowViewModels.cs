@@ -37,7 +37,7 @@ public sealed partial class SlackRowViewModel : SourceRowViewModel
         var slack = source();
         Available = slack?.Configured ?? false;
         Help = Available
-            ? $"Huddles show {BrineZo.App.Services.Words.Name(BrineZo.Core.Status.Busy, Labels)}; Do not disturb and snooze show {BrineZo.App.Services.Words.Name(BrineZo.Core.Status.DnD, Labels)}. Your workspace admin may need to approve BrineZo."
+            ? $"Huddles show {BrineZo.App.Services.Words.Name(BrineZo.Core.Status.OnACall, Labels)}; Do not disturb and snooze show {BrineZo.App.Services.Words.Name(BrineZo.Core.Status.DoNotDisturb, Labels)}. Your workspace admin may need to approve BrineZo."
             : "Huddles and Do not disturb from Slack. Coming in an update.";
         Problem = null;
         // Signed in needs both a workspace and a healthy or switched-off state. A workspace with a
@@ -45,9 +45,9 @@ public sealed partial class SlackRowViewModel : SourceRowViewModel
         SignedIn = slack?.Workspace is not null
             && state?.Health is (SourceHealth.Off or SourceHealth.Ok);
         ShowSignIn = Available && !SignedIn && !Busy;
-        // After a NeedsAttention or Error health the button reads "Try again". AuthError keeps the
+        // After a NeedsSignIn or Error health the button reads "Try again". Blocked keeps the
         // normal label and shows the admin note below.
-        SignInLabel = state?.Health is (SourceHealth.NeedsAttention or SourceHealth.Error) ? "Try again" : "Sign in with Slack";
+        SignInLabel = state?.Health is (SourceHealth.NeedsSignIn or SourceHealth.Error) ? "Try again" : "Sign in with Slack";
 
         if (!Available)
         {
@@ -55,9 +55,9 @@ public sealed partial class SlackRowViewModel : SourceRowViewModel
             BadgeKind = BadgeKind.Neutral;
             return;
         }
-        // A NeedsAttention or AuthError health gets past this check even with no workspace, so the
+        // A NeedsSignIn or Blocked health gets past this check even with no workspace, so the
         // badge shows the problem detail instead of "Not signed in".
-        if (slack?.Workspace is null && state?.Health is not (SourceHealth.NeedsAttention or SourceHealth.AuthError))
+        if (slack?.Workspace is null && state?.Health is not (SourceHealth.NeedsSignIn or SourceHealth.Blocked))
         {
             Badge = "Not signed in";
             BadgeKind = BadgeKind.Neutral;
@@ -74,12 +74,12 @@ public sealed partial class SlackRowViewModel : SourceRowViewModel
         (Badge, BadgeKind) = state.Health switch
         {
             SourceHealth.Ok => ("Signed in to " + slack!.Workspace, BadgeKind.Ok),
-            SourceHealth.NeedsAttention => (state.Detail, BadgeKind.Problem),
-            SourceHealth.AuthError => (state.Detail, BadgeKind.Problem),
+            SourceHealth.NeedsSignIn => (state.Detail, BadgeKind.Problem),
+            SourceHealth.Blocked => (state.Detail, BadgeKind.Problem),
             SourceHealth.Error => ("Error", BadgeKind.Problem),
             _ => (state.Detail, BadgeKind.Neutral)
         };
-        if (state.Health == SourceHealth.AuthError)
+        if (state.Health == SourceHealth.Blocked)
             Problem = "Ask your Slack workspace admin to approve BrineZo, then sign in again.";
     }
 
@@ -151,8 +151,8 @@ public sealed partial class MicrosoftRowViewModel : SourceRowViewModel
         // Any provider problem makes the row count as signed out, even when an account is present.
         SignedIn = provider?.Account is not null && provider.Problem == MsProblem.None;
         ShowSignIn = Available && !SignedIn && !Busy;
-        SignInLabel = provider?.Problem is MsProblem.ConsentNeeded
-            or MsProblem.AzureAppNotProvisioned or MsProblem.Error
+        SignInLabel = provider?.Problem is MsProblem.NotGranted
+            or MsProblem.NeedsAdminApproval or MsProblem.Error
             ? "Try again" : SignInLabelDefault;
 
         // Raise _loading while copying saved values into the switches, so the change handlers
@@ -177,12 +177,12 @@ public sealed partial class MicrosoftRowViewModel : SourceRowViewModel
             (Badge, BadgeKind) = state.Health switch
             {
                 SourceHealth.Ok => ("Signed in as " + provider!.Account?.Name, BadgeKind.Ok),
-                SourceHealth.NeedsAttention => (state.Detail, BadgeKind.Problem),
-                SourceHealth.AuthError => (state.Detail, BadgeKind.Problem),
+                SourceHealth.NeedsSignIn => (state.Detail, BadgeKind.Problem),
+                SourceHealth.Blocked => (state.Detail, BadgeKind.Problem),
                 SourceHealth.Error => ("Error", BadgeKind.Problem),
                 _ => (state.Detail, BadgeKind.Neutral),
             };
-            if (state.Health == SourceHealth.AuthError)
+            if (state.Health == SourceHealth.Blocked)
                 Problem = "Your organization doesn't let outside apps read Teams status. The Teams app row above still works without signing in.";
             else if (state.Detail == "Work or school account needed")
                 Problem = "Personal Microsoft accounts can't share Teams status. Sign in with your work or school account.";
@@ -190,8 +190,8 @@ public sealed partial class MicrosoftRowViewModel : SourceRowViewModel
 
         var cp = provider?.CalendarProblem ?? MsProblem.None;
         // The calendar link offer appears only when signed in and the calendar problem is
-        // AdminApprovalNeeded. Other calendar problems show no note.
-        ShowUseLinkInstead = SignedIn && cp == MsProblem.AdminApprovalNeeded;
+        // NeedsAdminApproval. Other calendar problems show no note.
+        ShowUseLinkInstead = SignedIn && cp == MsProblem.NeedsAdminApproval;
         CalendarNote = ShowUseLinkInstead
             ? "Needs admin approval: your IT team has to approve calendar access. Teams status still works."
             : null;

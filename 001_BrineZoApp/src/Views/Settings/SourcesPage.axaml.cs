@@ -1,4 +1,6 @@
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
+using Avalonia.Interactivity;
 
 namespace BrineZo.App.Views.Settings;
 
@@ -10,16 +12,49 @@ public partial class SourcesPage : UserControl
     /// </summary>
     public const string AgentsRowName = "AiAgentsRow";
 
+    private SourcesPageViewModel? _vm;
+
     public SourcesPage()
     {
         InitializeComponent();
-        this.DataContextChanged += (_, _) =>
-        {
-            if (DataContext is not SourcesPageViewModel vm) return;
-            vm.Microsoft.UseLinkInsteadRequested += FocusCalendarLink;
-            vm.External.AgentsRowAvailable = this.FindControl<Control>(AgentsRowName) != null;
-            vm.External.AgentsRowRequested += BringAgentsRow;
-        };
+        // The cards built in code: a calendar link, and an agent tool of the agents row.
+        DataTemplates.Add(new FuncDataTemplate<CalendarLinkItemViewModel>((_, _) => BuildSourceItem()));
+        DataTemplates.Add(new FuncDataTemplate<AgentToolRowViewModel>((_, _) => BuildAgentToolCard()));
+        this.DataContextChanged += (_, _) => Attach();
+    }
+
+    /// <summary>
+    /// The handlers go on the view model while this page shows it, and come off when it unloads,
+    /// so a page built again for the same view model doesn't stack a second set.
+    /// </summary>
+    private void Attach()
+    {
+        Detach();
+        if (DataContext is not SourcesPageViewModel vm) return;
+        _vm = vm;
+        vm.Microsoft.UseLinkInsteadRequested += FocusCalendarLink;
+        vm.External.AgentsRowAvailable = this.FindControl<Control>(AgentsRowName) != null;
+        vm.External.AgentsRowRequested += BringAgentsRow;
+    }
+
+    private void Detach()
+    {
+        if (_vm is null) return;
+        _vm.Microsoft.UseLinkInsteadRequested -= FocusCalendarLink;
+        _vm.External.AgentsRowRequested -= BringAgentsRow;
+        _vm = null;
+    }
+
+    protected override void OnLoaded(RoutedEventArgs e)
+    {
+        base.OnLoaded(e);
+        Attach();
+    }
+
+    protected override void OnUnloaded(RoutedEventArgs e)
+    {
+        base.OnUnloaded(e);
+        Detach();
     }
 
     private void FocusCalendarLink()

@@ -44,7 +44,7 @@ public partial class SourcesPage : UserControl
         details.Children.Add(header);
         var name = new TextBlock {
             FontWeight = FontWeight.SemiBold,
-            [!TextBlock.TextProperty] = new Binding("Name")
+            [!TextBlock.TextProperty] = new Binding("Label")
         };
         header.Children.Add(name);
         var url = new TextBlock {
@@ -52,17 +52,17 @@ public partial class SourcesPage : UserControl
             FontSize = 12,
             Foreground = this.FindResource("BmMutedBrush") as IBrush,
             VerticalAlignment = VerticalAlignment.Center,
-            [!TextBlock.TextProperty] = new Binding("Url")
+            [!TextBlock.TextProperty] = new Binding("Masked")
         };
         header.Children.Add(url);
         var status = new TextBlock {
             FontSize = 12,
             Classes = { "muted" },
-            [!TextBlock.TextProperty] = new Binding("StatusText")
+            [!TextBlock.TextProperty] = new Binding("Status")
         };
-        // Adds the "alert" class while HasError is true and removes it when false, on top of the
+        // Adds the "alert" class while IsProblem is true and removes it when false, on top of the
         // fixed "muted" class.
-        status.BindClass("alert", new Binding("HasError"), null!);
+        status.BindClass("alert", new Binding("IsProblem"), null!);
         details.Children.Add(status);
         // The command binds through the enclosing UserControl's DataContext because the card's own
         // DataContext is the source item, which holds no remove command; the empty Binding passes
@@ -79,7 +79,7 @@ public partial class SourcesPage : UserControl
                 }
             },
             [!Button.CommandParameterProperty] = new Binding(),
-            [!AutomationProperties.NameProperty] = new Binding("Name")
+            [!AutomationProperties.NameProperty] = new Binding("Label")
             {
                 StringFormat = "Remove {0}"
             }

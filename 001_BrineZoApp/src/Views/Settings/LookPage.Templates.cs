@@ -1,3 +1,4 @@
+using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
@@ -10,18 +11,13 @@ using Avalonia.Media;
 
 namespace BrineZo.App.Views.Settings {
   public partial class LookPage : UserControl {
-    public LookPage() {
-      InitializeComponent();
-    }
-    private void InitializeComponent() => AvaloniaXamlLoader.Load(this);
-
     // Theme presets are laid out as chips in a grid of eight columns.
     public static readonly ITemplate<Panel?> PresetPanelTemplate =
       new FuncTemplate<Panel?>(() => new UniformGrid { Columns = 8 });
 
     /// <summary>
-    /// Items are bound by property name only, so each preset must expose IsSelected, SelectCommand,
-    /// Name and Label. A renamed property fails quietly at run time, not at build.
+    /// Items are bound by property name only, so each preset must expose IsSelected, PickCommand,
+    /// AccessibleName and Label. A renamed property fails quietly at run time, not at build.
     /// </summary>
     public static readonly IDataTemplate PresetChipTemplate = new FuncDataTemplate<object>((_, _) => {
       var button = new Button();
@@ -29,9 +25,9 @@ namespace BrineZo.App.Views.Settings {
       button.Classes.Add("preview");
       // The "selected" style class follows IsSelected so styles can mark the current choice.
       button.BindClass("selected", new Binding("IsSelected"), null);
-      button.Bind(Button.CommandProperty, new Binding("SelectCommand"));
+      button.Bind(Button.CommandProperty, new Binding("PickCommand"));
       button.Height = 44;
-      button.Bind(AutomationProperties.NameProperty, new Binding("Name"));
+      button.Bind(AutomationProperties.NameProperty, new Binding("AccessibleName"));
       // The ellipsis keeps long labels inside the chip's grid cell instead of overflowing it.
       var text = new TextBlock {
         FontWeight = FontWeight.SemiBold,
@@ -52,14 +48,14 @@ namespace BrineZo.App.Views.Settings {
       var button = new Button();
       button.Classes.Add("swatch");
       button.BindClass("selected", new Binding("IsSelected"), null);
-      button.Bind(Button.CommandProperty, new Binding("SelectCommand"));
+      button.Bind(Button.CommandProperty, new Binding("PickCommand"));
       // Screen readers hear the prefixed name: a Name of "Gold" is read as "Star color Gold",
-      // while the tooltip shows Label.
+      // while the tooltip shows it bare.
       button.Bind(AutomationProperties.NameProperty, new Binding("Name") { StringFormat = "Star color {0}" });
-      button.Bind(ToolTip.TipProperty, new Binding("Label"));
+      button.Bind(ToolTip.TipProperty, new Binding("Name"));
       var dot = new Ellipse { Width = 32, Height = 32 };
-      // The Hex string goes through the same converter as the level dot to become the fill brush.
-      dot.Bind(Shape.FillProperty, new Binding("Hex") { Converter = Converters.HexBrush });
+      // The Color string goes through the same converter as the level dot to become the fill brush.
+      dot.Bind(Shape.FillProperty, new Binding("Color") { Converter = Converters.HexBrush });
       button.Content = dot;
       return button;
     });
@@ -72,7 +68,7 @@ namespace BrineZo.App.Views.Settings {
       var button = new Button();
       button.Classes.Add("levelbtn");
       button.BindClass("selected", new Binding("IsSelected"), null);
-      button.Bind(Button.CommandProperty, new Binding("SelectCommand"));
+      button.Bind(Button.CommandProperty, new Binding("PickCommand"));
       // With Stretch, each button fills its grid cell less a 6-pixel gap on the right, and the
       // last column keeps that gap too.
       button.Margin = new Avalonia.Thickness(0, 0, 6, 0);
@@ -85,11 +81,11 @@ namespace BrineZo.App.Views.Settings {
         HorizontalAlignment = HorizontalAlignment.Center
       };
       var dot = new Ellipse { Width = 12, Height = 12 };
-      dot.Bind(Shape.FillProperty, new Binding("Hex") { Converter = Converters.HexBrush });
+      dot.Bind(Shape.FillProperty, new Binding("Color") { Converter = Converters.HexBrush });
       dot.VerticalAlignment = VerticalAlignment.Center;
       row.Children.Add(dot);
       var text = new TextBlock();
-      text.Bind(TextBlock.TextProperty, new Binding("Label"));
+      text.Bind(TextBlock.TextProperty, new Binding("Name"));
       text.FontWeight = FontWeight.SemiBold;
       text.VerticalAlignment = VerticalAlignment.Center;
       row.Children.Add(text);

@@ -2,6 +2,7 @@ using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Data;
+using Avalonia.Input;
 using Avalonia.Data.Converters;
 using Avalonia.Layout;
 using Avalonia.Media;
@@ -15,7 +16,7 @@ public partial class SourcesPage : UserControl
     /// Builds one source card in code; every binding is a relative path, so the card shows nothing
     /// until its DataContext is set to a source item.
     /// </summary>
-    private Control BuildSourceCard()
+    private Control BuildAgentToolCard()
     {
         var nameText = new TextBlock
         {
@@ -33,7 +34,7 @@ public partial class SourcesPage : UserControl
         };
         guideButton.Classes.Add("link");
         guideButton.Classes.Add("guide");
-        guideButton.Bind(Button.CommandParameterProperty, new Binding("GuideTopic"));
+        guideButton.Bind(Button.CommandParameterProperty, new Binding("GuideId"));
         // Every card has the same button text, so the accessible name carries the source name to
         // tell cards apart.
         guideButton.Bind(AutomationProperties.NameProperty, new Binding("Name") { StringFormat = "Guide: {0}" });
@@ -47,7 +48,7 @@ public partial class SourcesPage : UserControl
             FontSize = 12,
             TextWrapping = TextWrapping.Wrap
         };
-        descriptionText.Bind(TextBlock.TextProperty, new Binding("Description"));
+        descriptionText.Bind(TextBlock.TextProperty, new Binding("Help"));
         descriptionText.Classes.Add("muted");
 
         var statusText = new TextBlock
@@ -57,8 +58,8 @@ public partial class SourcesPage : UserControl
         statusText.Bind(TextBlock.TextProperty, new Binding("Status"));
         statusText.Classes.Add("muted");
         // The third argument is left null, so no class is toggled while the binding path is
-        // missing; "alert" is only added when HasProblem is true.
-        statusText.BindClass("alert", new Binding("HasProblem"), null!);
+        // missing; "alert" is only added when StatusProblem is true.
+        statusText.BindClass("alert", new Binding("StatusProblem"), null!);
         statusText.TextWrapping = TextWrapping.Wrap;
 
         var problemText = new TextBlock();
@@ -89,9 +90,9 @@ public partial class SourcesPage : UserControl
             Command = AppLinks.OpenGuideCommand
         };
         manualButton.Classes.Add("guide");
-        manualButton.Bind(Button.CommandParameterProperty, new Binding("ManualGuideTopic"));
+        manualButton.Bind(Button.CommandParameterProperty, new Binding("ByHandGuideId"));
         // The guide button and Connect are shown independently, so a source may show both.
-        manualButton.Bind(Visual.IsVisibleProperty, new Binding("NeedsManualSetup"));
+        manualButton.Bind(Visual.IsVisibleProperty, new Binding("ShowByHand"));
         manualButton.Bind(AutomationProperties.NameProperty, new Binding("Name") { StringFormat = "Connect {0} by hand" });
 
         var connectButton = new Button
@@ -101,9 +102,9 @@ public partial class SourcesPage : UserControl
         connectButton.Classes.Add("primary");
         connectButton.Bind(Button.CommandProperty, new Binding("ConnectCommand"));
         connectButton.Bind(Visual.IsVisibleProperty, new Binding("CanConnect"));
-        // The leading "!" negates IsBusy, disabling the button while an operation runs, so a
+        // The leading "!" negates Busy, disabling the button while an operation runs, so a
         // second connect cannot start.
-        connectButton.Bind(InputElement.IsEnabledProperty, new Binding("!IsBusy"));
+        connectButton.Bind(InputElement.IsEnabledProperty, new Binding("!Busy"));
         connectButton.Bind(AutomationProperties.NameProperty, new Binding("Name") { StringFormat = "Connect {0}" });
 
         var disconnectButton = new Button
@@ -113,8 +114,8 @@ public partial class SourcesPage : UserControl
         disconnectButton.Bind(Button.CommandProperty, new Binding("DisconnectCommand"));
         // Connect and Disconnect follow separate flags, so a source may show both buttons or
         // neither.
-        disconnectButton.Bind(Visual.IsVisibleProperty, new Binding("IsConnected"));
-        disconnectButton.Bind(InputElement.IsEnabledProperty, new Binding("!IsBusy"));
+        disconnectButton.Bind(Visual.IsVisibleProperty, new Binding("CanDisconnect"));
+        disconnectButton.Bind(InputElement.IsEnabledProperty, new Binding("!Busy"));
         disconnectButton.Bind(AutomationProperties.NameProperty, new Binding("Name") { StringFormat = "Disconnect {0}" });
 
         var actionPanel = new StackPanel

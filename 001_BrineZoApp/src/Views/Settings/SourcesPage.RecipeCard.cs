@@ -5,20 +5,21 @@ using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
+using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 
 public partial class SourcesPage : UserControl
 {
     /// <summary>Card shown for each source in the list.</summary>
-    internal static readonly IDataTemplate SourceCardTemplate =
-        new FuncDataTemplate<object>((_, _) => BuildSourceCard());
+    public static readonly IDataTemplate RecipeCardTemplate =
+        new FuncDataTemplate<object>((_, _) => BuildRecipeCard());
 
     /// <summary>
     /// The template builds each card in code with bindings relative to its DataContext, so every
     /// binding path must exist on the source item.
     /// </summary>
-    private static Border BuildSourceCard()
+    private static Border BuildRecipeCard()
     {
         var card = new Border
         {
@@ -44,27 +45,27 @@ public partial class SourcesPage : UserControl
         layout.Children.Add(info);
 
         var name = new TextBlock { FontWeight = FontWeight.SemiBold };
-        name.Bind(TextBlock.TextProperty, new Binding("DisplayName"));
+        name.Bind(TextBlock.TextProperty, new Binding("Name"));
         info.Children.Add(name);
 
         var status = new TextBlock { FontSize = 12 };
         status.Classes.Add("muted");
-        status.Bind(TextBlock.TextProperty, new Binding("StatusText"));
+        status.Bind(TextBlock.TextProperty, new Binding("Status"));
         info.Children.Add(status);
 
         var hint = new TextBlock { FontSize = 12, TextWrapping = TextWrapping.Wrap };
         hint.Classes.Add("muted");
-        hint.Bind(TextBlock.TextProperty, new Binding("Hint"));
-        // Hint shows either as plain text or as a link; ShowHintText and ShowHintLink decide
+        hint.Bind(TextBlock.TextProperty, new Binding("Note"));
+        // The note shows either as plain text or as a link; ShowNoteText and ShowAgentsLink decide
         // which, and they should not both be true.
-        hint.Bind(Visual.IsVisibleProperty, new Binding("ShowHintText"));
+        hint.Bind(Visual.IsVisibleProperty, new Binding("ShowNoteText"));
         info.Children.Add(hint);
 
         var hintLink = new Button { HorizontalAlignment = HorizontalAlignment.Left, Padding = new Thickness(0) };
         hintLink.Classes.Add("link");
-        hintLink.Bind(ContentControl.ContentProperty, new Binding("Hint"));
-        hintLink.Bind(Button.CommandProperty, new Binding("OpenHintCommand"));
-        hintLink.Bind(Visual.IsVisibleProperty, new Binding("ShowHintLink"));
+        hintLink.Bind(ContentControl.ContentProperty, new Binding("Note"));
+        hintLink.Bind(Button.CommandProperty, new Binding("AgentsLinkCommand"));
+        hintLink.Bind(Visual.IsVisibleProperty, new Binding("ShowAgentsLink"));
         info.Children.Add(hintLink);
 
         // Actions.
@@ -76,13 +77,13 @@ public partial class SourcesPage : UserControl
         Grid.SetColumn(actions, 1);
         // While a source is busy the whole action panel is disabled, which blocks a second command
         // before the first one finishes.
-        actions.Bind(InputElement.IsEnabledProperty, new Binding("IsIdle"));
+        actions.Bind(InputElement.IsEnabledProperty, new Binding("Idle"));
         layout.Children.Add(actions);
 
         actions.Children.Add(ActionButton("Install", "InstallCommand", "CanInstall", "Install {0}", "primary"));
         actions.Children.Add(ActionButton("Start", "StartCommand", "CanStart", "Start {0}"));
         actions.Children.Add(ActionButton("Stop", "StopCommand", "CanStop", "Stop {0}"));
-        actions.Children.Add(ActionButton("Settings", "OpenSettingsCommand", "HasSettings", "Settings for {0}"));
+        actions.Children.Add(ActionButton("Settings", "OpenSettingsCommand", "CanOpenSettings", "Settings for {0}"));
         actions.Children.Add(ActionButton("Remove", "RemoveCommand", "CanRemove", "Remove {0}", "destructive"));
 
         // Start at sign-in.
@@ -96,7 +97,7 @@ public partial class SourcesPage : UserControl
         Grid.SetColumnSpan(autostart, 2);
         // The sign-in switch is only meaningful once the source is installed, so the row is hidden
         // until then.
-        autostart.Bind(Visual.IsVisibleProperty, new Binding("IsInstalled"));
+        autostart.Bind(Visual.IsVisibleProperty, new Binding("ShowStartAtSignIn"));
         layout.Children.Add(autostart);
 
         var autostartLabel = new TextBlock
@@ -110,12 +111,12 @@ public partial class SourcesPage : UserControl
 
         var autostartSwitch = new ToggleSwitch();
         Grid.SetColumn(autostartSwitch, 1);
-        autostartSwitch.Bind(ToggleSwitch.IsCheckedProperty, new Binding("StartAtSignIn"));
-        // Bound to IsIdle like the actions, so the setting cannot change while a command runs.
-        autostartSwitch.Bind(InputElement.IsEnabledProperty, new Binding("IsIdle"));
+        autostartSwitch.Bind(ToggleSwitch.IsCheckedProperty, new Binding("StartsAtSignIn"));
+        // Bound to Idle like the actions, so the setting cannot change while a command runs.
+        autostartSwitch.Bind(InputElement.IsEnabledProperty, new Binding("Idle"));
         // Each switch gets a name that includes the source, since the visible label is the same on
         // every card.
-        autostartSwitch.Bind(AutomationProperties.NameProperty, new Binding("DisplayName") { StringFormat = "Start {0} at sign-in" });
+        autostartSwitch.Bind(AutomationProperties.NameProperty, new Binding("Name") { StringFormat = "Start {0} at sign-in" });
         autostart.Children.Add(autostartSwitch);
 
         return card;
@@ -123,7 +124,7 @@ public partial class SourcesPage : UserControl
 
     /// <summary>
     /// Builds one card action button; visibility follows the source's capability flag, so only the
-    /// actions that apply to the source show. automationFormat gets DisplayName, e.g. "Stop {0}"
+    /// actions that apply to the source show. automationFormat gets Name, e.g. "Stop {0}"
     /// becomes "Stop Outlook" for screen readers, because every card has the same visible captions.
     /// </summary>
     private static Button ActionButton(string content, string commandPath, string visiblePath, string automationFormat, string? styleClass = null)
@@ -133,7 +134,7 @@ public partial class SourcesPage : UserControl
             button.Classes.Add(styleClass);
         button.Bind(Button.CommandProperty, new Binding(commandPath));
         button.Bind(Visual.IsVisibleProperty, new Binding(visiblePath));
-        button.Bind(AutomationProperties.NameProperty, new Binding("DisplayName") { StringFormat = automationFormat });
+        button.Bind(AutomationProperties.NameProperty, new Binding("Name") { StringFormat = automationFormat });
         return button;
     }
 }
