@@ -43,17 +43,46 @@ public sealed class OAuthLoopback : IDisposable
     {
         using var wait = CancellationTokenSource.CreateLinkedTokenSource(ct);
         wait.CancelAfter(timeout);
+        var result = new TaskCompletionSource<OAuthCallback>(TaskCreationOptions.RunContinuationsAsynchronously);
+        var accepting = AcceptAsync(state, result, wait.Token);
+        try
+        {
+            return await result.Task.WaitAsync(wait.Token);
+        }
+        finally
+        {
+            wait.Cancel();
+            try { await accepting; } catch (Exception e) when (e is OperationCanceledException or SocketException or ObjectDisposedException) { }
+        }
+    }
+
+    public void Dispose() => _listener.Stop();
+
+    /// <summary>
+    /// Each connection is served on its own, because browsers open spare connections that never
+    /// send a request, and one of those must not hold up the real callback.
+    /// </summary>
+    private async Task AcceptAsync(string state, TaskCompletionSource<OAuthCallback> result, CancellationToken ct)
+    {
         while (true)
         {
-            using var client = await _listener.AcceptTcpClientAsync(wait.Token);
-            await using var stream = client.GetStream();
-            var target = await ReadRequestLineAsync(stream, wait.Token);
-            var url = target is null ? null : new Uri(new Uri("http://localhost"), target);
+            var client = await _listener.AcceptTcpClientAsync(ct);
+            _ = ServeAsync(client, state, result, ct);
+        }
+    }
+
+    private async Task ServeAsync(TcpClient client, string state, TaskCompletionSource<OAuthCallback> result, CancellationToken ct)
+    {
+        using var _ = client;
+        try
+        {
+            var stream = client.GetStream();
+            var target = await ReadRequestLineAsync(stream, ct);
             // Anything else the browser asks for (a favicon, a stray tab) is turned away and the wait goes on.
-            if (url is null || url.AbsolutePath != _path)
+            if (target is null || !Uri.TryCreate(new Uri("http://localhost"), target, out var url) || url.AbsolutePath != _path)
             {
-                await AnswerAsync(stream, "404 Not Found", "Not found.", wait.Token);
-                continue;
+                await AnswerAsync(stream, "404 Not Found", "Not found.", ct);
+                return;
             }
 
             var query = Query(url.Query);
@@ -62,14 +91,16 @@ public sealed class OAuthLoopback : IDisposable
                 : query.TryGetValue("error", out var error)
                     ? new OAuthCallback("", error)
                     : new OAuthCallback(query.GetValueOrDefault("code") ?? "", query.ContainsKey("code") ? null : "no_code");
+            // The page goes out before the result, so the browser has it before the listener closes.
             await AnswerAsync(stream, "200 OK", callback.Error is null
                 ? "Signed in. You can close this tab and go back to BrineZo."
-                : "Sign-in didn't finish. You can close this tab and try again from BrineZo.", wait.Token);
-            return callback;
+                : "Sign-in didn't finish. You can close this tab and try again from BrineZo.", ct);
+            result.TrySetResult(callback);
+        }
+        catch (Exception e) when (e is IOException or SocketException or OperationCanceledException)
+        {
         }
     }
-
-    public void Dispose() => _listener.Stop();
 
     /// <summary>The request target of the first line; the headers after it are read and dropped.</summary>
     private static async Task<string?> ReadRequestLineAsync(Stream stream, CancellationToken ct)

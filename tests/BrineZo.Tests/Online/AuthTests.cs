@@ -28,6 +28,9 @@ public class AuthTests
         using var loopback = new OAuthLoopback();
         var redirect = loopback.RedirectUri("cb", "127.0.0.1");
         var wait = loopback.WaitAsync("s1", TimeSpan.FromSeconds(5), CancellationToken.None);
+        // A spare connection that never sends a request, as browsers open, holds nothing up.
+        using var idle = new TcpClient();
+        await idle.ConnectAsync(System.Net.IPAddress.Loopback, loopback.Port);
         using var http = new HttpClient();
         // Another path is turned away and the wait goes on.
         Assert.Equal(404, (int)(await http.GetAsync(new Uri(redirect, "/favicon.ico"))).StatusCode);
