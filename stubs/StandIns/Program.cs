@@ -8,6 +8,12 @@ public static class Program
     /// <summary>Each kind of stand-in, by the name its command line uses.</summary>
     private static readonly Dictionary<string, Func<int, string[], CancellationToken, Task>> Kinds = new()
     {
+        ["teams"] = Teams.TeamsStandIn.RunAsync,
+        ["slack"] = Slack.SlackStandIn.RunAsync,
+        ["google"] = Google.GoogleStandIn.RunAsync,
+        ["graph"] = Graph.GraphStandIn.RunAsync,
+        ["ics"] = Ics.IcsStandIn.RunAsync,
+        ["report"] = Report.ReportStandIn.RunAsync,
     };
 
     public static async Task<int> Main(string[] args)
@@ -17,7 +23,8 @@ public static class Program
             Console.Error.WriteLine($"usage: StandIns <{string.Join('|', Kinds.Keys)}> <port> [options]");
             return 2;
         }
-        using var stop = new CancellationTokenSource();
+        // Not disposed: ProcessExit still cancels it after Main has returned.
+        var stop = new CancellationTokenSource();
         Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop.Cancel(); };
         AppDomain.CurrentDomain.ProcessExit += (_, _) => stop.Cancel();
         await run(port, args[2..], stop.Token);
