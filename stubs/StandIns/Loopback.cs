@@ -11,9 +11,10 @@ public static class Loopback
     /// <summary>A web app listening on 127.0.0.1 only; with a certificate it speaks HTTPS.</summary>
     public static WebApplication Create(int port, X509Certificate2? certificate = null)
     {
-        var builder = WebApplication.CreateBuilder();
-        builder.Logging.SetMinimumLevel(LogLevel.Warning);
-        builder.WebHost.ConfigureKestrel(kestrel => kestrel.Listen(IPAddress.Loopback, port, listen =>
+        // The empty builder: no configuration files to read or watch, so it starts at once.
+        var builder = WebApplication.CreateEmptyBuilder(new WebApplicationOptions());
+        builder.Services.AddRouting();
+        builder.WebHost.UseKestrelCore().ConfigureKestrel(kestrel => kestrel.Listen(IPAddress.Loopback, port, listen =>
         {
             if (certificate is not null) listen.UseHttps(certificate);
         }));

@@ -151,8 +151,12 @@ public static class TeamsStandIn
                 update = Update();
             }
             foreach (var (client, token) in tokens) await client.SendAsync(new JsonObject { ["tokenRefresh"] = token });
-            // Turning the API on or off drops the connections, as Teams does; clients reconnect to the new setting.
-            foreach (var client in clients) await (apiChanged ? client.CloseAsync() : client.SendAsync(update.DeepClone().AsObject()));
+            // Switching the API drops the connections, switched off with a word why; clients reconnect to the new setting.
+            foreach (var client in clients)
+            {
+                if (apiChanged && !ApiOn) await client.SendAsync(ApiOff.DeepClone().AsObject());
+                await (apiChanged ? client.CloseAsync() : client.SendAsync(update.DeepClone().AsObject()));
+            }
             Console.WriteLine($"teams: {update["meetingUpdate"]!.ToJsonString()} api {(ApiOn ? "on" : "off")}, {tokens.Count} paired now");
             return Results.Text(update.ToJsonString(), "application/json");
         }
