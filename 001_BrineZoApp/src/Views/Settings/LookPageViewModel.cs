@@ -106,7 +106,8 @@ public sealed partial class LookPageViewModel : PageViewModel
             swatch.IsSelected = string.Equals(swatch.Color, star, StringComparison.OrdinalIgnoreCase);
         foreach (var swatch in AccentSwatches)
             swatch.IsSelected = string.Equals(swatch.Color, look.LipColor, StringComparison.OrdinalIgnoreCase);
-        if (!_previewing && snapshot.Why.Shown != Status.Off)
+        // The drawing follows the meters, except through Off and Free, where no star is lit to see.
+        if (!_previewing && snapshot.Why.Shown > Status.Free)
             Shown = snapshot.Why.Shown;
         foreach (var chip in Chips)
         {

@@ -103,9 +103,8 @@ public sealed partial class MeterCardViewModel : ObservableObject
             _ => "BrineZo",
         };
         Link = Words.LinkText(meter);
-        // A meter showing nothing gets -1, which is outside the levels, so no level reads as the
-        // current one.
-        Shown = meter.Showing ?? (Status)(-1);
+        // A meter showing nothing gets Off, so the drawing shows it dark.
+        Shown = meter.Showing ?? Status.Off;
         // Words are taken from the labels passed in, which may be null; Labels below falls back to
         // the defaults.
         Showing = meter.Showing is { } shown ? Words.LevelChoice(shown, labels) : "Off";
