@@ -14,7 +14,9 @@ public sealed partial class SettingsViewModel : ObservableObject
     public SettingsViewModel(PageViewModel[] pages)
     {
         Pages = pages;
-        Current = Selected = pages.FirstOrDefault();
+        // Current first, so picking it in the list is no move and nothing opens before the window.
+        Current = pages.FirstOrDefault();
+        Selected = Current;
         // The recipe rows' link to the AI agents row brings the Sources page up.
         if (pages.OfType<SourcesPageViewModel>().FirstOrDefault() is { } sources)
             sources.External.AgentsRowRequested += () => Show(SettingsPage.Sources);
