@@ -6,6 +6,7 @@ using BrineZo.Core.Wled;
 
 namespace BrineZo.Tests.Settings;
 
+[Collection("Settings")]
 public sealed class MetersPageTests
 {
     private static readonly MeterEntry Desk = new() { Mac = "aabbccddee01", Edition = Edition.Desk, ClaimedAt = DateTimeOffset.UnixEpoch };

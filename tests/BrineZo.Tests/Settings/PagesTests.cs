@@ -7,6 +7,7 @@ using BrineZo.Core.Settings;
 
 namespace BrineZo.Tests.Settings;
 
+[Collection("Settings")]
 public sealed class LevelsPageTests
 {
     [AvaloniaFact]
@@ -48,6 +49,7 @@ public sealed class LevelsPageTests
     }
 }
 
+[Collection("Settings")]
 public sealed class HoldPageTests
 {
     [AvaloniaTheory]
@@ -69,6 +71,7 @@ public sealed class HoldPageTests
     }
 }
 
+[Collection("Settings")]
 public sealed class LookPageTests
 {
     [AvaloniaFact]
@@ -110,6 +113,7 @@ public sealed class LookPageTests
     }
 }
 
+[Collection("Settings")]
 public sealed class AboutPageTests
 {
     internal sealed class AutoStart : IAutoStart

@@ -41,6 +41,10 @@ public sealed class SettingsTestApp : Application
     }
 }
 
+/// <summary>The Settings tests share ConfirmDialog's answer, so they run one after another.</summary>
+[CollectionDefinition("Settings")]
+public sealed class SettingsCollection;
+
 /// <summary>The program's controller on a settings file of its own, with the meter hub on the real
 /// scanner (no mDNS, no serial ports) and the commands on a shell that records what it was asked.</summary>
 internal sealed class SettingsHarness : IDisposable

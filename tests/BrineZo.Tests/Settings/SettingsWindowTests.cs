@@ -9,6 +9,7 @@ using BrineZo.Core;
 
 namespace BrineZo.Tests.Settings;
 
+[Collection("Settings")]
 public sealed class SettingsWindowTests
 {
     /// <summary>The six pages as App.OpenSettings builds them, over a window of their own.</summary>

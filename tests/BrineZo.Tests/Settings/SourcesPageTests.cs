@@ -9,6 +9,7 @@ using BrineZo.Sources.Windows;
 
 namespace BrineZo.Tests.Settings;
 
+[Collection("Settings")]
 public sealed class SourcesPageTests
 {
     [AvaloniaTheory]
