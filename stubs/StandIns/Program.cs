@@ -8,6 +8,7 @@ public static class Program
     /// <summary>Each kind of stand-in, by the name its command line uses.</summary>
     private static readonly Dictionary<string, Func<int, string[], CancellationToken, Task>> Kinds = new()
     {
+        ["meter"] = Meter.MeterStandIn.RunAsync,
     };
 
     public static async Task<int> Main(string[] args)
