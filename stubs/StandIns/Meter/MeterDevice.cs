@@ -12,6 +12,9 @@ namespace StandIns.Meter;
 /// </summary>
 public sealed class MeterDevice
 {
+    /// <summary>The preset a tap recalls.</summary>
+    private const int TapPreset = 10;
+
     /// <summary>The cycle a tap runs when the meter holds no preset 10 (the program's own "win" text).</summary>
     private const string DefaultCycle = "PL=~&P1=1&P2=7";
 
@@ -116,8 +119,7 @@ public sealed class MeterDevice
             {
                 // A tap runs preset 10, the next-level cycle.
                 case "tap":
-                    var cycle = _presets.GetValueOrDefault(10)?["win"]?.GetValue<string>() ?? DefaultCycle;
-                    RecallLocked(NextInCycle(cycle, (int)_state["ps"]!));
+                    RecallLocked(TapPreset);
                     break;
                 case "hold":
                     RecallLocked(11);
@@ -158,12 +160,19 @@ public sealed class MeterDevice
     }
 
     /// <summary>
-    /// Shows a preset: its saved body applies and it powers the meter on. The pad moves the preset
-    /// number even where the slot is empty, so a touch shows on a meter that has no presets yet.
+    /// Shows a preset: its saved body applies and it powers the meter on; a preset holding a
+    /// <c>win</c> cycle shows the cycle's next preset instead. The pad moves the preset number even
+    /// where the slot is empty, so a touch shows on a meter that has no presets yet.
     /// </summary>
     private void RecallLocked(int id)
     {
-        if (_presets.TryGetValue(id, out var body))
+        _presets.TryGetValue(id, out var body);
+        if ((body is null ? id == TapPreset ? DefaultCycle : null : body["win"]?.GetValue<string>()) is { } cycle)
+        {
+            id = NextInCycle(cycle, (int)_state["ps"]!);
+            _presets.TryGetValue(id, out body);
+        }
+        if (body is not null)
             MergeLocked(body);
         else
             _state["on"] = true;
