@@ -18,7 +18,7 @@ public static class Program
             Console.Error.WriteLine($"usage: StandIns <{string.Join('|', Kinds.Keys)}> <port> [options]");
             return 2;
         }
-        using var stop = new CancellationTokenSource();
+        var stop = new CancellationTokenSource();
         Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop.Cancel(); };
         AppDomain.CurrentDomain.ProcessExit += (_, _) => stop.Cancel();
         await run(port, args[2..], stop.Token);

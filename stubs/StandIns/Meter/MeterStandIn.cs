@@ -31,6 +31,9 @@ public sealed class MeterStandIn : IAsyncDisposable
     public static async Task RunAsync(int port, string[] args, CancellationToken stop)
     {
         await using var meter = await StartAsync(MeterOptions.Parse(port, args), stop);
+        // The web host takes SIGTERM and Ctrl+C for itself, as a stop of the app.
+        using var ended = CancellationTokenSource.CreateLinkedTokenSource(stop, meter._web.Lifetime.ApplicationStopping);
+        stop = ended.Token;
         var device = meter.Device;
         device.Changed += m => Console.WriteLine($"{device.Options.Name}: ps {m["state"]!["ps"]}, on {m["state"]!["on"]}");
         Console.WriteLine($"{device.Options.Name} ({device.Options.Mac}, {device.Options.Leds} LEDs) on {device.Url}"
@@ -108,7 +111,9 @@ public sealed class MeterStandIn : IAsyncDisposable
                 return;
             }
             using var socket = await context.WebSockets.AcceptWebSocketAsync();
-            await PushAsync(socket, device, context.RequestAborted);
+            // Ended by the client going or by the meter stopping, which doesn't wait for clients.
+            using var ended = CancellationTokenSource.CreateLinkedTokenSource(context.RequestAborted, web.Lifetime.ApplicationStopping);
+            await PushAsync(socket, device, ended.Token);
         });
     }
 
