@@ -14,6 +14,7 @@ public static class Program
         ["graph"] = Graph.GraphStandIn.RunAsync,
         ["ics"] = Ics.IcsStandIn.RunAsync,
         ["report"] = Report.ReportStandIn.RunAsync,
+        ["meter"] = Meter.MeterStandIn.RunAsync,
     };
 
     public static async Task<int> Main(string[] args)
