@@ -92,8 +92,8 @@ public sealed partial class MeterCardViewModel : ObservableObject
         Badge = Words.ConnectionText(meter);
         BadgeKind = meter.Connection switch
         {
-            MeterConnection.Linked => BadgeKind.Ok,
-            MeterConnection.Problem => BadgeKind.Problem,
+            MeterConnection.Connected => BadgeKind.Ok,
+            MeterConnection.Offline => BadgeKind.Problem,
             _ => BadgeKind.Neutral,
         };
         Edition = meter.Edition switch
@@ -103,9 +103,8 @@ public sealed partial class MeterCardViewModel : ObservableObject
             _ => "BrineZo",
         };
         Link = Words.LinkText(meter);
-        // A meter showing nothing gets -1, which is outside the levels, so no level reads as the
-        // current one.
-        Shown = meter.Showing ?? (Status)(-1);
+        // A meter showing nothing gets Off, so the drawing shows it dark.
+        Shown = meter.Showing ?? Status.Off;
         // Words are taken from the labels passed in, which may be null; Labels below falls back to
         // the defaults.
         Showing = meter.Showing is { } shown ? Words.LevelChoice(shown, labels) : "Off";
@@ -115,7 +114,7 @@ public sealed partial class MeterCardViewModel : ObservableObject
         Look = look;
         // Anything but Linked, including Problem or neutral states, leaves the meter unconnected,
         // which also turns off Flash.
-        Connected = meter.Connection == MeterConnection.Linked;
+        Connected = meter.Connection == MeterConnection.Connected;
         OnUsb = meter.Link == LinkKind.Usb;
         // Wi-Fi only counts as ready on USB with a known address; otherwise the button offers
         // setup instead of a change.
