@@ -69,7 +69,7 @@ internal sealed class SettingsHarness : IDisposable
 
     public void Dispose()
     {
-        App.Views.ConfirmDialog.Answer = null;
+        BrineZo.App.Views.ConfirmDialog.Answer = null;
         Directory.Delete(Folder, true);
     }
 
