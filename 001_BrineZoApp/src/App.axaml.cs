@@ -367,7 +367,7 @@ public class App : Application, IShell
                         "http://localhost"),
                     sp.GetRequiredService<ISecretStore>(),
                     sp.GetRequiredService<ILogger<MsalMicrosoftAuth>>()),
-                new GraphClient(new HttpClient { Timeout = TimeSpan.FromSeconds(20) }),
+                new GraphClient(new HttpClient { Timeout = TimeSpan.FromSeconds(20) }, AppConfig.Graph),
                 controller.Calendar,
                 controller.Settings,
                 logger: sp.GetRequiredService<ILogger<Microsoft365Source>>());
@@ -413,7 +413,7 @@ public class App : Application, IShell
                 var http = new HttpClient { Timeout = TimeSpan.FromSeconds(20) };
                 sources.Add(new GoogleCalendarSource(
                     new GoogleOAuthClient(http, google),
-                    new GoogleCalendarClient(http),
+                    new GoogleCalendarClient(http, AppConfig.GoogleCalendarApi),
                     sp.GetRequiredService<ISecretStore>(),
                     controller.Calendar,
                     controller.Settings,

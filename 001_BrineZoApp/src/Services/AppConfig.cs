@@ -25,10 +25,12 @@ public static class AppConfig
     /// <summary>Google's Calendar API; null keeps Google's own address.</summary>
     public static Uri? GoogleCalendarApi => Address("BM_GOOGLE_CALENDAR_API");
 
-    /// <summary>The Google client; null (no client id) leaves the Google source out.</summary>
+    /// <summary>The Google client, with its sign-in and token addresses (null keeps Google's own);
+    /// null (no client id) leaves the Google source out.</summary>
     public static GoogleOptions? Google =>
         Environment.GetEnvironmentVariable("BM_GOOGLE_CLIENT_ID") is { Length: > 0 } id
-            ? new GoogleOptions(id, Environment.GetEnvironmentVariable("BM_GOOGLE_CLIENT_SECRET"))
+            ? new GoogleOptions(id, Environment.GetEnvironmentVariable("BM_GOOGLE_CLIENT_SECRET"),
+                Address("BM_GOOGLE_AUTH"), Address("BM_GOOGLE_TOKEN"))
             : null;
 
     /// <summary>An absolute address from the named setting, or null when it is unset or not one.</summary>
