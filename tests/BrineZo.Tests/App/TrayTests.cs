@@ -13,6 +13,8 @@ namespace BrineZo.Tests.App;
 
 public sealed class TrayTests
 {
+#if BRINEZO_STUBS
+    // The menu as it opens here: the Linux stand-in builds it from the tray's entries.
     [AvaloniaFact]
     public async Task TheMenuSaysWhatIsShownAndItsPicksReachTheProgram()
     {
@@ -51,6 +53,16 @@ public sealed class TrayTests
         Assert.DoesNotContain(items, i => i.IsChecked && i.ToggleType == MenuItemToggleType.Radio);
     }
 
+    private static List<MenuItem> Menu(TrayController tray)
+    {
+        var icon = (Win32TrayIcon)typeof(TrayController).GetField("_icon", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(tray)!;
+        return icon.BuildMenu().Items.OfType<MenuItem>().ToList();
+    }
+
+    private static void Click(List<MenuItem> items, string header) =>
+        items.Single(i => (string?)i.Header == header).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+#endif
+
     [Fact]
     public async Task TheGlyphLightsAsManyBarsAsTheLevelAndRedrawsOnlyWhenItChanges()
     {
@@ -70,16 +82,6 @@ public sealed class TrayTests
         Assert.True(lit[2] > lit[1] && lit[1] > lit[0], string.Join(",", lit));
         Assert.Equal(0, lit[3]);
     }
-
-    /// <summary>The menu as the tray shows it (the Linux stand-in builds it from the entries).</summary>
-    private static List<MenuItem> Menu(TrayController tray)
-    {
-        var icon = (Win32TrayIcon)typeof(TrayController).GetField("_icon", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(tray)!;
-        return icon.BuildMenu().Items.OfType<MenuItem>().ToList();
-    }
-
-    private static void Click(List<MenuItem> items, string header) =>
-        items.Single(i => (string?)i.Header == header).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
 
     /// <summary>Pixels in the look's colour, read back from the .ico: one 32-bit image of <paramref name="size"/>.</summary>
     private static int Lit(TrayLook look, int size)
