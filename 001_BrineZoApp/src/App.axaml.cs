@@ -36,7 +36,7 @@ namespace BrineZo.App;
 /// </summary>
 public class App : Application, IShell
 {
-    private const string RunKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
+    internal const string RunKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
 
     /// <summary>Where the report preview is written; leftovers are cleared at startup.</summary>
     private static string ReportPreviewFolder { get; } = Path.Combine(
@@ -113,7 +113,7 @@ public class App : Application, IShell
             // a thread-pool thread and opening a window from it throws — the same rule that keeps the
             // event handlers above this one on the Dispatcher.
             Program.Instance?.Listen(
-                onArgs: () => Avalonia.Threading.Dispatcher.UIThread.Post(() => OpenSettings()),
+                onShow: () => Avalonia.Threading.Dispatcher.UIThread.Post(() => OpenSettings()),
                 onQuit: () => Avalonia.Threading.Dispatcher.UIThread.Post(Quit));
 
             // Fire and forget is fine — both log their own failures, so an unexpected
@@ -397,7 +397,7 @@ public class App : Application, IShell
                 microsoft,
             };
             sources.Add(new SlackSource(
-                new SlackClient(new HttpClient { Timeout = TimeSpan.FromSeconds(20) }, ""),
+                new SlackClient(new HttpClient { Timeout = TimeSpan.FromSeconds(20) }, AppConfig.SlackClientId, AppConfig.SlackApi, AppConfig.SlackAuthorize),
                 sp.GetRequiredService<ISecretStore>(),
                 uri => AppLinks.Open(uri),
                 log: sp.GetRequiredService<ILogger<SlackSource>>()));
@@ -405,7 +405,7 @@ public class App : Application, IShell
                 AgentPaths.ForUser(),
                 Agents.AgentSettings.HelperPath,
                 IsInstalled,
-                logger: sp.GetRequiredService<ILogger<AgentSource>>()));
+                log: sp.GetRequiredService<ILogger<AgentSource>>()));
             // Only present when Google credentials are configured.
             if (AppConfig.Google is { } google)
             {
@@ -447,9 +447,9 @@ public class App : Application, IShell
                     _controller,
                     _commands,
                     new MeterSetup(_host!.Services.GetRequiredService<IMeterLocator>(), null),
-                    windowProvider: () => _settings),
+                    owner: () => _settings),
                 new SourcesPageViewModel(_controller, _sourceManager, () => _settings, RecipeTools.ForThisPc(), AssistantSetup.ForThisPc(_host!.Services.GetRequiredService<ILogger<AssistantSetup>>())),
-                new LevelsPageViewModel(_controller, windowProvider: () => _settings),
+                new LevelsPageViewModel(_controller, owner: () => _settings),
                 new HoldPageViewModel(_controller),
                 new LookPageViewModel(_controller,
                     pickColor: (title, current) => LookDialogs.PickColorAsync(_settings!, title, current),
@@ -511,7 +511,7 @@ public class App : Application, IShell
             // Off the UI thread.
             build: (request, ct) => Task.Run(() => builder.BuildAsync(request, ct), ct),
             services.GetRequiredService<IReportUploader>(),
-            pickPath: name => window is null ? Task.FromResult<string?>(null) : ReportProblemWindow.PickSavePathAsync(window, name),
+            pickSavePath: name => window is null ? Task.FromResult<string?>(null) : ReportProblemWindow.PickSavePathAsync(window, name),
             openFolder: AppLinks.OpenFolder,
             previewFolder: ReportPreviewFolder,
             crashFile: crashFile);
@@ -582,7 +582,7 @@ public class App : Application, IShell
             finish,
             showFlyout,
             connectMac,
-            nearby: new WlanNearbyNetworks());
+            networks: new WlanNearbyNetworks());
 
         window = new WizardWindow { DataContext = model };
         window.Closed += (_, _) =>

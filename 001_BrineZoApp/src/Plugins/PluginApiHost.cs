@@ -166,6 +166,9 @@ public sealed class PluginApiHost : IAsyncDisposable
         var body = new byte[length];
         var early = Math.Min(length, filled - end - 4);
         buffer.AsSpan(end + 4, early).CopyTo(body);
+        // curl, for one, holds a larger body back until it hears this (or a second passes).
+        if (early < length && headers.GetValueOrDefault("expect")?.Equals("100-continue", StringComparison.OrdinalIgnoreCase) == true)
+            await stream.WriteAsync("HTTP/1.1 100 Continue\r\n\r\n"u8.ToArray(), ct);
         await stream.ReadExactlyAsync(body.AsMemory(early), ct);
         var path = first[1].Split('?')[0];
         return (new Request(first[0], path, headers, body), null);
