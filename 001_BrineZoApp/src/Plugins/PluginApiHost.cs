@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Net;
 using System.Net.Sockets;
 using System.Net.WebSockets;
@@ -134,7 +135,7 @@ public sealed class PluginApiHost : IAsyncDisposable
 
     private sealed record Request(string Method, string Path, Dictionary<string, string> Headers, byte[] Body);
 
-    /// <summary>The request line, the headers and a Content-Length body; no chunked bodies.</summary>
+    /// <summary>The request line, the headers and a body of Content-Length bytes or chunked.</summary>
     private static async Task<(Request?, Outcome?)> ReadAsync(NetworkStream stream, CancellationToken ct)
     {
         var buffer = new byte[MaxHeadBytes];
@@ -156,22 +157,63 @@ public sealed class PluginApiHost : IAsyncDisposable
             var colon = line.IndexOf(':');
             if (colon > 0) headers[line[..colon].Trim()] = line[(colon + 1)..].Trim();
         }
-        if (headers.ContainsKey("transfer-encoding"))
-            return (null, Outcome.Error(411, "length_required", "Send the body with a Content-Length."));
+        var chunked = headers.GetValueOrDefault("transfer-encoding")?.Equals("chunked", StringComparison.OrdinalIgnoreCase) == true;
+        if (headers.ContainsKey("transfer-encoding") && !chunked)
+            return (null, Outcome.Error(400, "bad_request", "Send the body with a Content-Length or chunked."));
         var length = 0;
         if (headers.TryGetValue("content-length", out var text) && (!int.TryParse(text, out length) || length < 0))
             return (null, Outcome.Error(400, "bad_request", "Content-Length isn't a number."));
         if (length > MaxBodyBytes) return (null, Outcome.Error(413, "too_large", "The body is over 64 KB."));
 
-        var body = new byte[length];
-        var early = Math.Min(length, filled - end - 4);
-        buffer.AsSpan(end + 4, early).CopyTo(body);
+        var raw = new MemoryStream();
+        raw.Write(buffer, end + 4, filled - end - 4);
         // curl, for one, holds a larger body back until it hears this (or a second passes).
-        if (early < length && headers.GetValueOrDefault("expect")?.Equals("100-continue", StringComparison.OrdinalIgnoreCase) == true)
+        if ((chunked || raw.Length < length) && headers.GetValueOrDefault("expect")?.Equals("100-continue", StringComparison.OrdinalIgnoreCase) == true)
             await stream.WriteAsync("HTTP/1.1 100 Continue\r\n\r\n"u8.ToArray(), ct);
-        await stream.ReadExactlyAsync(body.AsMemory(early), ct);
+        byte[]? body = null;
+        while (true)
+        {
+            if (!chunked && raw.Length >= length) { body = raw.ToArray()[..length]; break; }
+            if (chunked && Dechunk(raw.GetBuffer().AsSpan(0, (int)raw.Length), out body)) break;
+            if (chunked && body is not null) return (null, Outcome.Error(400, "bad_request", "The chunked body is malformed."));
+            if (raw.Length > MaxBodyBytes + MaxHeadBytes) return (null, Outcome.Error(413, "too_large", "The body is over 64 KB."));
+            var read = await stream.ReadAsync(buffer, ct);
+            if (read == 0) throw new IOException("The client closed the connection.");
+            raw.Write(buffer, 0, read);
+        }
+        if (body!.Length > MaxBodyBytes) return (null, Outcome.Error(413, "too_large", "The body is over 64 KB."));
         var path = first[1].Split('?')[0];
         return (new Request(first[0], path, headers, body), null);
+    }
+
+    /// <summary>A chunked body once all of it is there: true with the body; false with a null body
+    /// while more is to come, or an empty one when it is malformed.</summary>
+    private static bool Dechunk(ReadOnlySpan<byte> data, out byte[]? body)
+    {
+        var output = new MemoryStream();
+        body = null;
+        for (var at = 0; ;)
+        {
+            var line = data[at..].IndexOf("\r\n"u8);
+            if (line < 0) return false;
+            if (!int.TryParse(Encoding.Latin1.GetString(data.Slice(at, line)).Split(';')[0].Trim(), NumberStyles.AllowHexSpecifier, null, out var size)
+                || size is < 0 or > MaxBodyBytes)
+            {
+                body = [];
+                return false;
+            }
+            at += line + 2;
+            if (size == 0)
+            {
+                // Trailers, if any, end at an empty line.
+                if (!data[at..].StartsWith("\r\n"u8) && data[at..].IndexOf("\r\n\r\n"u8) < 0) return false;
+                body = output.ToArray();
+                return true;
+            }
+            if (data.Length < at + size + 2) return false;
+            output.Write(data.Slice(at, size));
+            at += size + 2;
+        }
     }
 
     private async Task<Outcome> RouteAsync(Request request, IPEndPoint peer)

@@ -20,7 +20,7 @@ public sealed class PluginSocket(PluginEntry plugin, WebSocket socket)
         new BoundedChannelOptions(Backlog) { FullMode = BoundedChannelFullMode.DropOldest, SingleReader = true });
     private readonly CancellationTokenSource _closed = new();
     private string? _status;
-    private string _closeReason = "";
+    private string? _closeReason;
 
     public string PluginId => Plugin.Id;
 
@@ -35,16 +35,19 @@ public sealed class PluginSocket(PluginEntry plugin, WebSocket socket)
 
     public void Send(JsonObject message) => _queue.Writer.TryWrite(message.ToJsonString());
 
-    /// <summary>Ends the connection, telling the plugin why.</summary>
+    /// <summary>Ends the connection, telling the plugin why once what is queued has gone. A plugin
+    /// that doesn't answer the close within <see cref="CloseGrace"/> is cut off.</summary>
     public void Close(string reason)
     {
-        _closeReason = reason;
+        Interlocked.CompareExchange(ref _closeReason, reason, null);   // the first reason stands
         _queue.Writer.TryComplete();
-        _closed.Cancel();
+        _closed.CancelAfter(CloseGrace);
     }
 
+    private static readonly TimeSpan CloseGrace = TimeSpan.FromSeconds(2);
+
     /// <summary>Sends until closed, and reads until the plugin closes (its messages are not used).
-    /// Returns when either side ends.</summary>
+    /// Returns when both sides have said goodbye.</summary>
     internal async Task RunAsync(CancellationToken stop)
     {
         using var both = CancellationTokenSource.CreateLinkedTokenSource(stop, _closed.Token);
@@ -52,18 +55,11 @@ public sealed class PluginSocket(PluginEntry plugin, WebSocket socket)
         var buffer = new byte[1024];
         try
         {
-            while (socket.State == WebSocketState.Open)
-                if ((await socket.ReceiveAsync(buffer, both.Token)).MessageType == WebSocketMessageType.Close) break;
+            while ((await socket.ReceiveAsync(buffer, both.Token)).MessageType != WebSocketMessageType.Close) { }
         }
         catch (Exception ex) when (ex is OperationCanceledException or WebSocketException or IOException) { }
         Close("");
-        try { await sending; } catch (Exception ex) when (ex is OperationCanceledException or WebSocketException or IOException) { }
-        try
-        {
-            using var grace = new CancellationTokenSource(TimeSpan.FromSeconds(1));
-            if (socket.State is WebSocketState.Open or WebSocketState.CloseReceived)
-                await socket.CloseAsync(WebSocketCloseStatus.NormalClosure, _closeReason, grace.Token);
-        }
+        try { await sending; }
         catch (Exception ex) when (ex is OperationCanceledException or WebSocketException or IOException) { }
     }
 
@@ -75,5 +71,9 @@ public sealed class PluginSocket(PluginEntry plugin, WebSocket socket)
             if (text is not null)
                 await socket.SendAsync(Encoding.UTF8.GetBytes(text), WebSocketMessageType.Text, true, ct);
         }
+        // The close goes out from here, after what was queued; cancelling the receive instead
+        // would drop the connection without the close handshake.
+        if (socket.State is WebSocketState.Open or WebSocketState.CloseReceived)
+            await socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, _closeReason ?? "", ct);
     }
 }
