@@ -224,7 +224,7 @@ public class App : Application, IShell
         }
     }
 
-    /// <summary>Re-point the agent hooks at this bm-hook copy, once at startup. Hooks whose
+    /// <summary>Re-point the agent hooks at this copy's bm-agent.exe, once at startup. Hooks whose
     /// agent is gone are marked disconnected in the settings.</summary>
     private async Task RepairAgentHooksAsync()
     {
