@@ -1,15 +1,24 @@
 namespace BrineZo.App.Plugins;
 
-/// <summary>The plugin API's listener as the settings and the tray menu show it.</summary>
+/// <summary>Whether the plugin API's listener holds its port.</summary>
+public enum PluginApiStatus
+{
+    Off,
+    Listening,
+    PortInUse,
+    Failed,
+}
+
+/// <summary>The plugin API's listener as the settings and the menu show it.</summary>
 public sealed record PluginApiState(PluginApiStatus Status, int Port)
 {
-    public static readonly PluginApiState Off = new(PluginApiStatus.Off, 0);
+    public static PluginApiState Off { get; } = new(PluginApiStatus.Off, 0);
 
-    /// <summary>What stops programs from connecting, in words; null while listening or off.</summary>
+    /// <summary>What the settings page says is wrong, or null when nothing is.</summary>
     public string? Problem => Status switch
     {
-        PluginApiStatus.PortInUse => $"Port {Port} is in use by another program.",
-        PluginApiStatus.Failed => "BrineZo couldn't start listening for programs.",
+        PluginApiStatus.PortInUse => $"Port {Port} is taken by another program: choose another port.",
+        PluginApiStatus.Failed => $"BrineZo couldn't listen on port {Port}.",
         _ => null,
     };
 }
