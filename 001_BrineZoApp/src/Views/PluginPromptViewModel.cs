@@ -39,14 +39,14 @@ public sealed partial class PluginPromptViewModel : ObservableObject
 
         var category = PluginCategories.Of(prompt.Id);
         Category = PluginCategories.PromptLabel(prompt.Id);
-        // Host ids get no note; every other category warns that the id alone put it there.
-        CategoryNote = category == PluginCategory.Host ? null
+        // Program ids get no note; every other category warns that the id alone put it there.
+        CategoryNote = category == PluginCategory.Programs ? null
             : "Listed under " + PluginCategories.Title(category) + " because of its id, which any program can use: check the program and publisher above.";
         // Only Assistant and Recipes have an expected program to differ from, so other categories
         // give no warning even when flagged.
         ProgramWarning = !prompt.UnexpectedProgram ? null : category switch
         {
-            PluginCategory.Assistant => "BrineZo's assistant tools run as bm-mcp.exe from BrineZo's folder or in Python, but another program is asking. Allow it only if you know why.",
+            PluginCategory.Assistants => "BrineZo's assistant tools run as bm-mcp.exe from BrineZo's folder or in Python, but another program is asking. Allow it only if you know why.",
             PluginCategory.Recipes => "BrineZo's recipes run in the Python installed on this PC, but another program is asking. Allow it only if you know why.",
             _ => null,
         };
@@ -107,12 +107,12 @@ public sealed partial class PluginPromptViewModel : ObservableObject
     /// <summary>How long after the window opens the Allow button is armed.</summary>
     public static TimeSpan AllowDelay { get; } = TimeSpan.FromSeconds(1);
 
-    /// <summary>"3 · Low load" for a level, the label alone for no reading, "no level until you pick one" for
+    /// <summary>"3 · Low load" for a level, the label alone for the flash, "no level until you pick one" for
     /// null; with the user's labels, so a renamed level reads the same everywhere.</summary>
     public static string SuggestText(Status? level, LevelLabels? labels = null) => level switch
     {
         null => "no level until you pick one",
-        Status.NoReading => (labels ?? LevelLabels.Default).Name(Status.NoReading),
+        Status.Camera => (labels ?? LevelLabels.Default).Name(Status.Camera),
         { } value => $"{(int)value} · {(labels ?? LevelLabels.Default).Name(value)}",
     };
 
