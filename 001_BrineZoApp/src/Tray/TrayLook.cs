@@ -15,15 +15,16 @@ public sealed record TrayLook(Status Shown, Rgb Color, bool Muted)
 
     public static TrayLook From(AppSnapshot s)
     {
-        var look = s.ShownLook;
         var shown = s.Why.Shown;
-        var color = shown switch
-        {
-            Status.Off => Grey,
-            Status.Camera => Rgb.Hex(look.FlashColors[0]),
-            // Level n lights n stars; the colour of the top one lit names the level (Free: the first).
-            _ => Rgb.Hex(look.StarColors[Math.Clamp((int)shown - 1, 0, look.StarColors.Count - 1)]),
-        };
-        return new TrayLook(shown, color, !s.HasMeter || s.Why.Mode == EngineMode.Paused);
+        return new TrayLook(shown, ColorOf(s.ShownLook, shown), !s.HasMeter || s.Why.Mode == EngineMode.Paused);
     }
+
+    /// <summary>The colour a level shows in a look; the flyout's chips use it too.</summary>
+    public static Rgb ColorOf(Core.Settings.LookSection look, Status shown) => shown switch
+    {
+        Status.Off => Grey,
+        Status.Camera => Rgb.Hex(look.FlashColors[0]),
+        // Level n lights n stars; the colour of the top one lit names the level (Free: the first).
+        _ => Rgb.Hex(look.StarColors[Math.Clamp((int)shown - 1, 0, look.StarColors.Count - 1)]),
+    };
 }

@@ -43,8 +43,14 @@ public partial class FlyoutWindow : Window
         Deactivated += (_, _) => HideFlyout();
         KeyDown += (_, e) => { if (e.Key == Avalonia.Input.Key.Escape) HideFlyout(); };
 
-        // The shell owns the window; this window is hidden, not closed, on dismissal.
-        Closing += (_, e) => { e.Cancel = true; HideFlyout(); };
+        // The shell owns the window; this window is hidden, not closed, on dismissal. An application
+        // or OS shutdown closes it.
+        Closing += (_, e) =>
+        {
+            if (e.CloseReason is WindowCloseReason.ApplicationShutdown or WindowCloseReason.OSShutdown) return;
+            e.Cancel = true;
+            HideFlyout();
+        };
     }
 
     /// <summary>
