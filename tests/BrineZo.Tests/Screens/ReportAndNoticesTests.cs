@@ -45,6 +45,8 @@ public sealed class ReportAndNoticesTests
         window.FindControl<TextBox>("EmailBox")!.Text = "not an address";
         Assert.False(model.SendCommand.CanExecute(null));
         window.FindControl<TextBox>("EmailBox")!.Text = "me@example.com";
+        // Save and Send use exactly the files previewed for what was typed.
+        await model.PreviewCommand.ExecuteAsync(null);
         await model.SaveCommand.ExecuteAsync(null);
         Assert.StartsWith("Saved.", model.Status);
         await model.SendCommand.ExecuteAsync(null);
