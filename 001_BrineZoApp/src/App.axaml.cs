@@ -647,7 +647,9 @@ public class App : Application, IShell
                 _settings.Close();
             }
             _wizard?.Close();
-            _host?.Dispose();
+            // Off the UI thread: Dispose waits for the services' async disposal (the meter hub's
+            // links), whose continuations would queue behind this very thread.
+            await Task.Run(() => _host?.Dispose());
         }
         catch (Exception ex)
         {
