@@ -110,10 +110,12 @@ public partial class FlyoutWindow : Window
         var bounds = screen.Bounds;
         var work = screen.WorkingArea;
         // Real pixels including the transparent shadow margins, for positioning against work area.
-        int w = (int)Math.Ceiling(Bounds.Width * scale);
-        // Bounds is logical, so a 448-wide window at 125% spans 560 physical pixels, the unit
+        // The measured size, known as soon as Show has laid the window out; Bounds follows the
+        // platform's resize, which on X11 comes after this first placement.
+        int w = (int)Math.Ceiling(DesiredSize.Width * scale);
+        // The size is logical, so a 448-wide window at 125% spans 560 physical pixels, the unit
         // WorkingArea and Position use.
-        int h = (int)Math.Ceiling(Bounds.Height * scale);
+        int h = (int)Math.Ceiling(DesiredSize.Height * scale);
         // Gap between the visible card and the work area, less the window's transparent shadow margin.
         int gap = (int)Math.Round((EdgeGap - ShadowMargin) * scale);
 
