@@ -29,14 +29,14 @@ public sealed class Win32TrayIcon : IDisposable
         };
         _window.PointerReleased += OnPointerReleased;
         _window.ScalingChanged += (_, _) => DisplayChanged?.Invoke();
-        _window.Show();
         // Bottom right, where a notification area would be.
-        if (_window.Screens.Primary is { } screen)
+        _window.Opened += (_, _) =>
         {
-            var area = screen.WorkingArea;
+            if ((_window.Screens.Primary ?? _window.Screens.All.FirstOrDefault()) is not { } screen) return;
             var side = (int)(48 * screen.Scaling);
-            _window.Position = new PixelPoint(area.Right - side, area.Bottom - side);
-        }
+            _window.Position = new PixelPoint(screen.WorkingArea.Right - side, screen.WorkingArea.Bottom - side);
+        };
+        _window.Show();
     }
 
     public event Action? Selected;

@@ -21,7 +21,7 @@ public sealed class CrashReporter
 
     /// <summary>%LOCALAPPDATA%\BrineZo\crashes.</summary>
     public static string DefaultFolder { get; } = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BrineZo", "crashes");
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify), "BrineZo", "crashes");
 
     public CrashReporter(string folder, TimeProvider? time = null)
     {

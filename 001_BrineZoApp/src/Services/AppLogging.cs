@@ -14,7 +14,7 @@ public static partial class AppLogging
 
     /// <summary>%LOCALAPPDATA%\BrineZo\logs.</summary>
     public static string Folder { get; } = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BrineZo", "logs");
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify), "BrineZo", "logs");
 
     /// <summary>Points Serilog's static logger, which the host's AddSerilog uses, at the daily file.</summary>
     public static void Configure(string? folder = null)
