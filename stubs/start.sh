@@ -99,7 +99,8 @@ export PATH="$repo/stubs:$PATH" SSL_CERT_FILE="$dir/cert/trust.pem"
 export BM_REGISTRY_FILE="$dir/registry.json" BM_WLAN_FILE="$dir/wlan.json" BM_SERIAL_DIR="$dir/serial"
 export BM_SLACK_CLIENT_ID=standin-slack BM_SLACK_API=http://127.0.0.1:8091/api/ \
     BM_SLACK_AUTHORIZE=http://127.0.0.1:8091/oauth/v2/authorize
-export BM_GOOGLE_CLIENT_ID=standin-google BM_GOOGLE_CALENDAR_API=http://127.0.0.1:8092/
+export BM_GOOGLE_CLIENT_ID=standin-google BM_GOOGLE_CALENDAR_API=http://127.0.0.1:8092/ \
+    BM_GOOGLE_AUTH=http://127.0.0.1:8092/ BM_GOOGLE_TOKEN=http://127.0.0.1:8092/
 export BM_GRAPH=http://127.0.0.1:8093/v1.0/ BM_REPORT_SERVICE=https://127.0.0.1:8095/v1/reports
 
 xvfb=""
