@@ -124,11 +124,12 @@ public class App : Application, IShell
         base.OnFrameworkInitializationCompleted();
     }
 
-    /// <summary>Check 30 seconds after launch, then every ten minutes for as long as the app runs.</summary>
+    /// <summary>Check 30 seconds after launch, then ask every ten minutes for as long as the app runs;
+    /// the Updater checks at most once per <see cref="Updater.Interval"/> (6 hours).</summary>
     private async Task CheckUpdatesAsync()
     {
-        // The first check waits 30 seconds so it does not compete with startup. After that there
-        // is one check every ten minutes.
+        // The first check waits 30 seconds so it does not compete with startup. After that the
+        // loop asks every ten minutes, and a real check happens once Updater.Interval has passed.
         await Task.Delay(TimeSpan.FromSeconds(30));
         // This reads the same flag that Quit and RestartToUpdateAsync set. It is only checked
         // between ticks, so a loop already in its ten-minute delay sleeps that delay out before it
