@@ -92,6 +92,13 @@ ln -sf "$standins/StandIns" "$dir/bin/ms-teams"
     {"ssid": "BrineZo-Office", "signal": 82, "secured": true, "connected": true, "mhz": [2437, 5180]},
     {"ssid": "Guest", "signal": 45, "secured": false, "connected": false, "mhz": [2412]}]}]}
 EOF
+# The registry as a new Windows has it: the camera and microphone allowed in the privacy settings,
+# so their consent store can be read (an app using one is added as the README says).
+store='HKEY_CURRENT_USER\\Software\\Microsoft\\Windows\\CurrentVersion\\CapabilityAccessManager\\ConsentStore'
+[ -e "$dir/registry.json" ] || cat >"$dir/registry.json" <<EOF
+{"$store\\\\webcam": {"Value": "Allow"},
+ "$store\\\\microphone": {"Value": "Allow"}}
+EOF
 
 export HOME="$dir/home" XDG_CONFIG_HOME="$dir/config" XDG_DATA_HOME="$dir/data" \
     XDG_CACHE_HOME="$dir/cache" XDG_STATE_HOME="$dir/state"
@@ -108,7 +115,7 @@ trap stop_xvfb EXIT
 if [ -z "${DISPLAY:-}" ]; then
     n=99
     while [ -e "/tmp/.X11-unix/X$n" ] || [ -e "/tmp/.X$n-lock" ]; do n=$((n + 1)); done
-    Xvfb ":$n" -screen 0 1280x800x24 -nolisten tcp >"$dir/xvfb.log" 2>&1 &
+    Xvfb ":$n" -screen 0 1920x1080x24 -nolisten tcp >"$dir/xvfb.log" 2>&1 &
     xvfb=$!
     for _ in $(seq 50); do [ -e "/tmp/.X11-unix/X$n" ] && break; sleep 0.1; done
     export DISPLAY=":$n"
