@@ -648,7 +648,8 @@ public class App : Application, IShell
                 _settings.Close();
             }
             _wizard?.Close();
-            _host?.Dispose();
+            // Awaited: Dispose would block this UI thread on services whose disposal resumes on it.
+            if (_host is IAsyncDisposable host) await host.DisposeAsync();
         }
         catch (Exception ex)
         {

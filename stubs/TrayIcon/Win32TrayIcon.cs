@@ -29,12 +29,13 @@ public sealed class Win32TrayIcon : IDisposable
         };
         _window.PointerReleased += OnPointerReleased;
         _window.ScalingChanged += (_, _) => DisplayChanged?.Invoke();
-        // Bottom right, where a notification area would be.
+        // Top right, where GNOME keeps its status icons: X without a desktop reserves no taskbar,
+        // so the flyout, placed as over a bottom taskbar, would cover an icon at the bottom.
         _window.Opened += (_, _) =>
         {
             if ((_window.Screens.Primary ?? _window.Screens.All.FirstOrDefault()) is not { } screen) return;
             var side = (int)(48 * screen.Scaling);
-            _window.Position = new PixelPoint(screen.WorkingArea.Right - side, screen.WorkingArea.Bottom - side);
+            _window.Position = new PixelPoint(screen.WorkingArea.Right - side, screen.WorkingArea.Y + side - (int)(40 * screen.Scaling));
         };
         _window.Show();
     }
