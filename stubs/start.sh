@@ -54,8 +54,12 @@ if [ "${1:-}" = "--inside" ]; then
     program=$!
     echo "$program" >"$dir/brinezo.pid"
     echo "start.sh: BrineZo runs as process $program (DIR/brinezo.pid); logs in $XDG_DATA_HOME/BrineZo/logs"
+    # Ctrl+C (the program and stand-ins, started in the background, ignore it) or a TERM to this
+    # script ends the program as a shutdown does: SIGTERM, meters off, then the stand-ins stop.
+    trap 'kill -TERM "$program" 2>/dev/null' INT TERM
     rc=0
     wait "$program" || rc=$?
+    while kill -0 "$program" 2>/dev/null; do rc=0; wait "$program" || rc=$?; done
     echo "start.sh: BrineZo ended with exit code $rc; stopping the stand-ins"
     exit "$rc"
 fi
@@ -116,7 +120,8 @@ trap stop_xvfb EXIT
 if [ -z "${DISPLAY:-}" ]; then
     n=99
     while [ -e "/tmp/.X11-unix/X$n" ] || [ -e "/tmp/.X$n-lock" ]; do n=$((n + 1)); done
-    Xvfb ":$n" -screen 0 1920x1080x24 -nolisten tcp >"$dir/xvfb.log" 2>&1 &
+    # A session of its own: Xvfb takes Ctrl+C for itself, and the program must outlive it.
+    setsid Xvfb ":$n" -screen 0 1920x1080x24 -nolisten tcp >"$dir/xvfb.log" 2>&1 &
     xvfb=$!
     for _ in $(seq 50); do [ -e "/tmp/.X11-unix/X$n" ] && break; sleep 0.1; done
     export DISPLAY=":$n"
