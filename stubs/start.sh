@@ -54,8 +54,12 @@ if [ "${1:-}" = "--inside" ]; then
     program=$!
     echo "$program" >"$dir/brinezo.pid"
     echo "start.sh: BrineZo runs as process $program (DIR/brinezo.pid); logs in $XDG_DATA_HOME/BrineZo/logs"
+    # Ctrl+C (the program and stand-ins, started in the background, ignore it) or a TERM to this
+    # script ends the program as a shutdown does: SIGTERM, meters off, then the stand-ins stop.
+    trap 'kill -TERM "$program" 2>/dev/null' INT TERM
     rc=0
     wait "$program" || rc=$?
+    while kill -0 "$program" 2>/dev/null; do rc=0; wait "$program" || rc=$?; done
     echo "start.sh: BrineZo ended with exit code $rc; stopping the stand-ins"
     exit "$rc"
 fi
@@ -92,6 +96,13 @@ ln -sf "$standins/StandIns" "$dir/bin/ms-teams"
     {"ssid": "BrineZo-Office", "signal": 82, "secured": true, "connected": true, "mhz": [2437, 5180]},
     {"ssid": "Guest", "signal": 45, "secured": false, "connected": false, "mhz": [2412]}]}]}
 EOF
+# The registry as a new Windows has it: the camera and microphone allowed in the privacy settings,
+# so their consent store can be read (an app using one is added as the README says).
+store='HKEY_CURRENT_USER\\Software\\Microsoft\\Windows\\CurrentVersion\\CapabilityAccessManager\\ConsentStore'
+[ -e "$dir/registry.json" ] || cat >"$dir/registry.json" <<EOF
+{"$store\\\\webcam": {"Value": "Allow"},
+ "$store\\\\microphone": {"Value": "Allow"}}
+EOF
 
 export HOME="$dir/home" XDG_CONFIG_HOME="$dir/config" XDG_DATA_HOME="$dir/data" \
     XDG_CACHE_HOME="$dir/cache" XDG_STATE_HOME="$dir/state"
@@ -99,7 +110,8 @@ export PATH="$repo/stubs:$PATH" SSL_CERT_FILE="$dir/cert/trust.pem"
 export BM_REGISTRY_FILE="$dir/registry.json" BM_WLAN_FILE="$dir/wlan.json" BM_SERIAL_DIR="$dir/serial"
 export BM_SLACK_CLIENT_ID=standin-slack BM_SLACK_API=http://127.0.0.1:8091/api/ \
     BM_SLACK_AUTHORIZE=http://127.0.0.1:8091/oauth/v2/authorize
-export BM_GOOGLE_CLIENT_ID=standin-google BM_GOOGLE_CALENDAR_API=http://127.0.0.1:8092/
+export BM_GOOGLE_CLIENT_ID=standin-google BM_GOOGLE_CALENDAR_API=http://127.0.0.1:8092/ \
+    BM_GOOGLE_AUTH=http://127.0.0.1:8092/ BM_GOOGLE_TOKEN=http://127.0.0.1:8092/
 export BM_GRAPH=http://127.0.0.1:8093/v1.0/ BM_REPORT_SERVICE=https://127.0.0.1:8095/v1/reports
 
 xvfb=""
@@ -108,7 +120,8 @@ trap stop_xvfb EXIT
 if [ -z "${DISPLAY:-}" ]; then
     n=99
     while [ -e "/tmp/.X11-unix/X$n" ] || [ -e "/tmp/.X$n-lock" ]; do n=$((n + 1)); done
-    Xvfb ":$n" -screen 0 1280x800x24 -nolisten tcp >"$dir/xvfb.log" 2>&1 &
+    # A session of its own: Xvfb takes Ctrl+C for itself, and the program must outlive it.
+    setsid Xvfb ":$n" -screen 0 1920x1080x24 -nolisten tcp >"$dir/xvfb.log" 2>&1 &
     xvfb=$!
     for _ in $(seq 50); do [ -e "/tmp/.X11-unix/X$n" ] && break; sleep 0.1; done
     export DISPLAY=":$n"

@@ -29,14 +29,15 @@ public sealed class Win32TrayIcon : IDisposable
         };
         _window.PointerReleased += OnPointerReleased;
         _window.ScalingChanged += (_, _) => DisplayChanged?.Invoke();
-        _window.Show();
-        // Bottom right, where a notification area would be.
-        if (_window.Screens.Primary is { } screen)
+        // Top right, where GNOME keeps its status icons: X without a desktop reserves no taskbar,
+        // so the flyout, placed as over a bottom taskbar, would cover an icon at the bottom.
+        _window.Opened += (_, _) =>
         {
-            var area = screen.WorkingArea;
+            if ((_window.Screens.Primary ?? _window.Screens.All.FirstOrDefault()) is not { } screen) return;
             var side = (int)(48 * screen.Scaling);
-            _window.Position = new PixelPoint(area.Right - side, area.Bottom - side);
-        }
+            _window.Position = new PixelPoint(screen.WorkingArea.Right - side, screen.WorkingArea.Y + side - (int)(40 * screen.Scaling));
+        };
+        _window.Show();
     }
 
     public event Action? Selected;
