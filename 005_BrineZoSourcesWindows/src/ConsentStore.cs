@@ -8,8 +8,9 @@ public sealed record UsageRecord(string Id, bool Packaged, long Start, long Stop
     /// </summary>
     public bool InUse => Start > 0 && Stop == 0;
 
-    /// <summary>Absolute exe path; null for packaged apps, which have no exe path.</summary>
-    public string? ExePath => Packaged ? null : Id.Replace('#', '\\');
+    /// <summary>Absolute exe path; null for packaged apps, which have no exe path. '#' becomes this
+    /// system's separator ('\' on Windows), so that Path finds the exe's name here too.</summary>
+    public string? ExePath => Packaged ? null : Id.Replace('#', Path.DirectorySeparatorChar);
 }
 
 public sealed record UsageSnapshot(bool Readable, bool Allowed, IReadOnlyList<UsageRecord> Records)

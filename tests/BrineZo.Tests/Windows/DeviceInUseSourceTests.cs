@@ -73,6 +73,20 @@ public sealed class DeviceInUseSourceTests : StandInTest
         Assert.Equal(5, source.SeenApps.Count);
     }
 
+    [Fact]
+    public async Task Unpackaged_app_counts_while_a_process_of_its_exe_name_runs()
+    {
+        // This test's own process stands for the app; its record names it by a Windows path.
+        var self = System.Diagnostics.Process.GetCurrentProcess().ProcessName;
+        var mic = ConsentStore + "microphone";
+        WriteRegistry(new() { [mic] = new() { ["Value"] = "Allow" }, [mic + $@"\NonPackaged\C:#Apps#{self}.exe"] = Used(Opened, 0) });
+        await using var source = new DeviceInUseSource(SourceKind.Microphone, new RegistryUsageStore("microphone", _time), time: _time);
+
+        await source.StartAsync();
+
+        Assert.Equal("In use by " + self, source.State.Detail);
+    }
+
     [Theory]
     [InlineData("""{"HKEY_CURRENT_USER\\Software": {}}""")]   // no consent store for the device
     [InlineData("""{"HKEY_CURRENT_USER\\Software": """)]      // the hive can't be read
