@@ -40,8 +40,9 @@ if [ "${1:-}" = "--inside" ]; then
         exit 1
     }
     tls=(--cert "$dir/cert/cert.pem" --key "$dir/cert/key.pem")
-    run meter-desk 8081 "$standins/StandIns" meter 8081
-    run meter-doorway 8082 "$standins/StandIns" meter 8082 --edition 42 --com COM3 --no-wifi --ssid BrineZo-Office
+    run meter-desk 8081 "$standins/StandIns" meter 8081 --presets "$dir/standins/meter-desk.presets.json"
+    run meter-doorway 8082 "$standins/StandIns" meter 8082 --edition 42 --com COM3 --no-wifi --ssid BrineZo-Office \
+        --presets "$dir/standins/meter-doorway.presets.json"
     # The Teams source only connects while a process named ms-teams runs.
     run teams 8124 "$dir/bin/ms-teams" teams 8124
     run slack 8091 "$standins/StandIns" slack 8091 --client-id "$BM_SLACK_CLIENT_ID"

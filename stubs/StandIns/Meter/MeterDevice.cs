@@ -37,6 +37,10 @@ public sealed class MeterDevice
                 ["col"] = new JsonArray(new JsonArray(255, 160, 0), new JsonArray(0, 0, 0), new JsonArray(0, 0, 0)),
             }),
         };
+        // The presets a former start saved, as the firmware keeps them over a power cycle.
+        if (options.PresetsFile is { } file && File.Exists(file))
+            foreach (var (key, body) in JsonNode.Parse(File.ReadAllText(file))!.AsObject())
+                _presets[int.Parse(key)] = (JsonObject)body!.DeepClone();
     }
 
     public MeterOptions Options { get; }
@@ -82,7 +86,7 @@ public sealed class MeterDevice
 
     /// <summary>
     /// Takes one <c>/json/state</c> command. <c>psave</c> stores the body it came with under that id
-    /// and changes nothing showing. Otherwise <c>ps</c> recalls a saved preset (an empty slot is
+    /// (in the presets file too, when it has one) and changes nothing showing. Otherwise <c>ps</c> recalls a saved preset (an empty slot is
     /// ignored), then <c>on</c>, <c>bri</c>, <c>transition</c>, <c>nl</c> and <c>seg</c> apply over
     /// it; segments set without a preset leave no preset showing (<c>ps</c> -1).
     /// </summary>
@@ -96,6 +100,10 @@ public sealed class MeterDevice
                 foreach (var key in new[] { "psave", "o", "v" })
                     body.Remove(key);
                 _presets[id] = body;
+                Console.WriteLine($"{Options.Name}: preset {id} saved");
+                if (Options.PresetsFile is { } file)
+                    File.WriteAllText(file, new JsonObject(_presets.OrderBy(p => p.Key)
+                        .Select(p => KeyValuePair.Create(p.Key.ToString(), (JsonNode?)p.Value.DeepClone()))).ToJsonString());
                 return;
             }
             if (command["ps"] is JsonValue ps && ps.TryGetValue(out int preset) && _presets.ContainsKey(preset))

@@ -11,15 +11,17 @@ namespace StandIns.Meter;
 /// <param name="Password">That network's password; null takes any.</param>
 /// <param name="OnWifi">Whether it starts on Wi-Fi; otherwise its Wi-Fi side comes up when Improv provisions it.</param>
 /// <param name="Announce">Whether it announces itself over mDNS while on Wi-Fi.</param>
+/// <param name="PresetsFile">Where it keeps its saved presets, as the firmware keeps presets.json, so a later
+/// start has them; null keeps them in memory only.</param>
 public sealed record MeterOptions(int Port, string Name, string Mac, int Leds = 21, string? Com = null,
-    string? Ssid = null, string? Password = null, bool OnWifi = true, bool Announce = true)
+    string? Ssid = null, string? Password = null, bool OnWifi = true, bool Announce = true, string? PresetsFile = null)
 {
     public const string Usage =
         "meter <port> [--name \"BrineZo …\"] [--mac aabbccddeeff] [--edition 21|42] [--com COMn] " +
-        "[--ssid NETWORK] [--password TEXT] [--no-wifi] [--no-mdns]";
+        "[--ssid NETWORK] [--password TEXT] [--no-wifi] [--no-mdns] [--presets FILE]";
 
     /// <summary>Reads <c>--name</c>, <c>--mac</c>, <c>--edition</c>, <c>--com</c>, <c>--ssid</c>,
-    /// <c>--password</c>, <c>--no-wifi</c> and <c>--no-mdns</c>; the name and MAC default from the
+    /// <c>--password</c>, <c>--no-wifi</c>, <c>--no-mdns</c> and <c>--presets</c>; the name and MAC default from the
     /// edition and the port.</summary>
     public static MeterOptions Parse(int port, string[] args)
     {
@@ -39,6 +41,7 @@ public sealed record MeterOptions(int Port, string Name, string Mac, int Leds = 
         var mac = given.GetValueOrDefault("--mac", $"02b20e00{port:x4}").Replace(":", "").ToLowerInvariant();
         return new MeterOptions(port, given.GetValueOrDefault("--name", leds == 21 ? "BrineZo Desk" : "BrineZo Doorway"),
             mac, leds, given.GetValueOrDefault("--com"), given.GetValueOrDefault("--ssid"),
-            given.GetValueOrDefault("--password"), !given.ContainsKey("--no-wifi"), !given.ContainsKey("--no-mdns"));
+            given.GetValueOrDefault("--password"), !given.ContainsKey("--no-wifi"), !given.ContainsKey("--no-mdns"),
+            given.GetValueOrDefault("--presets"));
     }
 }
