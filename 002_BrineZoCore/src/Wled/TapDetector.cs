@@ -73,12 +73,11 @@ public sealed class TapDetector
     }
 
     /// <summary>
-    /// Forget all pending sends. Use only when it's certain the device is not going to report
-    /// them, e.g. a push that failed outright.
+    /// Forget what the device reported and where it stood, e.g. after a reconnect. Sends stay
+    /// until echoed or past <see cref="EchoWindow"/>: one made just before may still be reported.
     /// </summary>
     public void Forget()
     {
-        _sent.Clear();
         _lastReported = null;
         _pendingSent = null;
         _rawSince = null;

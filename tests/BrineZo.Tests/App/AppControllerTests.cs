@@ -112,7 +112,7 @@ public sealed class AppControllerTests
         await Wait.Until(() => app.Meter!.Preset == (int)Status.Away + 1);
 
         app.Commands.TogglePause();
-        await Wait.Until(() => !app.Meter!.On);
+        await Wait.Until(() => !app.Meter!.On && app.Controller.Snapshot.Why.Mode == EngineMode.Paused);
         Assert.Equal((Status.Off, EngineMode.Paused, null), (app.Controller.Snapshot.Why.Shown, app.Controller.Snapshot.Why.Mode, app.Controller.Snapshot.Why.ManualLevel));
 
         var off = app.Meter!.Posts.Count;

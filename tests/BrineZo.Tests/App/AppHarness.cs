@@ -47,9 +47,6 @@ internal sealed class AppHarness : IAsyncDisposable
     /// <summary>Started as App starts it; with a meter, until the meter is connected and shows the status.</summary>
     public async Task StartAsync()
     {
-        // The meter already shows Free, as one left on does: a fresh meter's first preset is
-        // otherwise taken for a tap by the meters' tap detector (reported to the meters part).
-        if (Meter is not null) await Meter.Tap();
         await Controller.StartAsync(wireUpHandlers: true);
         if (Meter is null) return;
         await Controller.TickAsync();

@@ -72,4 +72,16 @@ public sealed class TapDetectorTests
         Assert.Equal(Status.OnACall, taps.Observe(4, T0.AddSeconds(4)));
         Assert.Equal(MeterTouch.Tap, taps.LastTouch);
     }
+
+    [Fact]
+    public void A_send_made_before_a_reconnect_is_still_taken_for_its_echo()
+    {
+        var taps = new TapDetector();
+        Assert.Null(taps.Observe(-1, T0));      // a meter that shows no preset yet
+        taps.Sent(Status.Free, T0);
+        taps.Forget();                          // the link connects after the send
+        Assert.Null(taps.Observe(-1, T0.AddMilliseconds(100)));
+
+        Assert.Null(taps.Observe(Presets.Free, T0.AddMilliseconds(300)));
+    }
 }
