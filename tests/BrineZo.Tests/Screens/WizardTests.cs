@@ -11,6 +11,7 @@ namespace BrineZo.Tests.Screens;
 
 /// <summary>The setup wizard as the program opens it, on a controller whose hub finds the stand-in
 /// meter's USB line (the SerialPort stand-in), Improv included.</summary>
+[Collection(BrineZo.Tests.StandIns.SerialLineCollection.Name)]
 public sealed class WizardTests : IAsyncDisposable
 {
     private readonly string _folder = Directory.CreateTempSubdirectory("bz-wizard-").FullName;

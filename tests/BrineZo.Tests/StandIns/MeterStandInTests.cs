@@ -8,7 +8,16 @@ using StandIns.Meter;
 
 namespace BrineZo.Tests.StandIns;
 
+/// <summary>The stand-in meters announce their USB lines in one folder that every scan for ports
+/// reads, so the tests that run one take turns.</summary>
+[CollectionDefinition(Name)]
+public sealed class SerialLineCollection
+{
+    public const string Name = "Serial lines";
+}
+
 /// <summary>The program's meter code driving a stand-in meter on loopback, in-process.</summary>
+[Collection(SerialLineCollection.Name)]
 public sealed class MeterStandInTests
 {
     private static readonly TimeSpan Deadline = TimeSpan.FromSeconds(8);
