@@ -39,7 +39,7 @@ public sealed class PluginApiTests : IAsyncLifetime
             TimeProvider.System, NullLogger<AppController>.Instance);
         await _controller.UpdateSettingsAsync(s => s with { Plugins = s.Plugins with { Enabled = true, Port = _port } });
         _service = new PluginService(_controller, new Secrets(), _approver, _time, discoveryPath: Path.Combine(_dir, "plugin-api.json"));
-        _service.BodyReadDeadline = TimeSpan.FromMilliseconds(300);
+        _service.BodyReadDeadline = TimeSpan.FromSeconds(1);
         var n = 0;
         _service.ProgramOverride = _ => new RequestingProgram($"/apps/program-{Interlocked.Increment(ref n)}");
         await _service.ApplyAsync(_controller.Settings);

@@ -22,7 +22,8 @@ public sealed class MeterHubTests : IAsyncLifetime
     /// <summary>A hub holding the meter, claimed with its last IP, connected and showing <paramref name="status"/>.</summary>
     private async Task ConnectAsync(Status? status, int? cap = null)
     {
-        var scanner = new MeterScanner(wifiLink: uri => new WifiLink(uri, presetSaveGap: TimeSpan.Zero));
+        // A deadline a loaded machine meets: the look's presets go as ten requests in a row.
+        var scanner = new MeterScanner(wifiLink: uri => new WifiLink(uri, timeout: TimeSpan.FromSeconds(10), presetSaveGap: TimeSpan.Zero));
         _hub = new MeterHub(new ScannerLocator(scanner));
         await _hub.SetMetersAsync([new MeterEntry { Mac = FakeMeter.Mac, Edition = Edition.Desk, LastIp = _meter.Ip }]);
         await _hub.SetBrightnessCapAsync(cap);

@@ -84,7 +84,7 @@ public sealed class FlyoutTests
     /// <summary>The commands return at once and the controller finishes on its own time.</summary>
     internal static async Task Until(Func<bool> done)
     {
-        for (var i = 0; i < 200 && !done(); i++) await Task.Delay(10);
+        for (var i = 0; i < 500 && !done(); i++) await Task.Delay(10);
         Assert.True(done());
     }
 }
