@@ -20,16 +20,20 @@ public sealed class PluginSocket(PluginEntry plugin, WebSocket socket)
         new BoundedChannelOptions(Backlog) { FullMode = BoundedChannelFullMode.DropOldest, SingleReader = true });
     private readonly CancellationTokenSource _closed = new();
     private string? _status;
+    /// <summary>The last status handed to <see cref="SendStatus"/>; the same one again isn't pushed.</summary>
+    private string? _lastStatus;
     private string? _closeReason;
 
     public string PluginId => Plugin.Id;
 
     public PluginEntry Plugin { get; } = plugin;
 
-    /// <summary>A status push; it replaces one still waiting.</summary>
+    /// <summary>A status push when the status changed; it replaces one still waiting.</summary>
     public void SendStatus(JsonObject status)
     {
-        Volatile.Write(ref _status, status.ToJsonString());
+        var text = status.ToJsonString();
+        if (Interlocked.Exchange(ref _lastStatus, text) == text) return;
+        Volatile.Write(ref _status, text);
         _queue.Writer.TryWrite("");   // a marker: the loop sends the newest status, if one still waits
     }
 

@@ -38,6 +38,8 @@ public sealed class AppController : IAsyncDisposable
     private PluginApiState? _pluginApi;
     private volatile AppSettings _settings;
     private AppSnapshot _snapshot;
+    /// <summary>What the meters were last sent; null sends again (at start, after sleep).</summary>
+    private (Status Level, int? Cap, Rgb? Lip)? _sent;
     private Task? _ticking;
     private Task? _shutdown;
     private bool _wired;
@@ -248,6 +250,7 @@ public sealed class AppController : IAsyncDisposable
     public async Task ResumeFromSleepAsync()
     {
         _suspended = false;
+        _sent = null;
         _log.LogInformation("Resumed from sleep");
         try { await _hub.TickAsync(_stop.Token); }
         catch (Exception e) when (e is not OperationCanceledException) { _log.LogWarning(e, "Meter upkeep after wake"); }
@@ -309,8 +312,10 @@ public sealed class AppController : IAsyncDisposable
     }
 
     /// <summary>
-    /// The engine's verdict for now, after the night schedule, sent to the meters and published.
-    /// While suspended or shut down the meters are left as they are.
+    /// The engine's verdict for now, after the night schedule, sent to the meters when it changed
+    /// and published. The tick sends nothing new, so a meter keeps what it shows meanwhile (the
+    /// flash to find it); one that connects gets the hub's status. While suspended or shut down
+    /// the meters are left as they are.
     /// </summary>
     private async Task EvaluateAsync(CancellationToken ct = default)
     {
@@ -321,10 +326,11 @@ public sealed class AppController : IAsyncDisposable
             var settings = _settings;
             (Status level, int? cap, Rgb? lip) send;
             lock (_lock) (snapshot, send) = Evaluate(settings);
-            if (!_stopped && !_suspended)
+            if (!_stopped && !_suspended && send != _sent)
             {
                 await _hub.SetBrightnessCapAsync(send.cap, ct);
                 await _hub.ApplyAsync(send.level, send.lip, ct);
+                _sent = send;
             }
             // Built again after sending, so the meters' views say what they now show.
             lock (_lock) snapshot = _snapshot = snapshot with { Meters = _hub.Views, HasMeter = _hub.AnyConnected };

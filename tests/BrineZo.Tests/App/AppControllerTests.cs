@@ -126,6 +126,28 @@ public sealed class AppControllerTests
     }
 
     [Fact]
+    public async Task FlashToFindItHoldsThroughTheTicksThenTheLevelComesBack()
+    {
+        await using var app = new AppHarness(meter: true);
+        await app.StartAsync();
+        await app.PresetsWrittenAsync();
+        await Wait.Until(() => app.Meter!.Preset == (int)Status.Free + 1);
+
+        var identify = app.Commands.IdentifyMeterAsync(FakeMeter.Mac);
+        await Wait.Until(() => app.Meter!.Preset == (int)Status.Camera + 1);
+        for (var i = 0; i < 2; i++)
+        {
+            app.Time.Advance(TimeSpan.FromSeconds(1));
+            await app.Controller.TickAsync();
+        }
+        Assert.Equal((int)Status.Camera + 1, app.Meter!.Preset);
+
+        app.Time.Advance(TimeSpan.FromSeconds(1));
+        await identify;
+        await Wait.Until(() => app.Meter!.Preset == (int)Status.Free + 1);
+    }
+
+    [Fact]
     public async Task SettingsAreSavedOnceAndNotWhenNothingChanged()
     {
         await using var app = new AppHarness();

@@ -101,6 +101,25 @@ public sealed class PluginApiTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task TheEventsSocketHearsTheStatusOnlyWhenItChanges()
+    {
+        _approver.Answer = true;
+        var token = await ApprovedAsync("com.example.quiet");
+        _http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
+        using var socket = new ClientWebSocket();
+        socket.Options.SetRequestHeader("Authorization", "Bearer " + token);
+        await socket.ConnectAsync(new Uri($"ws://127.0.0.1:{_port}/v1/events"), CancellationToken.None);
+        Assert.Equal(0, (int)(await ReceiveAsync(socket))["level"]!);
+
+        // The controller's ticks publish the same status again: nothing goes out for them.
+        for (var i = 0; i < 3; i++) await _controller.TickAsync();
+        await _http.PutAsJsonAsync("signals", new { level = 3, ttlSeconds = 60 });
+
+        var next = await ReceiveAsync(socket);
+        Assert.Equal(("status", 3), ((string?)next["type"], (int)next["level"]!));
+    }
+
+    [Fact]
     public async Task ADenialSilencesTheIdForTenMinutes()
     {
         var request = await RegisterAsync("com.example.nope");
