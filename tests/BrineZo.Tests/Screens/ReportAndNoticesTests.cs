@@ -87,6 +87,8 @@ public sealed class ReportAndNoticesTests
             .Select(r => $"{r.Attribute("Include")!.Value} {r.Attribute("Version")!.Value}").Distinct().ToList();
         Assert.NotEmpty(references);
         Assert.All(references, r => Assert.Contains("\n" + r + "\n", text));
+        // Skia's native libraries' own notices follow, from the program's resources too.
+        Assert.Contains("SkiaSharp and HarfBuzzSharp incorporate third party material", text);
     }
 
     private sealed class RecordingUploader : IReportUploader

@@ -20,7 +20,8 @@ public sealed partial class LookPageViewModel : PageViewModel
         ("Green", "#3DDC84"), ("Teal", "#2EC4B6"), ("Blue", "#4A83FF"), ("Purple", "#8A2BE2"),
     ];
 
-    public static IReadOnlyList<string> NightChoices { get; } = ["Dim", "Turn off", "Dim to 20%", "Dim to 50%"];
+    /// <summary>The night actions the settings keep, in NightAction's order; the percentage has its own control.</summary>
+    public static IReadOnlyList<string> NightChoices { get; } = ["Dim", "Turn off"];
 
     private readonly AppController _controller;
     private readonly Func<string, string, Task<string?>> _pickColor;
