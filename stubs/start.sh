@@ -71,6 +71,7 @@ command -v dotnet >/dev/null || { echo "start.sh: the .NET SDK is missing" >&2; 
 # What a new machine lacks: Debian packages, installed with apt-get.
 missing=()
 want() { dpkg -s "$1" >/dev/null 2>&1 || missing+=("$1"); }
+command -v python3 >/dev/null || missing+=(python3)
 [ -z "${DISPLAY:-}" ] && want xvfb
 for p in gcc libc6-dev libx11-dev curl openssl iproute2 util-linux fontconfig fonts-dejavu-core \
     libfontconfig1 libice6 libsm6 libxrandr2 libxi6 libxcursor1 libxext6; do want "$p"; done
@@ -91,6 +92,11 @@ dotnet build "$repo/stubs/StandIns/StandIns.csproj" -nologo -v q -clp:ErrorsOnly
 mkdir -p "$dir"/{home,config,data,cache,state,serial,standins,reports,bin}
 "$repo/stubs/report-cert.sh" "$dir/cert" >/dev/null
 ln -sf "$standins/StandIns" "$dir/bin/ms-teams"
+# The BrineZo tools' stand-in (stubs/brinezo), linked into the user site-packages of DIR's HOME as
+# the first python3 on PATH sees it from the program's working folder (its local app data): the
+# program runs that python3 there with -E, which ignores PYTHONPATH.
+site="$(cd "$dir/data" && HOME="$dir/home" python3 -E -c 'import site; print(site.getusersitepackages())')"
+mkdir -p "$site" && ln -sfn "$repo/stubs/brinezo" "$site/brinezo"
 # The nearby networks the wlanapi stand-in lists (format at the top of stubs/wlanapi/wlanapi.c).
 [ -e "$dir/wlan.json" ] || cat >"$dir/wlan.json" <<'EOF'
 {"interfaces": [{"denied": false, "networks": [
