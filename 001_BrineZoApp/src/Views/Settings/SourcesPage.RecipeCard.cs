@@ -8,6 +8,7 @@ using Avalonia.Data;
 using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
+using BrineZo.App.Services;
 
 public partial class SourcesPage : UserControl
 {
@@ -67,6 +68,26 @@ public partial class SourcesPage : UserControl
         hintLink.Bind(Button.CommandProperty, new Binding("AgentsLinkCommand"));
         hintLink.Bind(Visual.IsVisibleProperty, new Binding("ShowAgentsLink"));
         info.Children.Add(hintLink);
+
+        // While the BrineZo tools are missing or too old, the row links to the guide's install
+        // steps, which the messages under the rows point to. The flag belongs to the tab, not the
+        // row, so it is read from the page's view model.
+        var toolsLink = new Button
+        {
+            Content = "How to install",
+            Command = AppLinks.OpenGuideCommand,
+            CommandParameter = "Plugins.Recipes.install",
+            HorizontalAlignment = HorizontalAlignment.Left,
+            Padding = new Thickness(0),
+        };
+        toolsLink.Classes.Add("link");
+        toolsLink.Classes.Add("guide");
+        toolsLink.Bind(Visual.IsVisibleProperty, new Binding("DataContext.External.RecipesNeedTools")
+        {
+            RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(SourcesPage) },
+        });
+        AutomationProperties.SetName(toolsLink, "How to install the BrineZo tools");
+        info.Children.Add(toolsLink);
 
         // Actions.
         var actions = new WrapPanel
