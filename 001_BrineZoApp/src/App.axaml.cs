@@ -364,7 +364,7 @@ public class App : Application, IShell
             var microsoft = new Microsoft365Source(
                 new MsalMicrosoftAuth(
                     new MicrosoftOptions(AppConfig.MicrosoftClientId,
-                        "https://login.microsoftonline.com/organizations",
+                        AppConfig.MicrosoftAuthority?.AbsoluteUri ?? "https://login.microsoftonline.com/organizations",
                         "http://localhost"),
                     sp.GetRequiredService<ISecretStore>(),
                     sp.GetRequiredService<ILogger<MsalMicrosoftAuth>>()),

@@ -12,6 +12,9 @@ public static class AppConfig
     /// <summary>The Microsoft Entra app id; blank leaves Microsoft 365 sign-in unavailable.</summary>
     public static string? MicrosoftClientId => Environment.GetEnvironmentVariable("BM_MICROSOFT_CLIENT_ID");
 
+    /// <summary>Microsoft's sign-in authority MSAL signs in at (https); null keeps Microsoft's own.</summary>
+    public static Uri? MicrosoftAuthority => Address("BM_MICROSOFT_AUTHORITY");
+
     /// <summary>The Slack app's client id; empty leaves the Slack source unavailable.</summary>
     public static string SlackClientId => Environment.GetEnvironmentVariable("BM_SLACK_CLIENT_ID") ?? "";
 
