@@ -47,7 +47,7 @@ if [ "${1:-}" = "--inside" ]; then
     run teams 8124 "$dir/bin/ms-teams" teams 8124
     run slack 8091 "$standins/StandIns" slack 8091 --client-id "$BM_SLACK_CLIENT_ID"
     run google 8092 "$standins/StandIns" google 8092 --client-id "$BM_GOOGLE_CLIENT_ID"
-    run graph 8093 "$standins/StandIns" graph 8093
+    run graph 8093 "$standins/StandIns" graph 8093 "${tls[@]}" --client-id "$BM_MICROSOFT_CLIENT_ID" --tokens "$dir/standins/graph.tokens.json"
     run ics 8094 "$standins/StandIns" ics 8094 "${tls[@]}"
     run report 8095 "$standins/StandIns" report 8095 "${tls[@]}" --dir "$dir/reports"
 
@@ -113,7 +113,8 @@ export BM_SLACK_CLIENT_ID=standin-slack BM_SLACK_API=http://127.0.0.1:8091/api/ 
     BM_SLACK_AUTHORIZE=http://127.0.0.1:8091/oauth/v2/authorize
 export BM_GOOGLE_CLIENT_ID=standin-google BM_GOOGLE_CALENDAR_API=http://127.0.0.1:8092/ \
     BM_GOOGLE_AUTH=http://127.0.0.1:8092/ BM_GOOGLE_TOKEN=http://127.0.0.1:8092/
-export BM_GRAPH=http://127.0.0.1:8093/v1.0/ BM_REPORT_SERVICE=https://127.0.0.1:8095/v1/reports
+export BM_MICROSOFT_CLIENT_ID=standin-microsoft BM_MICROSOFT_AUTHORITY=https://127.0.0.1:8093/organizations
+export BM_GRAPH=https://127.0.0.1:8093/v1.0/ BM_REPORT_SERVICE=https://127.0.0.1:8095/v1/reports
 
 xvfb=""
 stop_xvfb() { [ -n "$xvfb" ] && kill "$xvfb" 2>/dev/null || true; }
