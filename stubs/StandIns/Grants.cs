@@ -8,6 +8,7 @@ using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using Microsoft.AspNetCore.WebUtilities;
 
 namespace StandIns;
 
@@ -57,8 +58,7 @@ public sealed class Grants(TimeSpan accessLifetime, string? clientId)
     public string? Redeem(string? code, string? clientId, string? redirect, string? verifier)
     {
         if (code is null || !_codes.TryRemove(code, out var granted)) return null;
-        var challenge = Convert.ToBase64String(SHA256.HashData(Encoding.ASCII.GetBytes(verifier ?? "")))
-            .TrimEnd('=').Replace('+', '-').Replace('/', '_');
+        var challenge = WebEncoders.Base64UrlEncode(SHA256.HashData(Encoding.ASCII.GetBytes(verifier ?? "")));
         return granted.ClientId == clientId && granted.Redirect == redirect && granted.Challenge == challenge
             ? granted.Scope : null;
     }

@@ -101,7 +101,7 @@ public static class GraphStandIn
                     ["name"] = "Stand-in person", ["oid"] = ObjectId, ["preferred_username"] = account,
                     ["sub"] = "standin-" + ObjectId, ["tid"] = TenantId, ["ver"] = "2.0",
                 }),
-                ["client_info"] = Base64Url(new JsonObject { ["uid"] = ObjectId, ["utid"] = TenantId }.ToJsonString()),
+                ["client_info"] = Base64Url(new JsonObject { ["uid"] = ObjectId, ["utid"] = TenantId }),
             };
             return Results.Text(reply.ToJsonString(), "application/json");
         });
@@ -109,7 +109,7 @@ public static class GraphStandIn
         app.MapGet("/v1.0/me/presence", (HttpRequest request) =>
         {
             lock (presence)
-                return Unauthorized(grants, request) ?? Results.Json(new { id = "00000000-0000-0000-0000-000000000001", availability = presence[0], activity = presence[1] });
+                return Unauthorized(grants, request) ?? Results.Json(new { id = ObjectId, availability = presence[0], activity = presence[1] });
         });
 
         app.MapGet("/v1.0/me/calendarView", (HttpRequest request) =>
@@ -176,10 +176,9 @@ public static class GraphStandIn
 
     /// <summary>An unsigned JWT (alg none): MSAL reads the id_token's claims without checking a signature.</summary>
     private static string Jwt(JsonObject header, JsonObject claims) =>
-        Base64Url(header.ToJsonString()) + "." + Base64Url(claims.ToJsonString()) + ".";
+        Base64Url(header) + "." + Base64Url(claims) + ".";
 
-    private static string Base64Url(string text) =>
-        Convert.ToBase64String(Encoding.UTF8.GetBytes(text)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+    private static string Base64Url(JsonObject json) => WebEncoders.Base64UrlEncode(Encoding.UTF8.GetBytes(json.ToJsonString()));
 
     private static DateTimeOffset? Time(string? text) =>
         DateTimeOffset.TryParse(text, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out var at) ? at : null;
