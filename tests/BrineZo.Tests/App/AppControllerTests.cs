@@ -142,7 +142,8 @@ public sealed class AppControllerTests
         }
         Assert.Equal((int)Status.Camera + 1, app.Meter!.Preset);
 
-        app.Time.Advance(TimeSpan.FromSeconds(1));
+        // The flash's wait may start after the meter shows it: time moves on until it ends.
+        await Wait.Until(() => { app.Time.Advance(TimeSpan.FromSeconds(1)); return identify.IsCompleted; });
         await identify;
         await Wait.Until(() => app.Meter!.Preset == (int)Status.Free + 1);
     }
