@@ -45,8 +45,8 @@ if [ "${1:-}" = "--inside" ]; then
         --presets "$dir/standins/meter-doorway.presets.json"
     # The Teams source only connects while a process named ms-teams runs.
     run teams 8124 "$dir/bin/ms-teams" teams 8124
-    run slack 8091 "$standins/StandIns" slack 8091 --client-id "$BM_SLACK_CLIENT_ID"
-    run google 8092 "$standins/StandIns" google 8092 --client-id "$BM_GOOGLE_CLIENT_ID"
+    run slack 8091 "$standins/StandIns" slack 8091 --client-id "$BM_SLACK_CLIENT_ID" --tokens "$dir/standins/slack.tokens.json"
+    run google 8092 "$standins/StandIns" google 8092 --client-id "$BM_GOOGLE_CLIENT_ID" --tokens "$dir/standins/google.tokens.json"
     run graph 8093 "$standins/StandIns" graph 8093 "${tls[@]}" --client-id "$BM_MICROSOFT_CLIENT_ID" --tokens "$dir/standins/graph.tokens.json"
     run ics 8094 "$standins/StandIns" ics 8094 "${tls[@]}"
     run report 8095 "$standins/StandIns" report 8095 "${tls[@]}" --dir "$dir/reports"

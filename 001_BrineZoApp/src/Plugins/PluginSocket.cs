@@ -51,15 +51,16 @@ public sealed class PluginSocket(PluginEntry plugin, WebSocket socket)
     private static readonly TimeSpan CloseGrace = TimeSpan.FromSeconds(2);
 
     /// <summary>Sends until closed, and reads until the plugin closes (its messages are not used).
-    /// Returns when both sides have said goodbye.</summary>
+    /// Returns when both sides have said goodbye. The host's stop closes it too, so the close still
+    /// goes out within <see cref="CloseGrace"/>.</summary>
     internal async Task RunAsync(CancellationToken stop)
     {
-        using var both = CancellationTokenSource.CreateLinkedTokenSource(stop, _closed.Token);
-        var sending = SendLoopAsync(both.Token);
+        using var stopping = stop.Register(() => Close(""));
+        var sending = SendLoopAsync(_closed.Token);
         var buffer = new byte[1024];
         try
         {
-            while ((await socket.ReceiveAsync(buffer, both.Token)).MessageType != WebSocketMessageType.Close) { }
+            while ((await socket.ReceiveAsync(buffer, _closed.Token)).MessageType != WebSocketMessageType.Close) { }
         }
         catch (Exception ex) when (ex is OperationCanceledException or WebSocketException or IOException) { }
         Close("");

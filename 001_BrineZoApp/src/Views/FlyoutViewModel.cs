@@ -129,7 +129,7 @@ public sealed partial class FlyoutViewModel(AppCommands commands) : ObservableOb
         SourceKind.Camera => [SourceId.Webcam],
         SourceKind.Microphone => [SourceId.Microphone],
         SourceKind.TeamsApp => [SourceId.TeamsLocal, SourceId.TeamsLog],
-        SourceKind.Microsoft365 => [SourceId.TeamsPresence],
+        SourceKind.Microsoft365 => [SourceId.TeamsPresence, SourceId.Calendar],
         SourceKind.Slack => [SourceId.Slack],
         SourceKind.CalendarLink or SourceKind.Google => [SourceId.Calendar],
         SourceKind.Plugins => [SourceId.Plugin],

@@ -5,7 +5,8 @@
 // calendar's events (/calendar/v3/calendars/primary/events) within timeMin and timeMax, paged by
 // maxResults, with Google's 401 for a bad token.
 //
-// Options: --client-id ID (else any), --account EMAIL (the calendar's name), --token-ttl SECONDS.
+// Options: --client-id ID (else any), --account EMAIL (the calendar's name), --token-ttl SECONDS,
+// --tokens FILE (the tokens kept there, so a later start still takes them).
 // The person's side: POST /control?meeting=<minutes>&start=&title=&show= (Meetings.cs), clear=true.
 using System.Globalization;
 using System.Text.Json.Nodes;
@@ -21,7 +22,7 @@ public static class GoogleStandIn
     public static WebApplication Build(int port, string[] options)
     {
         var grants = new Grants(TimeSpan.FromSeconds(int.Parse(Loopback.Option(options, "--token-ttl") ?? "3599")),
-            Loopback.Option(options, "--client-id"));
+            Loopback.Option(options, "--client-id")).KeepIn(Loopback.Option(options, "--tokens"));
         var account = Loopback.Option(options, "--account") ?? "person@example.com";
         var meetings = new Meetings(now: false);
         var app = Loopback.Create(port);

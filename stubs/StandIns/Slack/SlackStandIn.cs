@@ -4,7 +4,8 @@
 // refresh token for a rotating user token; /api/users.profile.get (the huddle) and /api/dnd.info
 // (Do Not Disturb and snooze), with Slack's errors for a missing, unknown or expired token.
 //
-// Options: --client-id ID (else any), --team NAME, --token-ttl SECONDS (default 43200).
+// Options: --client-id ID (else any), --team NAME, --token-ttl SECONDS (default 43200), --tokens FILE
+// (the tokens kept there, so a later start still takes them).
 // The person's side: POST /control?huddle=on&dnd=<minutes>|off&snooze=<minutes>|off.
 using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.WebUtilities;
@@ -19,7 +20,7 @@ public static class SlackStandIn
     public static WebApplication Build(int port, string[] options)
     {
         var grants = new Grants(TimeSpan.FromSeconds(int.Parse(Loopback.Option(options, "--token-ttl") ?? "43200")),
-            Loopback.Option(options, "--client-id"));
+            Loopback.Option(options, "--client-id")).KeepIn(Loopback.Option(options, "--tokens"));
         var team = Loopback.Option(options, "--team") ?? "Stand-in workspace";
         var state = new SlackState();
         var app = Loopback.Create(port);

@@ -120,6 +120,22 @@ public sealed class PluginApiTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task AnOpenEventsSocketIsToldWhyWhenTheServiceStops()
+    {
+        _approver.Answer = true;
+        var token = await ApprovedAsync("com.example.stop");
+        using var socket = new ClientWebSocket();
+        socket.Options.SetRequestHeader("Authorization", "Bearer " + token);
+        await socket.ConnectAsync(new Uri($"ws://127.0.0.1:{_port}/v1/events"), CancellationToken.None);
+        await ReceiveAsync(socket);
+        var closing = socket.ReceiveAsync(new byte[4096], new CancellationTokenSource(TimeSpan.FromSeconds(5)).Token);
+
+        await _service.DisposeAsync();
+        var end = await closing;
+        Assert.Equal((WebSocketMessageType.Close, "External connections turned off"), (end.MessageType, end.CloseStatusDescription));
+    }
+
+    [Fact]
     public async Task ADenialSilencesTheIdForTenMinutes()
     {
         var request = await RegisterAsync("com.example.nope");

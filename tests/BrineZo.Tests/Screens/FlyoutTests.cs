@@ -2,6 +2,8 @@ using Avalonia.Headless.XUnit;
 using BrineZo.App.Services;
 using BrineZo.App.Views;
 using BrineZo.Core;
+using BrineZo.Core.Calendar;
+using BrineZo.Core.Settings;
 using BrineZo.Core.Sources;
 using BrineZo.Tests.Settings;
 
@@ -55,6 +57,22 @@ public sealed class FlyoutTests
         Assert.Equal("Plug in your meter or check its Wi-Fi.", flyout.Hint);
         Assert.All(flyout.Chips, c => Assert.False(c.IsAvailable));
         Assert.Null(flyout.Alert);
+    }
+
+    [AvaloniaFact]
+    public async Task An_Outlook_meeting_shows_on_the_Microsoft_365_row()
+    {
+        using var h = new SettingsHarness(new AppSettings { Sources = new SourcesSection { Microsoft = new MicrosoftSection { UseCalendar = true } } });
+        var now = DateTimeOffset.Now;
+        h.Controller.Calendar.Update(CalendarProvider.Outlook, [new CalendarEvent(now.AddMinutes(-5), now.AddMinutes(25), ShowAs.Busy)]);
+        await h.Controller.TickAsync();
+        h.Controller.SetSourceState(new SourceState(SourceKind.Microsoft365, SourceHealth.Ok, "Signed in"));
+        var flyout = new FlyoutViewModel(h.Commands);
+        flyout.Update(h.Controller.Snapshot);
+
+        Assert.Equal("In a meeting", flyout.LevelName);
+        Assert.Equal("4", Assert.Single(flyout.Sources, s => s.Name == "Microsoft 365").Value);
+        Assert.Equal("1 active", flyout.ListeningSummary);
     }
 
     [AvaloniaFact]
