@@ -128,8 +128,9 @@ public sealed partial class PluginService : IAsyncDisposable
             Tokens.Prune(plugins.Approved.Select(p => p.Id));
             Plugins.Sync(plugins);
 
-            // Stop delivery to anyone whose standing's changed.
-            CloseSockets(s => !IsActive(s.PluginId, plugins), "Turned off or revoked in BrineZo");
+            // Stop delivery to anyone whose standing's changed. With the API off, StopHostAsync below
+            // tells every socket so.
+            CloseSockets(s => plugins.Enabled && !IsActive(s.PluginId, plugins), "Turned off or revoked in BrineZo");
 
             if (!plugins.Enabled)
             {

@@ -120,7 +120,7 @@ public sealed class PluginApiTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task AnOpenEventsSocketIsToldWhyWhenTheServiceStops()
+    public async Task AnOpenEventsSocketIsToldWhyWhenExternalConnectionsTurnOff()
     {
         _approver.Answer = true;
         var token = await ApprovedAsync("com.example.stop");
@@ -130,7 +130,7 @@ public sealed class PluginApiTests : IAsyncLifetime
         await ReceiveAsync(socket);
         var closing = socket.ReceiveAsync(new byte[4096], new CancellationTokenSource(TimeSpan.FromSeconds(5)).Token);
 
-        await _service.DisposeAsync();
+        await _controller.UpdateSettingsAsync(s => s with { Plugins = s.Plugins with { Enabled = false } });
         var end = await closing;
         Assert.Equal((WebSocketMessageType.Close, "External connections turned off"), (end.MessageType, end.CloseStatusDescription));
     }
