@@ -67,9 +67,7 @@ public sealed class PluginApiTests : IAsyncLifetime
         Assert.Equal("build", Assert.Single(prompt.Signals).Name);
         _http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
 
-        using var socket = new ClientWebSocket();
-        socket.Options.SetRequestHeader("Authorization", "Bearer " + token);
-        await socket.ConnectAsync(new Uri($"ws://127.0.0.1:{_port}/v1/events"), CancellationToken.None);
+        using var socket = await EventsAsync(token);
         Assert.Equal("status", (string?)(await ReceiveAsync(socket))["type"]);
 
         var set = await _http.PutAsJsonAsync("signals", new { level = 3, ttlSeconds = 60 });
@@ -106,9 +104,7 @@ public sealed class PluginApiTests : IAsyncLifetime
         _approver.Answer = true;
         var token = await ApprovedAsync("com.example.quiet");
         _http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
-        using var socket = new ClientWebSocket();
-        socket.Options.SetRequestHeader("Authorization", "Bearer " + token);
-        await socket.ConnectAsync(new Uri($"ws://127.0.0.1:{_port}/v1/events"), CancellationToken.None);
+        using var socket = await EventsAsync(token);
         Assert.Equal(0, (int)(await ReceiveAsync(socket))["level"]!);
 
         // The controller's ticks publish the same status again: nothing goes out for them.
@@ -124,9 +120,7 @@ public sealed class PluginApiTests : IAsyncLifetime
     {
         _approver.Answer = true;
         var token = await ApprovedAsync("com.example.stop");
-        using var socket = new ClientWebSocket();
-        socket.Options.SetRequestHeader("Authorization", "Bearer " + token);
-        await socket.ConnectAsync(new Uri($"ws://127.0.0.1:{_port}/v1/events"), CancellationToken.None);
+        using var socket = await EventsAsync(token);
         await ReceiveAsync(socket);
         var closing = socket.ReceiveAsync(new byte[4096], new CancellationTokenSource(TimeSpan.FromSeconds(5)).Token);
 
@@ -213,6 +207,15 @@ public sealed class PluginApiTests : IAsyncLifetime
 
     private static async Task<string?> ErrorAsync(HttpResponseMessage answer) =>
         (string?)(await answer.Content.ReadFromJsonAsync<JsonObject>())!["error"];
+
+    /// <summary>The program's /v1/events WebSocket, opened with its token.</summary>
+    private async Task<ClientWebSocket> EventsAsync(string token)
+    {
+        var socket = new ClientWebSocket();
+        socket.Options.SetRequestHeader("Authorization", "Bearer " + token);
+        await socket.ConnectAsync(new Uri($"ws://127.0.0.1:{_port}/v1/events"), CancellationToken.None);
+        return socket;
+    }
 
     private static async Task<JsonObject> ReceiveAsync(ClientWebSocket socket)
     {
