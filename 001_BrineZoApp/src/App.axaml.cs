@@ -99,7 +99,7 @@ public class App : Application, IShell
             // A Windows session end is turned into an ordinary desktop shutdown. That shutdown
             // then raises ShutdownRequested below.
             _power.SessionEnded += () => Avalonia.Threading.Dispatcher.UIThread.Post(() =>
-                desktop.Shutdown());
+                desktop.TryShutdown());
 
             // Whatever asks the app to close gets the controller saying why first, so the session log
             // explains an absence instead of showing a gap.

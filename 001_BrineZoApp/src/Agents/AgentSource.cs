@@ -93,7 +93,8 @@ public sealed partial class AgentSource : IStatusSource, IAsyncDisposable, ISett
 
     public Task StopAsync()
     {
-        lock (_lock)
+        // A scan that is running finishes first, so it can't write its summary after this clears it.
+        lock (_scanLock) lock (_lock)
         {
             _watcher?.Dispose(); _watcher = null;
             _poll?.Dispose(); _poll = null;

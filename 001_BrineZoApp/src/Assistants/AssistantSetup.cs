@@ -452,9 +452,9 @@ public sealed class AssistantSetup
 
         if (paths.ClaudeCli is { } cli)
         {
-            // The command can't put a replaced entry back, so with one kept aside the file is
-            // edited directly.
-            if (ReadKeptAside(config) == null)
+            // The command removes the entry whoever owns it and can't put a replaced entry back,
+            // so another server's entry, or one kept aside, has the file edited directly.
+            if (before.State == AssistantSetupState.SetUp && ReadKeptAside(config) == null)
             {
                 var code = await RunCliAsync(cli, ["mcp", "remove", "--scope", "user", "brinezo"], ct);
                 // Success means the file now shows no entry. Otherwise the file path below gets

@@ -92,6 +92,9 @@ public sealed partial class ReportProblemViewModel(
             var request = Request();
             var package = await _build(request, ct);
             var folder = await Task.Run(() => ProblemReportBuilder.Unpack(package, _previewFolder), ct);
+            // A Close during the unpack deleted the folder before these files landed, so they go
+            // too, and nothing opens for a window that is gone.
+            if (ct.IsCancellationRequested) { DeletePreview(folder); return; }
             // Stored only after the unpack succeeded, so a failed preview never becomes the
             // package Send or Save reuse.
             _previewed = (request, package);

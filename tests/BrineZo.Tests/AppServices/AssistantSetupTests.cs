@@ -22,8 +22,8 @@ public sealed class AssistantSetupTests : IDisposable
 
     public void Dispose() => Directory.Delete(_dir, true);
 
-    private AssistantSetup Setup() => new(
-        () => new AssistantPaths(true, [_config], null, false, Path.Combine(_dir, ".claude.json"), null),
+    private AssistantSetup Setup(string? cli = null) => new(
+        () => new AssistantPaths(true, [_config], null, cli != null, Path.Combine(_dir, ".claude.json"), cli),
         _exe, () => _running, new ProcessCommandRunner(), installedFolder: Path.Combine(_dir, "installed"));
 
     private JsonNode? Entry() => JsonNode.Parse(File.ReadAllText(_config))!["mcpServers"]?["brinezo"];
@@ -66,6 +66,21 @@ public sealed class AssistantSetupTests : IDisposable
         Assert.Equal(AssistantResult.Restored, await setup.RemoveAsync(AssistantApp.ClaudeDesktop));
         Assert.Equal("/opt/other/server", (string?)Entry()!["command"]);
         Assert.False(File.Exists(_config + AssistantSetup.ReplacedSuffix));
+    }
+
+    [Fact]
+    public async Task ClaudeCodesCommandIsNotRunOnAnotherServersEntry()
+    {
+        var code = Path.Combine(_dir, ".claude.json");
+        var cli = Path.Combine(_dir, "claude");
+        // Like claude mcp remove: the entry goes, whoever owns it.
+        File.WriteAllText(cli, $"#!/bin/sh\necho '{{}}' > '{code}'\n");
+        File.SetUnixFileMode(cli, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        var other = """{"mcpServers":{"brinezo":{"command":"/opt/other/server"}}}""";
+        File.WriteAllText(code, other);
+
+        Assert.Equal(AssistantResult.AlreadyDone, await Setup(cli).RemoveAsync(AssistantApp.ClaudeCode));
+        Assert.Equal(other, File.ReadAllText(code));
     }
 
     [Fact]
