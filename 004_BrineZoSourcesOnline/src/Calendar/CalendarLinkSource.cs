@@ -284,11 +284,6 @@ public sealed class CalendarLinkSource : IStatusSource, IAsyncDisposable, ISetti
                 try { state.Text = await ReadLimitedAsync(response, ct); }
                 catch (Exception e) when (e is IOException or InvalidDataException) { Failed(state, "hiccup reading the link", notCalendar: false); return; }
 
-                // Validators are saved only after a complete body read, so a failed read is
-                // retried unconditionally next time.
-                state.ETag = response.Headers.ETag?.Tag;
-                state.LastModified = response.Content.Headers.LastModified;
-
                 // Cancellation passes through. Any other parse error marks the link as not a
                 // calendar.
                 try { Parse(state); }
@@ -297,6 +292,11 @@ public sealed class CalendarLinkSource : IStatusSource, IAsyncDisposable, ISetti
                     Failed(state, "not a calendar", notCalendar: true);
                     return;
                 }
+
+                // Validators are saved only after a complete body read that parsed, so a failed
+                // read or parse is retried unconditionally next time.
+                state.ETag = response.Headers.ETag?.Tag;
+                state.LastModified = response.Content.Headers.LastModified;
                 Ok(state);
             }
         }
@@ -408,8 +408,9 @@ public sealed class CalendarLinkSource : IStatusSource, IAsyncDisposable, ISetti
 
         // Show what one merged calendar would answer now, not the first link's opinion.
         List<CalendarEvent> all;
-        // A throwaway feed evaluates the merged events without touching the shared _feed.
-        lock (_lock) all = _state.Values.SelectMany(s => s.Events).ToList();
+        // A throwaway feed evaluates the merged events without touching the shared _feed. As in
+        // Merge, only links still stored count.
+        lock (_lock) all = _state.Where(s => links.Any(l => l.Id == s.Key)).SelectMany(s => s.Value.Events).ToList();
         var preview = new CalendarFeed();
         preview.Update(CalendarProvider.Link, all);
         var now = preview.Evaluate(_time.GetUtcNow(), _settings.ToCalendarRules());

@@ -102,7 +102,7 @@ internal static class GoogleHttp
         }
         // Whatever came back, it is kept only when it is 1 to 64 ASCII letters, digits, '-' or
         // '_'; otherwise the action falls back to the status, such as "http_403".
-        reason = reason is { Length: <= 64 } && reason.All(c =>
+        reason = reason is { Length: > 0 and <= 64 } && reason.All(c =>
             char.IsAsciiLetterOrDigit(c) || c is '-' or '_') ? reason : null;
 
         var action = reason ?? $"http_{status}";

@@ -219,7 +219,9 @@ public sealed partial class SlackSource : Core.Sources.IStatusSource, IAsyncDisp
             {
                 await PollOnceAsync(ct);
             }
-            catch (OperationCanceledException)
+            // Only a stop ends the loop; a request that timed out is cancelled too, and is a
+            // failed poll like any other.
+            catch (OperationCanceledException) when (ct.IsCancellationRequested)
             {
                 break;
             }

@@ -43,9 +43,10 @@ public class SlackTests
             .TrimEnd('=').Replace('+', '-').Replace('/', '_');
     }
 
-    static (SlackSource Source, MemorySecrets Secrets, FakeTimeProvider Time, List<(SourceId, string)> Reports) Make(Peer peer)
+    static (SlackSource Source, MemorySecrets Secrets, FakeTimeProvider Time, List<(SourceId, string)> Reports) Make(Peer peer,
+        HttpClient? http = null)
     {
-        var client = new SlackClient(new HttpClient(), "cid", new Uri(peer.Base, "api/"), new Uri(peer.Base, "oauth/v2/authorize"));
+        var client = new SlackClient(http ?? new HttpClient(), "cid", new Uri(peer.Base, "api/"), new Uri(peer.Base, "oauth/v2/authorize"));
         var (secrets, time, reports) = (new MemorySecrets(), new FakeTimeProvider(Now), new List<(SourceId, string)>());
         var source = new SlackSource(client, secrets, Wait.Browser([]), time: time);
         source.Reported += (id, signals) => reports.Add((id, string.Join(",", signals)));
@@ -124,5 +125,22 @@ public class SlackTests
         Assert.Equal(health, source.State.Health);
         Assert.Equal((SourceId.Slack, signals), reports.Last());
         Assert.Equal(health is SourceHealth.Ok, source.SignedIn);
+    }
+
+    [Fact]
+    public async Task APollThatTimesOutLeavesTheLoopPolling()
+    {
+        var slack = new Slack();
+        var (profile, calls) = (slack.Profile, 0);
+        slack.Profile = () => { if (Interlocked.Increment(ref calls) == 1) Thread.Sleep(1000); return profile(); };
+        using var peer = new Peer(slack.Handle);
+        var (source, secrets, time, reports) = Make(peer, new HttpClient { Timeout = TimeSpan.FromMilliseconds(200) });
+        secrets.WriteText(SecretKind.SlackTokens, Stored);
+
+        await source.StartAsync();
+        await Wait.Until(() => { time.Advance(TimeSpan.FromSeconds(5)); return reports.Count > 0; });
+        await source.StopAsync();
+
+        Assert.Equal((SourceId.Slack, "Huddle"), reports.Single());
     }
 }
