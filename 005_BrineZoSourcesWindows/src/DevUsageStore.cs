@@ -54,11 +54,12 @@ public sealed class DevUsageStore : IUsageStore
         {
             if (!File.Exists(_file)) return new();
             using var d = JsonDocument.Parse(File.ReadAllText(_file));
-            // Only string array items under the capability key count; a missing key, a non-array
-            // value or a null item adds nothing.
-            return d.RootElement.TryGetProperty(_capability, out var v) &&
+            // Only string array items under the capability key count; a root that is no object,
+            // a missing key, a non-array value or an item of another kind adds nothing.
+            return d.RootElement.ValueKind == JsonValueKind.Object &&
+                   d.RootElement.TryGetProperty(_capability, out var v) &&
                    v.ValueKind == JsonValueKind.Array
-                ? v.EnumerateArray().Select(e => e.GetString()).OfType<string>().ToList()
+                ? v.EnumerateArray().Where(e => e.ValueKind == JsonValueKind.String).Select(e => e.GetString()!).ToList()
                 : new();
         }
         catch (Exception e) when (e is IOException or JsonException or UnauthorizedAccessException)

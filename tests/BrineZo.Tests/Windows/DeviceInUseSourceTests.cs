@@ -118,4 +118,16 @@ public sealed class DeviceInUseSourceTests : StandInTest
         Assert.Equal(1, calls);
         Assert.Equal(new UsageRecord(@"C:#Apps#call.exe", false, Opened, Closed), store.Read().Records.Single());
     }
+
+    [Fact]
+    public void The_dev_file_adds_a_pretend_app_for_each_name_and_skips_other_items()
+    {
+        WriteRegistry(new() { [ConsentStore + "webcam"] = new() { ["Value"] = "Allow" } });
+        var file = Path.Combine(Folder, "dev.json");
+        File.WriteAllText(file, """{"webcam": ["Zoom Test", 3]}""");
+
+        var records = new DevUsageStore(new RegistryUsageStore("webcam", _time), "webcam", file).Read().Records;
+
+        Assert.Equal("Dev.ZoomTest_dev", records.Single().Id);
+    }
 }
