@@ -73,7 +73,7 @@ public sealed class ImprovClient
             // The state arrives as its own packet.
             if (packet.Value.type == TypeCurrentState && packet.Value.data.Length > 0) return _state;
         }
-        return _state;
+        return null;
     }
 
     /// <summary>

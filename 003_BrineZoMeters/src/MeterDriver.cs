@@ -719,11 +719,13 @@ public sealed class MeterDriver : IAsyncDisposable
                 _needsOverlay = true;
             }
 
-            // Preset 11 reported while a Free with a scene was sent: the scene is owed again.
-            if (manual is null && state.Preset == 11 && _overlay is not null
+            // Preset 11 reported while a Free with a scene was sent: the scene is owed again,
+            // once per send as above.
+            if (manual is null && state.Preset == 11 && _overlay is not null && !_overlayRepaired
                 && _lastSent == Status.Free && Volatile.Read(ref _preview) is null)
             {
                 _overlayOver = null;
+                _overlayRepaired = true;
                 _needsOverlay = true;
             }
         }

@@ -414,12 +414,13 @@ public sealed partial class MeterHub : IAsyncDisposable
         if (driver == null)
             return;
         await SafeAsync(() => driver.ApplyAsync(Status.Camera, ct));
-        await Task.Delay(duration, _time, ct);
+        // A cancel ends the flash early; the desired status still goes back.
+        await SafeAsync(() => Task.Delay(duration, _time, ct));
         Status? back;
         lock (_lock)
             back = _desired;
         if (back is Status status)
-            await SafeAsync(() => driver.ApplyAsync(status, ct));
+            await SafeAsync(() => driver.ApplyAsync(status, CancellationToken.None));
     }
 
     /// <summary>Lets go of every USB meter and its port until the returned handle is disposed.</summary>
@@ -427,6 +428,10 @@ public sealed partial class MeterHub : IAsyncDisposable
     {
         // A counter, so suspensions nest. USB search stays off until every handle is disposed.
         Interlocked.Increment(ref _usbSuspended);
+        // A tick's search that is already past its check finishes first, so the USB meters it
+        // connects are let go below.
+        await _maintain.WaitAsync();
+        _maintain.Release();
         List<Session> usb;
         lock (_lock)
             usb = _sessions.Values.Where(s => s.Kind == LinkKind.Usb).ToList();
@@ -599,14 +604,22 @@ public sealed partial class MeterHub : IAsyncDisposable
             Changed?.Invoke();
         };
 
-        // The meter may have been forgotten or unclaimed while it was being probed.
+        // The meter may have been forgotten or unclaimed while it was being probed: then the new
+        // driver and its link go. The check and the swap share the lock, so a forget can't come
+        // between them.
+        MeterDriver? previous = null;
+        bool claimed;
         lock (_lock)
         {
-            if (!_sessions.ContainsKey(mac))
-                return;
+            if (claimed = _sessions.ContainsKey(mac))
+                // The new driver is put in place before the old one is disposed.
+                previous = session.Swap(driver, link, found, _time.GetUtcNow());
         }
-        // The new driver is put in place before the old one is disposed.
-        var previous = session.Swap(driver, link, found, _time.GetUtcNow());
+        if (!claimed)
+        {
+            await driver.DisposeAsync();
+            return;
+        }
         if (previous != null)
             await previous.DisposeAsync();
         // Order is start, write presets, then cap, then status, so the status goes out under the

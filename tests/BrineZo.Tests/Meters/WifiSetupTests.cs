@@ -45,4 +45,22 @@ public sealed class WifiSetupTests
         // Nothing goes out for credentials the meter can't take, or on a port that can't be had.
         Assert.Equal(device is "too long" or "busy", await answered == 0);
     }
+
+    [Fact]
+    public async Task AMeterThatStopsAnsweringHasNoState()
+    {
+        using var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        using var app = new TcpClient();
+        await app.ConnectAsync((IPEndPoint)listener.LocalEndpoint);
+        using var meter = await listener.AcceptTcpClientAsync();
+        var improv = new ImprovClient(app.GetStream());
+
+        var asked = improv.GetStateAsync();
+        await meter.GetStream().ReadAsync(new byte[256]);
+        await meter.GetStream().WriteAsync(ImprovClient.BuildPacket(0x01, [(byte)ImprovState.Provisioned]));
+        Assert.Equal(ImprovState.Provisioned, await asked);
+
+        Assert.Null(await improv.GetStateAsync());
+    }
 }
