@@ -611,8 +611,9 @@ public sealed partial class MeterHub : IAsyncDisposable
         bool claimed;
         lock (_lock)
         {
-            if (claimed = _sessions.ContainsKey(mac))
-                // The new driver is put in place before the old one is disposed.
+            claimed = _sessions.ContainsKey(mac);
+            // The new driver is put in place before the old one is disposed.
+            if (claimed)
                 previous = session.Swap(driver, link, found, _time.GetUtcNow());
         }
         if (!claimed)
