@@ -9,7 +9,7 @@
 # first run. When the program exits the stand-ins are stopped, and its exit code is returned.
 set -euo pipefail
 repo="$(cd "$(dirname "$0")/.." && pwd)"
-app="$repo/001_BrineZoApp/bin/Debug/net10.0"
+app="$repo/src/BrineZo.App/bin/Debug/net10.0"
 standins="$repo/stubs/StandIns/bin/Debug/net10.0"
 
 if [ "${1:-}" = "--inside" ]; then
@@ -83,7 +83,7 @@ if [ ${#missing[@]} -gt 0 ]; then
 fi
 
 echo "start.sh: building"
-dotnet build "$repo/001_BrineZoApp/BrineZo.App.csproj" -nologo -v q -clp:ErrorsOnly
+dotnet build "$repo/src/BrineZo.App/BrineZo.App.csproj" -nologo -v q -clp:ErrorsOnly
 dotnet build "$repo/stubs/StandIns/StandIns.csproj" -nologo -v q -clp:ErrorsOnly
 "$repo/stubs/wlanapi/build.sh" "$app"
 "$repo/stubs/user32/build.sh" "$app"

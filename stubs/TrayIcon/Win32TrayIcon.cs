@@ -1,4 +1,4 @@
-// Stand-in for the Windows notification-area icon (001_BrineZoApp/src/Tray/Win32TrayIcon.cs) in
+// Stand-in for the Windows notification-area icon (src/BrineZo.App/Tray/Win32TrayIcon.cs) in
 // the Linux configuration: a small always-on-top window showing the icon image, with the tooltip.
 // Left click raises Selected, right click opens a menu built from MenuItems, a pick raises
 // MenuItemPicked, and IconRect gives the window's place on screen.

@@ -1,5 +1,5 @@
 // Part of the stand-in meter (MeterStandIn.cs): the firmware's side of the WLED JSON API as the
-// program's commands use it (002_BrineZoCore/src/Wled, 003_BrineZoMeters), written from those
+// program's commands use it (src/BrineZo.Core/Wled, src/BrineZo.Meters), written from those
 // callers: state, saved presets, the nightlight timer and the touch pad.
 using System.Text.Json.Nodes;
 

@@ -1,6 +1,6 @@
 // Part of the stand-in meter (MeterStandIn.cs): its USB serial line, reached over loopback TCP by
 // the SerialPort stand-in (stubs/SerialPort). Written from the program's UsbSerialLink and
-// ImprovClient (003_BrineZoMeters/src).
+// ImprovClient (src/BrineZo.Meters).
 using System.Net;
 using System.Net.Sockets;
 using System.Text;

@@ -2,7 +2,7 @@
 // the WLED JSON API and /ws WebSocket on 127.0.0.1 at a given port, its touch pad (POST
 // /standin/tap|hold|double-tap, or tap/hold/double-tap on stdin), its USB serial line for the
 // SerialPort stand-in, and an mDNS announcement of _wled._tcp. Written from the program's callers
-// (003_BrineZoMeters, 002_BrineZoCore/src/Wled).
+// (src/BrineZo.Meters, src/BrineZo.Core/Wled).
 using System.Net;
 using System.Net.WebSockets;
 using System.Text;

@@ -82,7 +82,7 @@ public sealed class ReportAndNoticesTests
         var text = window.FindControl<SelectableTextBlock>("NoticesText")!.Text!;
         var root = new DirectoryInfo(AppContext.BaseDirectory);
         while (!File.Exists(Path.Combine(root.FullName, "BrineZo.sln"))) root = root.Parent!;
-        var references = root.GetDirectories("00*").SelectMany(d => d.GetFiles("*.csproj"))
+        var references = root.GetDirectories("src").Single().GetDirectories().SelectMany(d => d.GetFiles("*.csproj"))
             .SelectMany(p => XDocument.Load(p.FullName).Descendants("PackageReference"))
             .Select(r => $"{r.Attribute("Include")!.Value} {r.Attribute("Version")!.Value}").Distinct().ToList();
         Assert.NotEmpty(references);

@@ -24,7 +24,7 @@ public sealed class SettingsTestApp : Application
         Styles.Add(new FluentTheme());
         var dir = new DirectoryInfo(AppContext.BaseDirectory);
         while (!File.Exists(Path.Combine(dir.FullName, "BrineZo.sln"))) dir = dir.Parent!;
-        var xaml = XDocument.Load(Path.Combine(dir.FullName, "001_BrineZoApp", "src", "App.axaml"));
+        var xaml = XDocument.Load(Path.Combine(dir.FullName, "src", "BrineZo.App", "App.axaml"));
         XNamespace x = "http://schemas.microsoft.com/winfx/2006/xaml";
         foreach (var e in xaml.Descendants().Where(e => e.Attribute(x + "Key") is not null))
         {
