@@ -86,24 +86,24 @@ public sealed class WlanNearbyNetworks : INearbyNetworks
     private static uint ReadBss(IntPtr handle, Guid guid, List<WlanBss> into)
     {
         var code = WlanNative.WlanGetNetworkBssList(handle, ref guid,
-            IntPtr.Zero, WlanNative.Dot11BssTypeAny, false, IntPtr.Zero, out var bossPtr);
+            IntPtr.Zero, WlanNative.Dot11BssTypeAny, false, IntPtr.Zero, out var bssListPtr);
         if (code != 0) return code;
         try
         {
             // The BSS list header holds total size first and the item count at offset 4, unlike
             // the other two lists whose count sits at offset 0.
-            var count = Marshal.ReadInt32(bossPtr, 4);
+            var count = Marshal.ReadInt32(bssListPtr, 4);
             var size = Marshal.SizeOf<WlanNative.WLAN_BSS_ENTRY>();
             for (var i = 0; i < count; i++)
             {
                 var bss = Marshal.PtrToStructure<WlanNative.WLAN_BSS_ENTRY>(
-                    bossPtr + 8 + i * size);
+                    bssListPtr + 8 + i * size);
                 // Center frequency is in kHz, so 2437000 becomes 2437 MHz for the band test in
                 // Merge.
                 into.Add(new WlanBss(bss.dot11Ssid.Text, (int)(bss.ulChCenterFrequency / 1000)));
             }
         }
-        finally { WlanNative.WlanFreeMemory(bossPtr); }
+        finally { WlanNative.WlanFreeMemory(bssListPtr); }
         return 0;
     }
 }
