@@ -133,10 +133,10 @@ public sealed class StatusEngine
 
         // Positive while the camera flash still runs, zero or negative once it is over; null when
         // no camera is flashing or no flash length is set.
-        var cameraElapsed = _cameraSince is { } since && _settings.CameraFlashFor is { } total
+        var cameraRemaining = _cameraSince is { } since && _settings.CameraFlashFor is { } total
             ? total - _clock.GetElapsedTime(since)
             : (TimeSpan?)null;
-        var flashOver = cameraElapsed is { } e && e <= TimeSpan.Zero;
+        var flashOver = cameraRemaining is { } e && e <= TimeSpan.Zero;
 
         // Once the flash has run out, every source's camera signals clamp at the after-flash level.
         var map = flashOver
@@ -171,7 +171,7 @@ public sealed class StatusEngine
         // state.
         if (manualStatus != Status.Camera)
             EndManualFlash();
-        var manualElapsed = _manualFlashAt is { } ms && _settings.ManualFlashFor is { } mt
+        var manualRemaining = _manualFlashAt is { } ms && _settings.ManualFlashFor is { } mt
             ? mt - _clock.GetElapsedTime(ms)
             : (TimeSpan?)null;
 
@@ -246,7 +246,7 @@ public sealed class StatusEngine
 
         // The next moment something changes on its own: the camera flash's end while it
         // still runs, and the manual flash's end.
-        var nextTransition = new[] { flashOver ? null : cameraElapsed, manualElapsed }
+        var nextTransition = new[] { flashOver ? null : cameraRemaining, manualRemaining }
             .Where(t => t is not null).Min();
 
         // While paused the held status is reported as null, though Pause has already cleared it.
