@@ -87,8 +87,8 @@ public static class AgentFolder
             // Only files that parse count toward MaxFiles.
             seen++;
             // A time in the future is clock confusion, not a session — it's clamped to now.
-            var seen2 = session.LastUpdate < write ? session.LastUpdate : write;
-            session = session with { LastUpdate = seen2 > now ? now : seen2 };
+            var lastSeen = session.LastUpdate < write ? session.LastUpdate : write;
+            session = session with { LastUpdate = lastSeen > now ? now : lastSeen };
             if (AgentRules.ShouldDrop(session, now))
                 deleted += Delete(file);
             else
