@@ -71,14 +71,14 @@ public static class AgentProtocol
         $".{tool}-{session}.{processId}.{unique}.tmp";
     public static bool IsHelperFileName(string name)
     {
-        var targeted = name.StartsWith('.') && name.EndsWith(".tmp", StringComparison.Ordinal);
+        var tempFile = name.StartsWith('.') && name.EndsWith(".tmp", StringComparison.Ordinal);
         var lockFile = name.StartsWith('.') && name.EndsWith(".lock", StringComparison.Ordinal);
         // Strips the leading dot and the suffix. For example, ".claude-abc.42.ff.tmp" gives the
         // stem "claude-abc.42.ff".
-        string? stem = targeted ? name[1..^4] : lockFile ? name[1..^5] :
+        string? stem = tempFile ? name[1..^4] : lockFile ? name[1..^5] :
             name.EndsWith(".json", StringComparison.Ordinal) ? name[..^5] : null;
         if (stem is null) return false;
-        if (targeted)
+        if (tempFile)
         {
             var parts = stem.Split('.');
             // A temp stem must end in a decimal process id and a non-empty hex part. After
