@@ -1,7 +1,7 @@
 using System.Collections;
 namespace BrineZo.Core;
 
-/// <summary>The default, user-reorderable source order (spec 12).</summary>
+/// <summary>The default, user-reorderable source order.</summary>
 public static class Combiner
 {
     public static IReadOnlyList<SourceId> DefaultRanking { get; } =

@@ -5,19 +5,19 @@ namespace BrineZo.Core;
 
 /// <summary>
 /// The most recent truthful transitions for tray diagnostics. Evicted as a
-/// ring at <see cref="DefaultCapacity"/> (spec 24.4) and never written to disk:
-/// 500 bounded lines (24.5) are the whole footprint a diagnostic may claim.
+/// ring at <see cref="DefaultCapacity"/> and never written to disk:
+/// 500 bounded lines are the whole footprint a diagnostic may claim.
 /// </summary>
 public sealed partial class DecisionTrace
 {
-    /// <summary>The wire's signal word: a word, at most 40 characters (spec 25.10).</summary>
+    /// <summary>The wire's signal word: a word, at most 40 characters.</summary>
     [GeneratedRegex(@"^[A-Za-z][A-Za-z0-9]{0,39}\z")]
     private static partial Regex SignalWord();
 
     /// <summary>
     /// "pluginid/flag" exactly as Validation.SplitKey writes them — lowercase,
     /// at most 64 + 1 + 48. Shared by the store and the tray's Map entry. The
-    /// signal key rides the schema-version-2 wire as its own parse (spec 23.10).
+    /// signal key rides the schema-version-2 wire as its own parse.
     /// </summary>
     [GeneratedRegex(@"^[a-z0-9.\-]{3,64}/[a-z0-9\-]{1,48}\z")]
     private static partial Regex PluginSignal();
@@ -41,7 +41,7 @@ public sealed partial class DecisionTrace
     /// <summary>
     /// Record one engine evaluation's why, stamped at. Three lines a minute
     /// while the user steps away is noise, not a diagnostic: an evaluation
-    /// that wrote nothing nobody could read differently is dropped (24.4).
+    /// that wrote nothing nobody could read differently is dropped.
     /// </summary>
     public bool Record(DateTimeOffset at, Explanation why, NightEffect? night = null)
     {

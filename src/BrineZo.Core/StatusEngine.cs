@@ -1,7 +1,7 @@
 namespace BrineZo.Core;
 
 /// <summary>
-/// The combine layer (spec §4.3 / §4.4): collects per-source active signal NAMES, resolves
+/// The combine layer: collects per-source active signal NAMES, resolves
 /// them through the LevelMap and combines them into one status, with a Manual hold as an
 /// override kept per HoldMode.
 /// Timekeeping is the TimeProvider's, reports are "this source says its active names are
@@ -9,21 +9,21 @@ namespace BrineZo.Core;
 /// </summary>
 public sealed class StatusEngine
 {
-    /// <summary>Signals that involve a camera needing a bright face flash (spec §5.7).</summary>
+    /// <summary>Signals that involve a camera needing a bright face flash.</summary>
     public static IReadOnlyList<SignalKey> CameraSignals { get; } =
         [Signal.CameraInUse, Signal.TeamsLocal.CameraOn];
 
     // Hold end instants run on the engine's own clock, independent of the manual hold's:
-    // turning the flash on or off must not move the Status lamp's deadline (spec §5.7).
+    // turning the flash on or off must not move the Status lamp's deadline.
     private long? _cameraSince;
-    private bool _cameraRestarted;        // camera signals came back since the last evaluation (spec §5.7.3)
+    private bool _cameraRestarted;        // camera signals came back since the last evaluation
     private long? _manualFlashAt;
     private ManualHold? _beforeFlash;     // the Manual caption in place before the flash took over
 
     private readonly Dictionary<SourceId, IReadOnlySet<string>> _reports = new();
     private ManualHold _manual = new();
 
-    /// <summary>Recent decisions, kept in a ring for a viewer (spec §7.3).</summary>
+    /// <summary>Recent decisions, kept in a ring for a viewer.</summary>
     public DecisionTrace Trace { get; } = new(500);
 
     public StatusEngine(EngineSettings? settings = null, TimeProvider? clock = null)
@@ -42,14 +42,14 @@ public sealed class StatusEngine
         set
         {
             _settings = value;
-            ApplyHoldSettings();    // the hold is a projection of its Settings pair (spec §6)
+            ApplyHoldSettings();    // the hold is a projection of its Settings pair
         }
     }
 
-    /// <summary>True while a manual status holds the display (spec §4.3, step 3).</summary>
+    /// <summary>True while a manual status holds the display.</summary>
     public bool IsManualHolding => _manual.IsHolding;
 
-    /// <summary>True while the Status surface is paused from the menu (spec §7.1):
+    /// <summary>True while the Status surface is paused from the menu:
     /// Evaluate shows Off/Paused.</summary>
     public bool IsPaused { get; private set; }
 
@@ -67,17 +67,17 @@ public sealed class StatusEngine
             _cameraRestarted = true;    // the lapse boundary: flash starts clean on the first real cycle
     }
 
-    /// <summary>Forget a source that is gone — a quit adapter (spec §7.1 — Watch / interact).</summary>
+    /// <summary>Forget a source that is gone — a quit adapter.</summary>
     public void ClearSource(SourceId source) => _reports.Remove(source);
 
     /// <summary>
-    /// Hold a Manual status (spec §4.3 step 3). Choosing Camera also starts the manual flash
+    /// Hold a Manual status. Choosing Camera also starts the manual flash
     /// when one is configured.
     /// </summary>
     public void SetManual(Status status, DateTimeOffset now)
     {
         IsPaused = false;
-        // the status baseline must not count the very flash it is about to start (spec §5.7.3)
+        // the status baseline must not count the very flash it is about to start
         var baseline = _manual.Copy();
         // If a Camera flash is already running, the remembered pre-flash hold is kept rather than
         // overwritten by a Camera hold.
@@ -114,14 +114,14 @@ public sealed class StatusEngine
     /// <summary>Lift the pause without touching anything else.</summary>
     public void ResumeSyncing() => IsPaused = false;
 
-    /// <summary>The resolved status for <paramref name="now"/>'s instant (spec §4.3–§4.4).</summary>
+    /// <summary>The resolved status for <paramref name="now"/>'s instant.</summary>
     public Status Evaluate(DateTimeOffset now) => Explain(now).Shown;
 
-    /// <summary>Everything an Evaluate says about why (spec §7.3). Also advances the flash timers.</summary>
+    /// <summary>Everything an Evaluate says about why. Also advances the flash timers.</summary>
     public Explanation Explain(DateTimeOffset now)
     {
         var flashing = FlashingCameraSignals();
-        // A poll lapse is the boundary of one continuous camera problem (spec §5.7.3): the
+        // A poll lapse is the boundary of one continuous camera problem: the
         // next cycle starts the flash over instead of finishing the one before the lapse.
         if (flashing.Count == 0)
             _cameraSince = null;
@@ -197,7 +197,7 @@ public sealed class StatusEngine
             (flashOver && (_settings.CombineMode == CombineMode.HighestWins ||
              first is not null && first.Signals.Any(s => flashing.Contains(new SignalKey(first.Source, s.Name)))));
 
-        // One camera, one voice (spec §5.7.2): a Manual hold at least as urgent still wins.
+        // One camera, one voice: a Manual hold at least as urgent still wins.
         if (winsTheCamera && combine.Auto != Status.Camera &&
             manualStatus is { } manual && combine.Auto <= manual)
             winsTheCamera = false;
@@ -208,7 +208,7 @@ public sealed class StatusEngine
         if (IsPaused)
         {
             shown = Status.Off;
-            mode = EngineMode.Paused;    // the Off is the mute sentinel, not a verdict (spec §7.3)
+            mode = EngineMode.Paused;    // the Off is the mute sentinel, not a verdict
         }
         else if (winsTheCamera && combine.Auto is { } auto)
         {
@@ -231,7 +231,7 @@ public sealed class StatusEngine
         }
 
         // the winner is the row the combine actually listened to at firstPresent — marked by
-        // identity, not value, so a ranked runner-up at the same level never steals it (spec §7.3)
+        // identity, not value, so a ranked runner-up at the same level never steals it
         if (winningLevel is not null)
         {
             // Ranked marks the first deciding source; HighestWins marks the first at the winning
@@ -265,7 +265,7 @@ public sealed class StatusEngine
             _reports.SelectMany(r => r.Value.Select(name => new SignalKey(r.Key, name))),
             map, _settings.CombineMode, _settings.Ranking, cameraSignals);
 
-    /// <summary>Camera signals reported as active and still mapped to Camera (spec §5.7.1 — the sources are authoritative, by name).</summary>
+    /// <summary>Camera signals reported as active and still mapped to Camera (the sources are authoritative, by name).</summary>
     private List<SignalKey> FlashingCameraSignals() =>
         CameraSignals.Where(k =>
             _reports.TryGetValue(k.Source, out var active) && active.Contains(k.Name)
@@ -277,7 +277,7 @@ public sealed class StatusEngine
         _beforeFlash = null;
     }
 
-    /// <summary>Keep the hold's mode/duration straight against whichever way Settings is pointing (spec §6 — one pair).</summary>
+    /// <summary>Keep the hold's mode/duration straight against whichever way Settings is pointing (one pair).</summary>
     private void ApplyHoldSettings()
     {
         _manual.Mode = _settings.HoldMode;

@@ -1,10 +1,10 @@
 namespace BrineZo.Core.Wled;
 
 /// <summary>
-/// One instant's worst-case LED draw (spec §7.4): the current Look and layout,
+/// One instant's worst-case LED draw: the current Look and layout,
 /// every channel on at its own value, plus the controller's own draw. A pure
-/// estimate — the AC sockets' whole-set measurement is the ground truth (spec
-/// §7.4). Set draw scales linearly with brightness, so the moment's worst set is
+/// estimate — the AC sockets' whole-set measurement is the ground truth.
+/// Set draw scales linearly with brightness, so the moment's worst set is
 /// the same set at every brightness: the caller compares the figure against
 /// <see cref="LimitMilliamps"/>.
 /// One LED is red+green+blue subpixels at ~20 mA per subpixel at full drive
@@ -12,13 +12,13 @@ namespace BrineZo.Core.Wled;
 /// </summary>
 public static class CurrentEstimate
 {
-    /// <summary>A stock ESP32 dev board (spec §7.4 benchmark).</summary>
+    /// <summary>A stock ESP32 dev board (benchmark).</summary>
     public const int BoardMilliamps = 80;
 
     /// <summary>One subpixel at 255: ~20 mA (WS2812 data sheet).</summary>
     public const double ChannelMilliamps = 20.0;
 
-    /// <summary>The switch's rating (spec §7.4).</summary>
+    /// <summary>The switch's rating.</summary>
     public const int LimitMilliamps = 300;
 
     /// <summary>
@@ -49,8 +49,8 @@ public static class CurrentEstimate
             // Only the largest single moment counts; statuses are never shown together.
             setAtFull = Math.Max(setAtFull, moment);
         }
-        // Set draw uses the brightness the device actually writes (spec §5.10
-        // step 1 quantization) — the estimate never overstates by continuing a
+        // Set draw uses the brightness the device actually writes (after
+        // quantization) — the estimate never overstates by continuing a
         // clamped slider.
         var byte255 = Math.Round(Math.Clamp(look.BrightnessPercent, 10, 100) * 255 / 100.0);
         // byte255 is a double, so this divides without truncation. At 50 % it gives round(127.5) =
@@ -61,7 +61,7 @@ public static class CurrentEstimate
         return (int)Math.Round(BoardMilliamps + setAtFull * shownBrightness);
     }
 
-    /// <summary>Over the switch's rating (spec §7.4).</summary>
+    /// <summary>Over the switch's rating.</summary>
     public static bool IsOverLimit(int milliamps) => milliamps > LimitMilliamps;
 
     /// <summary>
@@ -69,7 +69,7 @@ public static class CurrentEstimate
     /// </summary>
     private static double Led(Rgb c) => ChannelMilliamps * (c.R + c.G + c.B) / 255;
 
-    /// <summary>Every level the meter can show (spec §5.3/§5.4).</summary>
+    /// <summary>Every level the meter can show.</summary>
     private static readonly Status[] Shown =
         [Status.Free, Status.Away, Status.Focus, Status.OnACall, Status.InAMeeting,
          Status.Presenting, Status.DoNotDisturb, Status.Camera];
