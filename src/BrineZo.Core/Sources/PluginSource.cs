@@ -101,25 +101,25 @@ public sealed class PluginSource(string id, IEnumerable<string> declaredSignals,
     {
         // The TTL must be 1 to 600 seconds, so a report lasts at most ten minutes unless the
         // plugin sends it again.
-        if (ttlSeconds < 1 || ttlSeconds > 600)
-            return "bad_ttl";
-        if (active.Count > 32)
-            return "too_many_signals";
+        if (ttlSeconds < PluginRules.MinTtlSeconds || ttlSeconds > PluginRules.MaxTtlSeconds)
+            return PluginError.BadTtl;
+        if (active.Count > PluginRules.MaxSignals)
+            return PluginError.TooManySignals;
         foreach (var name in active)
         {
             if (!PluginRules.IsValidSignal(name))
-                return "bad_signal";
+                return PluginError.BadSignal;
         }
 
         IReadOnlyCollection<string> names;
         lock (_lock)
         {
             if (!_running)
-                return "plugin_off";
+                return PluginError.Stopped;
             // Level signals are always accepted, even when the plugin never declared them. Any
             // other name must be in the current declared set.
             if (active.Any(n => !_declared.Contains(n) && !PluginRules.IsLevelSignal(n)))
-                return "unknown_signal";
+                return PluginError.UnknownSignal;
 
             // Duplicates are dropped and names sorted ordinally, so the same signals in any order
             // store and report the same list. A new Set replaces the previous set and restarts the
@@ -138,7 +138,7 @@ public sealed class PluginSource(string id, IEnumerable<string> declaredSignals,
     }
 
     public string? SetLevel(Status level, int ttlSeconds) =>
-        PluginRules.IsApiLevel(level) ? Set([PluginRules.LevelSignal(level)], ttlSeconds) : "bad_level";
+        PluginRules.IsApiLevel(level) ? Set([PluginRules.LevelSignal(level)], ttlSeconds) : PluginError.BadLevel;
 
     public void Clear()
     {
