@@ -139,7 +139,7 @@ public sealed class TapDetector
         }
         // The spacing check runs before the echo check. A hold inside HoldRepeat is swallowed even
         // if it would otherwise count as a change.
-        if (preset is 11)
+        if (preset is Presets.FreeHold)
         {
             // The firmware re-reports the held preset while it holds: one report per hold.
             var heldBefore = _lastHold;
@@ -160,11 +160,11 @@ public sealed class TapDetector
         // set.
         var rawRun = _raw;
         _raw = false;
-        if (preset is 11)
+        if (preset is Presets.FreeHold)
         {
             return Touched(MeterTouch.Hold, Status.Free);
         }
-        if (preset is 8)
+        if (preset is Presets.Camera)
         {
             return Touched(MeterTouch.DoubleTap, Status.Camera);
         }
@@ -217,7 +217,7 @@ public sealed class TapDetector
         }
         // Preset 1 following no preset counts as a step from -1 unless a raw run had an applied
         // preset.
-        return (applied is null || !onRaw) && preset == 1 ? NoPreset : null;
+        return (applied is null || !onRaw) && preset == Presets.Free ? NoPreset : null;
     }
 
     /// <summary>Records the gesture <see cref="Observe"/> decided was one, and returns its
@@ -233,7 +233,7 @@ public sealed class TapDetector
     public static int NextPreset(int shown)
     {
         // 7 and anything outside 1-6, including 8 and -1, wrap to Free.
-        return shown is >= 1 and < 7 ? shown + 1 : Presets.Free;
+        return shown is >= Presets.Free and < Presets.DoNotDisturb ? shown + 1 : Presets.Free;
     }
 
     /// <summary>The level one up from this one, wrapping past DoNotDisturb back to Free; levels
