@@ -116,7 +116,7 @@ public sealed class TapDetector
 
         // These values are captured before they are updated, because the step detection below
         // compares against the position before this report.
-        var waited = _lastReported;
+        var reportedBefore = _lastReported;
         var pending = _pendingSent;
         var previousPreset = _lastPreset;
         _lastReported = preset;
@@ -151,7 +151,7 @@ public sealed class TapDetector
         }
         // The first report after start or Forget only records a baseline and never counts as a
         // touch.
-        if (waited is null || _sent.Any(s => s.Preset == preset) || Presets.StatusFor(preset) is not { } reported)
+        if (reportedBefore is null || _sent.Any(s => s.Preset == preset) || Presets.StatusFor(preset) is not { } reported)
         {
             return null;
         }
@@ -177,9 +177,9 @@ public sealed class TapDetector
         {
             shown = FromNoPreset(preset, previousPreset, rawRun);
         }
-        else if (waited != NoPreset && preset == NextPreset(waited.Value))
+        else if (reportedBefore != NoPreset && preset == NextPreset(reportedBefore.Value))
         {
-            shown = waited;
+            shown = reportedBefore;
         }
         else if (pending is { } pendingPreset && pendingPreset != NoPreset && preset == NextPreset(pendingPreset))
         {
@@ -187,7 +187,7 @@ public sealed class TapDetector
         }
         else
         {
-            shown = waited == NoPreset ? FromNoPreset(preset, previousPreset, rawRun) : null;
+            shown = reportedBefore == NoPreset ? FromNoPreset(preset, previousPreset, rawRun) : null;
         }
 
         if (shown is not { } shownPreset)
