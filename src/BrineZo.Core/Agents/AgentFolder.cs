@@ -100,7 +100,7 @@ public static class AgentFolder
     /// <summary>One .json file as a session — null when it isn't one, far too big, or isn't named like itself.</summary>
     private static AgentSession? ReadOne(FileInfo file)
     {
-        const int maxFileBytes = 4096;
+        const int maxFileBytes = AgentProtocol.MaxFileBytes;
         // Empty files are rejected as well as oversize ones; both are cheap checks before opening
         // the file.
         if (!file.Name.EndsWith(".json", StringComparison.Ordinal) || file.Length > maxFileBytes || file.Length == 0)

@@ -151,14 +151,14 @@ public static class AgentProtocol
                 var resolvedTool = callId is null ? open : (IReadOnlyList<string>)[.. open.Where(id => id != callId)];
                 // Any tool end clears the "*" wait marker as well as its own id. So a prompt with
                 // no call id is resolved by the next tool that finishes.
-                var remaining = waiting.Where(id => id != "*" && id != callId).ToList();
+                var remaining = waiting.Where(id => id != AnyCall && id != callId).ToList();
                 return S(Busy(remaining), resolvedTool, remaining);
             case AgentEvent.NeedsUser:
                 IReadOnlyList<string> marker;
                 // With no call id, the session waits on every open call. If none are open, it
                 // waits on "*".
                 if (callId != null) marker = [callId];
-                else marker = open.Count > 0 ? open : ["*"];
+                else marker = open.Count > 0 ? open : [AnyCall];
                 // Union keeps each id once. Cap then keeps only the newest MaxCalls entries.
                 return S(AgentState.Waiting, open, Cap(waiting.Union(marker).ToList()));
             case AgentEvent.Answered: return S(AgentState.Working, open, []);
