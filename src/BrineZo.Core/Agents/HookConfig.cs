@@ -24,7 +24,7 @@ public static class HookConfig
         if (h["args"] is JsonArray args)
         {
             token = command.Trim();
-            flag = args.Any(a => TryString(a, out var s) && s == "--from-brinezo");
+            flag = args.Any(a => TryString(a, out var s) && s == AgentProtocol.Marker);
         }
         else
         {
@@ -44,13 +44,13 @@ public static class HookConfig
                 token = space < 0 ? rest : rest[..space];
                 rest = space < 0 ? "" : rest[space..];
             }
-            flag = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries).Contains("--from-brinezo");
+            flag = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries).Contains(AgentProtocol.Marker);
         }
         // Both slash styles end at the last separator: "C:/x/bm-agent.exe" gives "bm-agent.exe".
         // The token is returned as written, not normalised.
         var name = token.Replace('/', '\\');
         name = name[(name.LastIndexOf('\\') + 1)..];
-        return flag && name.Equals("bm-agent.exe", StringComparison.OrdinalIgnoreCase) ? token : null;
+        return flag && name.Equals(AgentProtocol.HelperFileName, StringComparison.OrdinalIgnoreCase) ? token : null;
     }
 
     /// <summary>The paths of our helpers inside the config; more than one means a doctor fault.</summary>
