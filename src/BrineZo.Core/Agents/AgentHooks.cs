@@ -177,10 +177,10 @@ public sealed class AgentHooks
         }
     }
 
-    public static IReadOnlyList<string> Tools { get; } = ["claude", "codex"];
+    public static IReadOnlyList<string> Tools { get; } = [AgentProtocol.ClaudeTool, AgentProtocol.CodexTool];
 
     /// <summary>
     /// Any name other than "codex", including unknown ones, gets the Claude spec.
     /// </summary>
-    public static HookSpec Spec(string tool) => tool == "codex" ? HookSpec.Codex : HookSpec.Claude;
+    public static HookSpec Spec(string tool) => tool == AgentProtocol.CodexTool ? HookSpec.Codex : HookSpec.Claude;
 }

@@ -65,8 +65,8 @@ public static class AgentRules
         }
         if (fileCount > 0)
         {
-            var claude = byTool.GetValueOrDefault("claude");
-            byTool["claude"] = claude with { Working = claude.Working + fileCount };
+            var claude = byTool.GetValueOrDefault(AgentProtocol.ClaudeTool);
+            byTool[AgentProtocol.ClaudeTool] = claude with { Working = claude.Working + fileCount };
         }
         return new AgentSummary(byTool.Values.Sum(c => c.Working), byTool.Values.Sum(c => c.Waiting), byTool);
     }

@@ -26,13 +26,13 @@ public sealed record HookSpec(
     bool EmptyMatcher)
 {
     public static HookSpec Claude { get; } = new(
-        "claude",
+        AgentProtocol.ClaudeTool,
         AgentProtocol.ClaudeEvents,
         (helper, hookEvent) => new JsonObject
         {
             ["type"] = "command",
             ["command"] = helper,
-            ["args"] = new JsonArray("hook", "claude", "--from-brinezo"),
+            ["args"] = new JsonArray("hook", AgentProtocol.ClaudeTool, AgentProtocol.Marker),
             ["timeout"] = hookEvent == "SessionEnd" ? 1 : 5,
         },
         EmptyMatcher: false);
@@ -40,12 +40,12 @@ public sealed record HookSpec(
     // Codex runs hook commands through the platform shell rather than spawning them
     // directly, so the helper path is written as a quoted shell token.
     public static HookSpec Codex { get; } = new(
-        "codex",
+        AgentProtocol.CodexTool,
         AgentProtocol.CodexEvents,
         (helper, hookEvent) => new JsonObject
         {
             ["type"] = "command",
-            ["command"] = $"\"{helper}\" hook codex --from-brinezo",
+            ["command"] = $"\"{helper}\" hook {AgentProtocol.CodexTool} {AgentProtocol.Marker}",
             ["timeout"] = hookEvent is "SessionEnd" or "Interrupt" ? 1 : 3,
         },
         EmptyMatcher: true);

@@ -23,7 +23,7 @@ public sealed record AgentPaths(string ClaudeFolder, string CodexFolder, string 
     }
 
     /// <summary>Claude Code's settings.json and Codex's hooks.json; only the folder differs.</summary>
-    public string SettingsFile(string tool) => tool == "codex"
+    public string SettingsFile(string tool) => tool == AgentProtocol.CodexTool
         ? Path.Combine(CodexFolder, "hooks.json")
         : Path.Combine(ClaudeFolder, "settings.json");
 }
