@@ -24,7 +24,7 @@ public static class SettingsNormalizer
         var plugins = Plugins(source.Plugins ?? fresh.Plugins);
         return source with
         {
-            SchemaVersion = 3,
+            SchemaVersion = AppSettings.CurrentSchemaVersion,
             App = app,
             Meters = Meters(source.Meters),
             Sources = Sources(source.Sources ?? fresh.Sources),
@@ -104,7 +104,7 @@ public static class SettingsNormalizer
                 Codex = new AgentToolSection { Mode = codex },
             },
             Nudge = Enum.IsDefined(a.Nudge) ? a.Nudge : AgentNudge.Repeat,
-            Color = Validation.NormalizeColor(a.Color) ?? "#8A2BE2",
+            Color = Validation.NormalizeColor(a.Color) ?? AgentsSection.DefaultColor,
             Stack = a.Stack == AgentStack.Lip ? AgentStack.Lip : AgentStack.Off,
         };
     }
