@@ -33,7 +33,7 @@ public static class PresetWriter
 
         // Preset 10 holds no state. Its "win" text is the same playlist command as
         // Presets.NextLevelCommand and steps through presets 1 to 7.
-        presets["10"] = new JsonObject { ["n"] = "Next level", ["win"] = "PL=~&P1=1&P2=7" };
+        presets["10"] = new JsonObject { ["n"] = "Next level", ["win"] = Presets.NextLevelCommand };
 
         // The hold slot is a deep copy of Free, so it lights the same as preset 1. TapDetector
         // tells a hold from a tap only by the preset number 11.
