@@ -24,7 +24,7 @@ public sealed class StatusEngine
     private ManualHold _manual = new();
 
     /// <summary>Recent decisions, kept in a ring for a viewer.</summary>
-    public DecisionTrace Trace { get; } = new(500);
+    public DecisionTrace Trace { get; } = new(DecisionTrace.DefaultCapacity);
 
     public StatusEngine(EngineSettings? settings = null, TimeProvider? clock = null)
     {
