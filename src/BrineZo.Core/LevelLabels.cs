@@ -111,7 +111,7 @@ public sealed class LevelLabels : IEquatable<LevelLabels>
     public static Status? FromKey(string key) =>
         string.Equals(key, "flash", StringComparison.OrdinalIgnoreCase) ? Status.Camera
         : key is { Length: 1 } && key[0] is >= '0' and <= '6' ? (Status)(key[0] - '0')
-        : (Status?)null;
+        : null;
 
     /// <summary>The label trimmed, or null when it is blank or
     /// <see cref="NameError"/> finds fault with it.</summary>

@@ -148,7 +148,7 @@ public static class AgentProtocol
                 IReadOnlyList<string> nextTool = callId is null || open.Contains(callId) ? open : Cap([..open, callId]);
                 return S(Busy(waiting), nextTool, waiting);
             case AgentEvent.ToolEnd:
-                var resolvedTool = callId is null ? open : (IReadOnlyList<string>)[.. open.Where(id => id != callId)];
+                var resolvedTool = callId is null ? open : [.. open.Where(id => id != callId)];
                 // Any tool end clears the "*" wait marker as well as its own id. So a prompt with
                 // no call id is resolved by the next tool that finishes.
                 var remaining = waiting.Where(id => id != AnyCall && id != callId).ToList();
