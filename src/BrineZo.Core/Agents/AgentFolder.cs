@@ -26,13 +26,11 @@ public static class AgentFolder
         var sessions = new List<AgentSession>();
         List<(FileInfo File, DateTimeOffset Write)> candidates;
         int seen;
-        // Captured by Delete, so every removal below obeys the tidy flag.
-        var tidying = tidy;
         // The one operation a file is ever touched by, so nothing below can skip it — and not
         // tidying is a promise kept everywhere, not something each call site has to remember.
         int Delete(FileInfo file)
         {
-            if (!tidying)
+            if (!tidy)
                 return 0;
             try
             {
