@@ -36,8 +36,7 @@ public sealed class LevelMap
     {
         // The indexer adds a new key or overwrites an existing one, and the original map stays
         // unchanged.
-        var copy = new Dictionary<SignalKey, Status?>(_map) { [signal] = status };
-        return new LevelMap(copy);
+        return new LevelMap(new Dictionary<SignalKey, Status?>(_map) { [signal] = status });
     }
 
     /// <summary>
