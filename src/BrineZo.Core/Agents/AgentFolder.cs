@@ -26,13 +26,11 @@ public static class AgentFolder
         var sessions = new List<AgentSession>();
         List<(FileInfo File, DateTimeOffset Write)> candidates;
         int seen;
-        // Captured by Delete, so every removal below obeys the tidy flag.
-        var tidying = tidy;
         // The one operation a file is ever touched by, so nothing below can skip it — and not
         // tidying is a promise kept everywhere, not something each call site has to remember.
         int Delete(FileInfo file)
         {
-            if (!tidying)
+            if (!tidy)
                 return 0;
             try
             {
@@ -87,8 +85,8 @@ public static class AgentFolder
             // Only files that parse count toward MaxFiles.
             seen++;
             // A time in the future is clock confusion, not a session — it's clamped to now.
-            var seen2 = session.LastUpdate < write ? session.LastUpdate : write;
-            session = session with { LastUpdate = seen2 > now ? now : seen2 };
+            var lastSeen = session.LastUpdate < write ? session.LastUpdate : write;
+            session = session with { LastUpdate = lastSeen > now ? now : lastSeen };
             if (AgentRules.ShouldDrop(session, now))
                 deleted += Delete(file);
             else
@@ -100,7 +98,7 @@ public static class AgentFolder
     /// <summary>One .json file as a session — null when it isn't one, far too big, or isn't named like itself.</summary>
     private static AgentSession? ReadOne(FileInfo file)
     {
-        const int maxFileBytes = 4096;
+        const int maxFileBytes = AgentProtocol.MaxFileBytes;
         // Empty files are rejected as well as oversize ones; both are cheap checks before opening
         // the file.
         if (!file.Name.EndsWith(".json", StringComparison.Ordinal) || file.Length > maxFileBytes || file.Length == 0)

@@ -71,14 +71,14 @@ public static class AgentProtocol
         $".{tool}-{session}.{processId}.{unique}.tmp";
     public static bool IsHelperFileName(string name)
     {
-        var targeted = name.StartsWith('.') && name.EndsWith(".tmp", StringComparison.Ordinal);
+        var tempFile = name.StartsWith('.') && name.EndsWith(".tmp", StringComparison.Ordinal);
         var lockFile = name.StartsWith('.') && name.EndsWith(".lock", StringComparison.Ordinal);
         // Strips the leading dot and the suffix. For example, ".claude-abc.42.ff.tmp" gives the
         // stem "claude-abc.42.ff".
-        string? stem = targeted ? name[1..^4] : lockFile ? name[1..^5] :
+        string? stem = tempFile ? name[1..^4] : lockFile ? name[1..^5] :
             name.EndsWith(".json", StringComparison.Ordinal) ? name[..^5] : null;
         if (stem is null) return false;
-        if (targeted)
+        if (tempFile)
         {
             var parts = stem.Split('.');
             // A temp stem must end in a decimal process id and a non-empty hex part. After
@@ -148,17 +148,17 @@ public static class AgentProtocol
                 IReadOnlyList<string> nextTool = callId is null || open.Contains(callId) ? open : Cap([..open, callId]);
                 return S(Busy(waiting), nextTool, waiting);
             case AgentEvent.ToolEnd:
-                var resolvedTool = callId is null ? open : (IReadOnlyList<string>)[.. open.Where(id => id != callId)];
+                var resolvedTool = callId is null ? open : [.. open.Where(id => id != callId)];
                 // Any tool end clears the "*" wait marker as well as its own id. So a prompt with
                 // no call id is resolved by the next tool that finishes.
-                var remaining = waiting.Where(id => id != "*" && id != callId).ToList();
+                var remaining = waiting.Where(id => id != AnyCall && id != callId).ToList();
                 return S(Busy(remaining), resolvedTool, remaining);
             case AgentEvent.NeedsUser:
                 IReadOnlyList<string> marker;
                 // With no call id, the session waits on every open call. If none are open, it
                 // waits on "*".
                 if (callId != null) marker = [callId];
-                else marker = open.Count > 0 ? open : ["*"];
+                else marker = open.Count > 0 ? open : [AnyCall];
                 // Union keeps each id once. Cap then keeps only the newest MaxCalls entries.
                 return S(AgentState.Waiting, open, Cap(waiting.Union(marker).ToList()));
             case AgentEvent.Answered: return S(AgentState.Working, open, []);
