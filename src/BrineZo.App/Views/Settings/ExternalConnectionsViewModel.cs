@@ -16,9 +16,9 @@ using CommunityToolkit.Mvvm.ComponentModel;
 namespace BrineZo.App.Views.Settings;
 
 /// <summary>
-/// "External connections" (WP-21): whether approved local programs may connect, the
+/// "External connections": whether approved local programs may connect, the
 /// list with per-program revocation, and a removable category for programs added
-/// outside BrineZo (W7.4.4, rule 18).
+/// outside BrineZo.
 /// </summary>
 public sealed partial class ExternalConnectionsViewModel : ObservableObject
 {
@@ -123,7 +123,7 @@ public sealed partial class ExternalConnectionsViewModel : ObservableObject
     public partial bool RecipesBusy { get; set; }
 
     /// <summary>
-    /// WP-21: the Agents row of the table on the connections page. Agents are set up
+    /// The Agents row of the table on the connections page. Agents are set up
     /// from their own page; the table shows whether the teacher is ready.
     /// </summary>
     public bool AgentsRowAvailable
@@ -189,7 +189,7 @@ public sealed partial class ExternalConnectionsViewModel : ObservableObject
             category.Load(PluginCategories.IsOn(plugins, category.Category),
                 Plugins.Where(p => p.Category == category.Category).ToList());
 
-        // Keeping the Recipes status pane current (rule 19: verify before display).
+        // Keeping the Recipes status pane current (verify before display).
         // It changes only when a recipe's approval or its category does; direct edits
         // elsewhere (Discord controls) refresh when the page opens.
         var approvals = string.Join(";", plugins.Approved

@@ -41,7 +41,7 @@ public sealed partial class WifiMetersViewModel : ObservableObject
     [ObservableProperty]
     private bool probing;
 
-    /// <summary>A failed search says so, so the page never looks broken (§4.9).</summary>
+    /// <summary>A failed search says so, so the page never looks broken.</summary>
     public bool NothingFound => Searched && !Searching && Found.Count == 0;
     /// <summary>
     /// Adding is blocked while any claim is in flight, since only one claim may run at a time;
