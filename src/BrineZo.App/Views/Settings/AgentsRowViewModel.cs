@@ -57,7 +57,7 @@ public sealed partial class AgentsRowViewModel : SourceRowViewModel
     // AI color on: the light shows the AI color at all (pulse or stack).
     public bool AiColorOn => NudgeOn || StackIndex == (int)AgentStack.Lip;
 
-    [ObservableProperty] private string _aiColor = "#8A2BE2";
+    [ObservableProperty] private string _aiColor = AgentsSection.DefaultColor;
 
     public string OtherTools => "Use bm-agent from your tool's hooks";
 

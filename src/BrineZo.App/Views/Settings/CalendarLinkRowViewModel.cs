@@ -53,7 +53,7 @@ public sealed partial class CalendarLinkRowViewModel : SourceRowViewModel
         IReadOnlyList<CalendarLinkInfo> links = _source()?.Links ?? [];
         HasLink = links.Count > 0;
         // Adding is capped at ten links; at ten or more the add control is disabled.
-        CanAdd = links.Count < 10;
+        CanAdd = links.Count < CalendarLinkSource.MaxLinks;
         // Item view models are rebuilt from the source each time, then compared with the current
         // list.
         List<CalendarLinkItemViewModel> fresh = [.. links.Select(l => new CalendarLinkItemViewModel(

@@ -92,7 +92,7 @@ public sealed partial class ExternalConnectionsViewModel : ObservableObject
     /// checks whether the MCP entry is both approved and enabled.
     /// </summary>
     private bool McpAllowed => _controller.Settings.Plugins.Approved
-        .Any(p => p.Id == "com.thebrinezo.mcp" && p.Enabled);
+        .Any(p => p.Id == PluginCategories.McpId && p.Enabled);
 
     public PluginCategoryViewModel Recipes { get; }
 

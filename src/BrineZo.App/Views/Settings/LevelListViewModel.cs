@@ -22,7 +22,7 @@ public sealed partial class LevelNameViewModel(Status level, Action<Status, stri
 
     /// The level's number, or Flash for that one.
     public string Number => Level == Status.Camera ? "Flash" : ((int)Level).ToString(System.Globalization.CultureInfo.InvariantCulture);
-    public int MaxLength => 24;
+    public int MaxLength => LevelLabels.MaxLength;
     public string AccessibleName => Level == Status.Camera ? $"Name for Flash, default {Placeholder}" : $"Name for level {Number}, default {Placeholder}";
 
     public void Update(LabelsSection labels)
