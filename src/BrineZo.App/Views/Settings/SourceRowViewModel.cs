@@ -158,7 +158,7 @@ public sealed partial class TeamsRowViewModel : SourceRowViewModel
 
         // This is reached only when not awaiting and not paired, so a paired source never shows
         // this error.
-        if (state.Health == SourceHealth.Blocked) { var problem = state.Problem; Badge = "Error"; BadgeKind = BadgeKind.Problem; Problem = problem; return; }
+        if (state.Health == SourceHealth.Blocked) { Badge = "Error"; BadgeKind = BadgeKind.Problem; Problem = state.Problem; return; }
 
         Badge = "Not paired"; BadgeKind = BadgeKind.Neutral;
     }
