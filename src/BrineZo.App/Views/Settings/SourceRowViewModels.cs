@@ -140,7 +140,7 @@ public sealed partial class MicrosoftRowViewModel : SourceRowViewModel
     public override void Update(SourceState? state, bool enabled)
     {
         var provider = _source();
-        var m = _controller.Settings.Sources.Microsoft;
+        var saved = _controller.Settings.Sources.Microsoft;
 
         Available = provider?.Configured ?? false;
         Help = Available
@@ -158,8 +158,8 @@ public sealed partial class MicrosoftRowViewModel : SourceRowViewModel
         // Raise _loading while copying saved values into the switches, so the change handlers
         // below don't write those same values back to settings or start a calendar consent.
         _loading = true;
-        UsePresence = m.UsePresence;
-        UseCalendar = m.UseCalendar;
+        UsePresence = saved.UsePresence;
+        UseCalendar = saved.UseCalendar;
         _loading = false;
 
         if (!Available)
@@ -188,10 +188,10 @@ public sealed partial class MicrosoftRowViewModel : SourceRowViewModel
                 Problem = "Personal Microsoft accounts can't share Teams status. Sign in with your work or school account.";
         }
 
-        var cp = provider?.CalendarProblem ?? MsProblem.None;
+        var calendarProblem = provider?.CalendarProblem ?? MsProblem.None;
         // The calendar link offer appears only when signed in and the calendar problem is
         // NeedsAdminApproval. Other calendar problems show no note.
-        ShowUseLinkInstead = SignedIn && cp == MsProblem.NeedsAdminApproval;
+        ShowUseLinkInstead = SignedIn && calendarProblem == MsProblem.NeedsAdminApproval;
         CalendarNote = ShowUseLinkInstead
             ? "Needs admin approval: your IT team has to approve calendar access. Teams status still works."
             : null;
@@ -232,11 +232,11 @@ public sealed partial class MicrosoftRowViewModel : SourceRowViewModel
         if (on && source is not null)
         {
             Busy = true;
-            var r = await source.AddCalendarConsentAsync();
+            var consentProblem = await source.AddCalendarConsentAsync();
             Busy = false;
             // If consent fails, save the calendar as off and refresh the row, so the switch goes
             // back to the saved state.
-            if (r != MsProblem.None)
+            if (consentProblem != MsProblem.None)
             {
                 // Update runs with _loading raised, so resetting the switch here doesn't call
                 // SetCalendarAsync again.
