@@ -44,24 +44,24 @@ public sealed class SourcesPageTests
         var links = new CalendarLinkSource(new DpapiSecretStore(h.Folder), h.Controller.Calendar, h.Saved, http);
         var page = new SourcesPageViewModel(h.Controller, new SourceManager(h.Controller, [links]), () => null);
 
-        page.Editor.LinkText = "webcal://calendar.test/nope.ics";
-        await page.Editor.AddCommand.ExecuteAsync(null);
-        Assert.True(page.Editor.MessageIsProblem);
-        Assert.Empty(page.Editor.Links);
+        page.CalendarLinks.LinkText = "webcal://calendar.test/nope.ics";
+        await page.CalendarLinks.AddCommand.ExecuteAsync(null);
+        Assert.True(page.CalendarLinks.MessageIsProblem);
+        Assert.Empty(page.CalendarLinks.Links);
 
-        page.Editor.LinkText = "https://calendar.test/work.ics";
-        await page.Editor.AddCommand.ExecuteAsync(null);
-        Assert.False(page.Editor.MessageIsProblem);
-        Assert.Equal("", page.Editor.LinkText);
-        var link = Assert.Single(page.Editor.Links);
+        page.CalendarLinks.LinkText = "https://calendar.test/work.ics";
+        await page.CalendarLinks.AddCommand.ExecuteAsync(null);
+        Assert.False(page.CalendarLinks.MessageIsProblem);
+        Assert.Equal("", page.CalendarLinks.LinkText);
+        var link = Assert.Single(page.CalendarLinks.Links);
 
         ConfirmDialog.Answer = _ => false;
-        await page.Editor.RemoveCommand.ExecuteAsync(link);
-        Assert.Single(page.Editor.Links);
+        await page.CalendarLinks.RemoveCommand.ExecuteAsync(link);
+        Assert.Single(page.CalendarLinks.Links);
         ConfirmDialog.Answer = _ => true;
-        await page.Editor.RemoveCommand.ExecuteAsync(link);
-        Assert.Empty(page.Editor.Links);
-        Assert.Equal("Not set", page.Editor.Badge);
+        await page.CalendarLinks.RemoveCommand.ExecuteAsync(link);
+        Assert.Empty(page.CalendarLinks.Links);
+        Assert.Equal("Not set", page.CalendarLinks.Badge);
     }
 
     [AvaloniaFact]

@@ -71,7 +71,7 @@ public partial class SourcesPage : UserControl
             Classes = { "destructive" },
             Content = "Remove",
             VerticalAlignment = VerticalAlignment.Center,
-            [!Button.CommandProperty] = new Binding("DataContext.Editor.RemoveCommand")
+            [!Button.CommandProperty] = new Binding("DataContext.CalendarLinks.RemoveCommand")
             {
                 RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
                 {

@@ -33,11 +33,11 @@ public sealed class SourcesPageViewModel : PageViewModel, IDisposable
         Teams = new TeamsRowViewModel(sources.Find<TeamsLocalSource>);
         Microsoft = new MicrosoftRowViewModel(sources.Find<Microsoft365Source>, controller);
         Slack = new SlackRowViewModel(() => sources.Find<SlackSource>()!);
-        Editor = new CalendarLinkRowViewModel(sources.Find<CalendarLinkSource>, owner);
+        CalendarLinks = new CalendarLinkRowViewModel(sources.Find<CalendarLinkSource>, owner);
         Google = new GoogleRowViewModel(() => sources.Find<GoogleCalendarSource>()!);
         Agents = new AgentsRowViewModel(controller, sources.Find<AgentSource>,
             (title, hex) => owner() is { } window ? LookDialogs.PickColorAsync(window, title, hex) : Task.FromResult<string?>(null));
-        Rows = [Camera, Microphone, Teams, Microsoft, Slack, Editor, Google, Agents];
+        Rows = [Camera, Microphone, Teams, Microsoft, Slack, CalendarLinks, Google, Agents];
         foreach (var row in Rows)
             row.EnabledChanged = on => _ = SetEnabledAsync(row.Kind, on);
         External = new ExternalConnectionsViewModel(controller, owner, recipeTools, assistants);
@@ -55,7 +55,7 @@ public sealed class SourcesPageViewModel : PageViewModel, IDisposable
     public MicrosoftRowViewModel Microsoft { get; }
     public SlackRowViewModel Slack { get; }
     /// <summary>The calendar-link row, which edits the list of links.</summary>
-    public CalendarLinkRowViewModel Editor { get; }
+    public CalendarLinkRowViewModel CalendarLinks { get; }
     public GoogleRowViewModel Google { get; }
     public AgentsRowViewModel Agents { get; }
     public ExternalConnectionsViewModel External { get; }
