@@ -18,7 +18,7 @@ public partial class SourcesPage : UserControl
     {
         InitializeComponent();
         // The cards built in code: a calendar link, and an agent tool of the agents row.
-        DataTemplates.Add(new FuncDataTemplate<CalendarLinkItemViewModel>((_, _) => BuildSourceItem()));
+        DataTemplates.Add(new FuncDataTemplate<CalendarLinkItemViewModel>((_, _) => BuildCalendarLinkCard()));
         DataTemplates.Add(new FuncDataTemplate<AgentToolRowViewModel>((_, _) => BuildAgentToolCard()));
         this.DataContextChanged += (_, _) => Attach();
     }

@@ -13,7 +13,7 @@ public partial class SourcesPage : UserControl
     /// Builds one source card with no data of its own; every text and state comes from bindings
     /// resolved against the card's DataContext, so the same builder serves any source item.
     /// </summary>
-    private Control BuildSourceItem()
+    private Control BuildCalendarLinkCard()
     {
         var card = new Border {
             Background = this.FindResource("BmBgBrush") as IBrush,
