@@ -26,17 +26,17 @@ public sealed partial class LookPageViewModel : PageViewModel
     private readonly AppController _controller;
     private readonly Func<string, string, Task<string?>> _pickColor;
     private readonly Func<string, string, string, Task<bool>> _confirmReset;
-    private readonly Func<Task<bool>> _askDarkTheme;
+    private readonly Func<Task<bool>> _askKeepDark;
     private bool _loading;
     private bool _previewing;
 
     public LookPageViewModel(AppController controller, Func<string, string, Task<string?>> pickColor,
-        Func<string, string, string, Task<bool>> confirmReset, Func<Task<bool>> askDarkTheme)
+        Func<string, string, string, Task<bool>> confirmReset, Func<Task<bool>> askKeepDark)
     {
         _controller = controller;
         _pickColor = pickColor;
         _confirmReset = confirmReset;
-        _askDarkTheme = askDarkTheme;
+        _askKeepDark = askKeepDark;
         Chips = [.. LevelLabels.Levels.Select(l => new PreviewChipViewModel(l, PreviewLevel))];
         StarSwatches = [.. Palette.Select(p => new SwatchViewModel(p.Name, p.Hex, s => _ = SetStarColorAsync(s.Color)))];
         AccentSwatches = [.. Palette.Select(p => new SwatchViewModel(p.Name, p.Hex, s => _ = SetLipColorAsync(s.Color)))];
@@ -151,7 +151,7 @@ public sealed partial class LookPageViewModel : PageViewModel
     /// too dark to light is asked about first.</summary>
     private async Task SetStarColorAsync(string hex)
     {
-        if (IsDark(hex) && !await _askDarkTheme()) return;
+        if (IsDark(hex) && !await _askKeepDark()) return;
         var star = EditedStar;
         var perLevel = PerLevelColors;
         await SaveAsync(l => l with
@@ -162,7 +162,7 @@ public sealed partial class LookPageViewModel : PageViewModel
 
     private async Task SetLipColorAsync(string hex)
     {
-        if (IsDark(hex) && !await _askDarkTheme()) return;
+        if (IsDark(hex) && !await _askKeepDark()) return;
         await SaveAsync(l => l with { LipColor = hex });
     }
 
