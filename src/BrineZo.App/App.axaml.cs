@@ -455,7 +455,7 @@ public class App : Application, IShell
                 new LookPageViewModel(_controller,
                     pickColor: (title, current) => LookDialogs.PickColorAsync(_settings!, title, current),
                     confirmReset: (title, text, confirm) => ConfirmDialog.AskAsync(_settings!, title, text, confirm, destructive: true),
-                    askDarkTheme: () => LookDialogs.AskLeaveAsync(_settings!)),
+                    askKeepDark: () => LookDialogs.AskLeaveAsync(_settings!)),
                 aboutPage,
             });
             // Snapshots that arrived before this model existed were dropped, so it is brought up
