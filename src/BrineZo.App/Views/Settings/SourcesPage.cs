@@ -13,7 +13,7 @@ public partial class SourcesPage : UserControl
     /// Builds one source card with no data of its own; every text and state comes from bindings
     /// resolved against the card's DataContext, so the same builder serves any source item.
     /// </summary>
-    private Control BuildSourceItem()
+    private Control BuildCalendarLinkCard()
     {
         var card = new Border {
             Background = this.FindResource("BmBgBrush") as IBrush,
@@ -71,7 +71,7 @@ public partial class SourcesPage : UserControl
             Classes = { "destructive" },
             Content = "Remove",
             VerticalAlignment = VerticalAlignment.Center,
-            [!Button.CommandProperty] = new Binding("DataContext.Editor.RemoveCommand")
+            [!Button.CommandProperty] = new Binding("DataContext.CalendarLinks.RemoveCommand")
             {
                 RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
                 {
