@@ -44,10 +44,10 @@ public sealed partial class TeamsLogReader(string folder)
                         var other = Previous(newest);
                         if (other is not null)
                         {
-                            var length2 = LengthOf(other.FullName);
+                            var otherLength = LengthOf(other.FullName);
                             // The previous file only supplies a status. _file and _offset stay on
                             // the newest file.
-                            Availability = LastIn(ReadRange(other.FullName, Math.Max(0, length2 - TailBytes), length2))
+                            Availability = LastIn(ReadRange(other.FullName, Math.Max(0, otherLength - TailBytes), otherLength))
                                 ?? Availability;
                         }
                     }
