@@ -29,10 +29,10 @@ public sealed partial class TeamsLogReader(string folder)
             {
                 // True only for the first file this reader sees. A later new file is read from its
                 // start.
-                var switching = _file is null;
+                var firstLook = _file is null;
                 _file = newest.FullName;
                 _partial = "";
-                if (switching)
+                if (firstLook)
                 {
                     // First look at the log: read the tail for the latest status
                     var length = LengthOf(newest.FullName);
