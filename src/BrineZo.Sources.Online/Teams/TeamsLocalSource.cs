@@ -24,7 +24,7 @@ public sealed class TeamsLocalSource : IStatusSource, IAsyncDisposable
         ISecretStore secrets,
         string appVersion,
         Func<bool>? teamsRunning = null,
-        int port = 8124,
+        int port = TeamsProtocol.DefaultPort,
         ILogger<TeamsLocalSource>? log = null)
     {
         _secrets = secrets;
