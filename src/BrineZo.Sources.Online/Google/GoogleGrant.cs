@@ -6,5 +6,5 @@ public sealed record GoogleGrant(string AccessToken, DateTimeOffset ExpiresAt, s
     /// Needs an exact match of the read-only events scope; repeated spaces between scopes are
     /// ignored.
     /// </summary>
-    public bool HasCalendarScope => Scope.Split(' ', StringSplitOptions.RemoveEmptyEntries).Contains("https://www.googleapis.com/auth/calendar.events.readonly");
+    public bool HasCalendarScope => Scope.Split(' ', StringSplitOptions.RemoveEmptyEntries).Contains(GoogleOAuthClient.Scope);
 }
