@@ -125,9 +125,9 @@ public sealed class CalendarLinkSource : IStatusSource, IAsyncDisposable, ISetti
     {
         // Only a change in the keyword list, compared in order, triggers a reparse. Other settings
         // changes only refresh the status.
-        var keywords = !settings.Calendar.FocusKeywords.SequenceEqual(_settings.Calendar.FocusKeywords);
+        var keywordsChanged = !settings.Calendar.FocusKeywords.SequenceEqual(_settings.Calendar.FocusKeywords);
         _settings = settings;
-        if (keywords) Reparse();
+        if (keywordsChanged) Reparse();
         Publish(Describe());
     }
 
