@@ -413,10 +413,10 @@ public sealed class CalendarLinkSource : IStatusSource, IAsyncDisposable, ISetti
         lock (_lock) all = _state.Where(s => links.Any(l => l.Id == s.Key)).SelectMany(s => s.Value.Events).ToList();
         var preview = new CalendarFeed();
         preview.Update(CalendarProvider.Link, all);
-        var now = preview.Evaluate(_time.GetUtcNow(), _settings.ToCalendarRules());
+        var current = preview.Evaluate(_time.GetUtcNow(), _settings.ToCalendarRules());
         // Remark: "busy until busy" read as a bug; the meaning is "until the busy meeting ends".
-        var status = now.Until is { } u
-            ? (now.Signals.Contains("Focus") ? "Focus" : now.Signals.Contains("OutOfOffice") ? "Out of office" : "Busy") + " until " + Clock(u)
+        var status = current.Until is { } u
+            ? (current.Signals.Contains("Focus") ? "Focus" : current.Signals.Contains("OutOfOffice") ? "Out of office" : "Busy") + " until " + Clock(u)
             : "Free now";
         return new SourceState(Kind, SourceHealth.Ok, status);
     }
