@@ -110,10 +110,10 @@ internal static class GoogleHttp
         {
             // On the token endpoint only invalid_grant asks for a new sign-in; a 401 there without
             // that reason stays a general error.
-            var id = reason == "invalid_grant" ? GoogleProblem.NeedsSignInAgain :
+            var problem = reason == "invalid_grant" ? GoogleProblem.NeedsSignInAgain :
                 status >= 500 || status == 429 ? GoogleProblem.RateLimited :
                 GoogleProblem.Error;
-            return new GoogleException(id, action, wait);
+            return new GoogleException(problem, action, wait);
         }
         // A 403 counts as rate limiting only with one of the quota reasons; any other 403 goes on
         // to the permission check below.
