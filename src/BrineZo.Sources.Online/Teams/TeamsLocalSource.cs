@@ -363,10 +363,10 @@ public sealed class TeamsLocalSource : IStatusSource, IAsyncDisposable
             string? status = null;
             if (_teamsRunning())
             {
-                var activity = reader.Poll();
+                var availability = reader.Poll();
                 // "DoNotDisturb" while the mic is in use is reported as "Presenting". Any other
                 // status passes through unchanged.
-                status = activity == "DoNotDisturb" && (MicInUse?.Invoke() ?? false) ? "Presenting" : activity;
+                status = availability == "DoNotDisturb" && (MicInUse?.Invoke() ?? false) ? "Presenting" : availability;
             }
             else
             {
