@@ -24,7 +24,7 @@ public sealed class TeamsLocalSource : IStatusSource, IAsyncDisposable
         ISecretStore secrets,
         string appVersion,
         Func<bool>? teamsRunning = null,
-        int port = 8124,
+        int port = TeamsProtocol.DefaultPort,
         ILogger<TeamsLocalSource>? log = null)
     {
         _secrets = secrets;
@@ -363,10 +363,10 @@ public sealed class TeamsLocalSource : IStatusSource, IAsyncDisposable
             string? status = null;
             if (_teamsRunning())
             {
-                var activity = reader.Poll();
+                var availability = reader.Poll();
                 // "DoNotDisturb" while the mic is in use is reported as "Presenting". Any other
                 // status passes through unchanged.
-                status = activity == "DoNotDisturb" && (MicInUse?.Invoke() ?? false) ? "Presenting" : activity;
+                status = availability == "DoNotDisturb" && (MicInUse?.Invoke() ?? false) ? "Presenting" : availability;
             }
             else
             {

@@ -29,10 +29,10 @@ public sealed partial class TeamsLogReader(string folder)
             {
                 // True only for the first file this reader sees. A later new file is read from its
                 // start.
-                var switching = _file is null;
+                var firstLook = _file is null;
                 _file = newest.FullName;
                 _partial = "";
-                if (switching)
+                if (firstLook)
                 {
                     // First look at the log: read the tail for the latest status
                     var length = LengthOf(newest.FullName);
@@ -44,10 +44,10 @@ public sealed partial class TeamsLogReader(string folder)
                         var other = Previous(newest);
                         if (other is not null)
                         {
-                            var length2 = LengthOf(other.FullName);
+                            var otherLength = LengthOf(other.FullName);
                             // The previous file only supplies a status. _file and _offset stay on
                             // the newest file.
-                            Availability = LastIn(ReadRange(other.FullName, Math.Max(0, length2 - TailBytes), length2))
+                            Availability = LastIn(ReadRange(other.FullName, Math.Max(0, otherLength - TailBytes), otherLength))
                                 ?? Availability;
                         }
                     }
