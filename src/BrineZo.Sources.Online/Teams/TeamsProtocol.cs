@@ -27,7 +27,7 @@ public static class TeamsProtocol
         query.Add("app=" + Uri.EscapeDataString("BrineZo"));
         query.Add("app-version=" + Uri.EscapeDataString(appVersion));
         // The joined pairs give a query such as
-        // "protocol-version=2.0.0&manufacturer=Busy%20Meter&…", with the token first when present.
+        // "protocol-version=2.0.0&manufacturer=BrineZo&…", with the token first when present.
         return new Uri($"ws://{host}:{port}?{string.Join('&', query)}");
     }
 

@@ -7,7 +7,7 @@ using CommunityToolkit.Mvvm.Input;
 
 namespace BrineZo.App.Views.Settings;
 
-/// <summary>Search the Wi-Fi for new Busy Meters, or add one by IP, and claim each by a tap.</summary>
+/// <summary>Search the Wi-Fi for new meters, or add one by IP, and claim each by a tap.</summary>
 public sealed partial class WifiMetersViewModel : ObservableObject
 {
     private readonly AppController _controller;
