@@ -721,7 +721,7 @@ public sealed class MeterDriver : IAsyncDisposable
 
             // Preset 11 reported while a Free with a scene was sent: the scene is owed again,
             // once per send as above.
-            if (manual is null && state.Preset == 11 && _overlay is not null && !_overlayRepaired
+            if (manual is null && state.Preset == Presets.FreeHold && _overlay is not null && !_overlayRepaired
                 && _lastSent == Status.Free && Volatile.Read(ref _preview) is null)
             {
                 _overlayOver = null;
