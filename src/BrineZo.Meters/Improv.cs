@@ -126,8 +126,7 @@ public sealed class ImprovClient
             return new ProvisionResult(false, null, ImprovFailure.InvalidInput);
 
         // The payload is a length-prefixed network name followed by a length-prefixed password.
-        List<byte> data = [(byte)ssidBytes.Length, .. ssidBytes, (byte)passwordBytes.Length, .. passwordBytes];
-        await SendRpcAsync(CmdWifiSettings, [.. data], ct);
+        await SendRpcAsync(CmdWifiSettings, [(byte)ssidBytes.Length, .. ssidBytes, (byte)passwordBytes.Length, .. passwordBytes], ct);
 
         ImprovFailure? failure = null;
         var end = DateTime.UtcNow + (timeout ?? DefaultConnectTime);

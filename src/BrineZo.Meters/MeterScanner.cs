@@ -127,8 +127,7 @@ public sealed class MeterScanner(
 		}
 
 		// Stable order, so the meter the user picked last is somewhere predictable on relaunch.
-		List<DiscoveredMeter> result = [.. byMac.Values.OrderBy(m => m.Info.Name).ThenBy(m => m.Mac)];
-		return result;
+		return byMac.Values.OrderBy(m => m.Info.Name).ThenBy(m => m.Mac).ToList();
 	}
 
 	/// <summary>A link of the meter's preferred kind, from the factories this scanner was given.</summary>
