@@ -6,10 +6,10 @@ using BrineZo.App.Services;
 namespace BrineZo.App.Reports;
 
 /// <summary>
-/// Uploads a report to the report service (reports.md §4).
+/// Uploads a report to the report service.
 /// </summary>
 /// <remarks>
-/// The client sends and keeps no cookie, and follows no redirect (reports.md §6).
+/// The client sends and keeps no cookie, and follows no redirect.
 /// </remarks>
 public sealed partial class HttpReportUploader : IReportUploader
 {
@@ -22,7 +22,7 @@ public sealed partial class HttpReportUploader : IReportUploader
     private readonly HttpClient _http;
     private readonly TimeSpan _timeout;
 
-    /// <param name="endpoint">HTTPS only: the record is otherwise sent in the clear (reports.md §6).</param>
+    /// <param name="endpoint">HTTPS only: the record is otherwise sent in the clear.</param>
     /// <param name="timeout">Defaults to <see cref="DefaultTimeout"/>.</param>
     public HttpReportUploader(Uri? endpoint = null, HttpMessageHandler? handler = null,
         TimeSpan? timeout = null)
@@ -35,7 +35,7 @@ public sealed partial class HttpReportUploader : IReportUploader
             throw new ArgumentException("Reports are sent over HTTPS only.", nameof(endpoint));
         }
 
-        // NO REDIRECTS, NO COOKIES (reports.md §6). The client itself has no timeout.
+        // NO REDIRECTS, NO COOKIES. The client itself has no timeout.
         _http = new HttpClient(handler ?? new SocketsHttpHandler { AllowAutoRedirect = false, UseCookies = false })
         { Timeout = Timeout.InfiniteTimeSpan };
         // The per-upload deadline is applied from this field, because the client's own Timeout is
@@ -44,7 +44,7 @@ public sealed partial class HttpReportUploader : IReportUploader
     }
 
     /// <summary>Only the documented shape is accepted as an id, so a hostile body cannot make the
-    /// Ready screen show arbitrary text (reports.md §6).</summary>
+    /// Ready screen show arbitrary text.</summary>
     public static bool IsReportId(string? text) => text is not null && IdPattern().IsMatch(text);
 
     private static UploadResult Failed(string problem) => new(UploadOutcome.Failed, null, problem);

@@ -8,19 +8,19 @@ namespace BrineZo.App.Reports;
 
 /// <summary>
 /// Scrubs a support report of anything that could identify the person or leak a credential before a
-/// word of it leaves the PC (reports.md §3, §6). Pure text in, safe text out.
+/// word of it leaves the PC. Pure text in, safe text out.
 /// </summary>
 public sealed partial class ReportRedactor
 {
     /// <summary>Below this a value is too short to be a credential — and would redact
-    /// every "off" and "5" in a report (reports.md §6: values shorter than this are dropped).</summary>
+    /// every "off" and "5" in a report (values shorter than this are dropped).</summary>
     public const int MinSecretLength = 6;
 
     /// <summary>Below this a NAME is too short to be one — short enough to match inside words.</summary>
     public const int MinNameLength = 3;
 
     /// <summary>What a redacted name becomes: recognisable as something having been removed, never
-    /// the shape of a real username (reports.md §3).</summary>
+    /// the shape of a real username.</summary>
     public const string NameHidden = "[name hidden]";
 
     private readonly string[] _secrets;   // longest first, so a longer secret is never left half-redacted
@@ -33,12 +33,11 @@ public sealed partial class ReportRedactor
     private readonly Regex? _machine;     // the PC name as a whole word, case-insensitive
 
     /// <param name="knownSecrets">Every secret on this PC; recognised and removed wherever they appear,
-    /// even out of context. Shorter than <see cref="MinSecretLength"/> are dropped rather than matched
-    /// (reports.md §6).</param>
+    /// even out of context. Shorter than <see cref="MinSecretLength"/> are dropped rather than matched.</param>
     /// <param name="userProfile">Stripped to <c>%USERPROFILE%</c> as well.</param>
     /// <param name="userName">A bare username, which appears on its own — not only inside a path.</param>
     /// <param name="machineName">The PC's name, which OS version strings and UNC paths carry.</param>
-    /// <param name="names">Person NAMES to remove (reports.md §3) — workspaces, teams, calendars,
+    /// <param name="names">Person NAMES to remove — workspaces, teams, calendars,
     /// who is signed in. Matched as whole words and case-insensitively. Shorter than
     /// <see cref="MinNameLength"/> are dropped: "Me" would redact half of a report.</param>
     public ReportRedactor(IEnumerable<string>? knownSecrets = null, string? userProfile = null,
@@ -85,7 +84,7 @@ public sealed partial class ReportRedactor
     }
 
     /// <summary>A redactor for THIS PC: its user folder, user name and machine name. The names are the
-    /// CALLER's to supply — this class reads no account (reports.md §3).</summary>
+    /// CALLER's to supply — this class reads no account.</summary>
     /// <param name="names">Person names to remove beside the user folder and PC name — see the
     /// <paramref name="names"/> parameter on the constructor.</param>
     public static ReportRedactor ForThisPc(IEnumerable<string>? knownSecrets, IEnumerable<string>? names) =>
@@ -174,7 +173,7 @@ public sealed partial class ReportRedactor
     }
 
     /// <summary>
-    /// A <see cref="SourceState"/> with person name(s) removed (reports.md §3): who is signed in, a
+    /// A <see cref="SourceState"/> with person name(s) removed: who is signed in, a
     /// quoted calendar name, and the label an online source puts before its status.
     /// </summary>
     /// <returns>The scrubbed state, and each name it removed in the order it met them — NOT
@@ -234,7 +233,7 @@ public sealed partial class ReportRedactor
     /// </summary>
     public static IEnumerable<string> NamesOf(byte[]? secret) => Strings(secret, names: true);
 
-    /// <summary>A JSON value directly under one of these keys is a NAME (reports.md §3): who or what
+    /// <summary>A JSON value directly under one of these keys is a NAME: who or what
     /// the source is for. Keyed on the KEY, never on the value's shape — a value is whatever it is,
     /// and guessing its shape is how a workspace name would slip through for being lower-case.</summary>
     [GeneratedRegex(@"^(?:team|team_?name|team_?domain|workspace|workspace_?name|name|user_?name|preferred_?username|display_?name|given_?name|family_?name|calendar_?name|calendar_?summary|login_?hint|enterprise_?name)\z",
@@ -252,8 +251,7 @@ public sealed partial class ReportRedactor
     /// string in it that is not a plain word.</summary>
     public static IEnumerable<string> ValuesOf(byte[]? secret) => Strings(secret, names: false);
 
-    /// <summary>The values of every secret on this PC, and the calendar titles, to hide from a report
-    /// (reports.md §3).</summary>
+    /// <summary>The values of every secret on this PC, and the calendar titles, to hide from a report.</summary>
     public static IReadOnlyList<string> KnownSecrets(ISecretStore? store,
         IEnumerable<string>? calendarTitles = null)
     {
@@ -261,12 +259,12 @@ public sealed partial class ReportRedactor
         // is still built with whatever could be read.
         var secrets = ReadAll(store, ValuesOf);
         // A calendar title never enters SourceState but appears whole in "Calendar "<title>"" —
-        // and titles are masked precisely because people find them sensitive (settings.md §2).
+        // and titles are masked precisely because people find them sensitive.
         secrets.AddRange(calendarTitles ?? []);
         return secrets;
     }
 
-    /// <summary>The names inside THIS PC's secrets (reports.md §3).</summary>
+    /// <summary>The names inside THIS PC's secrets.</summary>
     public static IReadOnlyList<string> KnownNames(ISecretStore? store) => ReadAll(store, NamesOf);
 
     private static List<string> ReadAll(ISecretStore? store, Func<byte[]?, IEnumerable<string>> read)
@@ -389,7 +387,7 @@ public sealed partial class ReportRedactor
 
     /// <summary>
     /// A Windows USER profile inside <em>free text</em> — a <c>claude.json</c> value, a diagnostic
-    /// line, an error message (reports.md §3, §6).
+    /// line, an error message.
     ///
     /// <para>Requires the segment, so a <c>%USERPROFILE%</c> that was already substituted is left
     /// alone rather than substituted again. Covers both separators and the doubled ones a path has
@@ -410,7 +408,7 @@ public sealed partial class ReportRedactor
         RegexOptions.IgnoreCase)]
     private static partial Regex SecretValue();
 
-    /// <summary>Free-text fields named in claude-plugin.md §1, or their common equivalents, as
+    /// <summary>Free-text fields, or their common equivalents, as
     /// serialised JSON (#511): their values are hidden.</summary>
     [GeneratedRegex(
         @"""(?<key>subject|title|summary|description|location|organizer|attendees|body|bodyPreview|preview|status_text|status_emoji|real_name|display_name|displayName|prompt|content|transcript|message|messages|text|cwd|last_assistant_message|ssid)""" +

@@ -8,7 +8,7 @@ using Avalonia.Threading;
 namespace BrineZo.App.Tray;
 
 /// <summary>
-/// The tray entry: click to glance, right-click for the menu. No always-on window (§3.4): the
+/// The tray entry: click to glance, right-click for the menu. No always-on window: the
 /// window opens from here when the user asks, and there is no settings page waiting invisibly.
 ///
 /// The icon is our own GDI glyph on a real Win32 tray icon (<see cref="Win32TrayIcon"/>) — not
@@ -60,7 +60,7 @@ public sealed class TrayController : IDisposable
     /// <summary>A single left click: the glance shortcut.</summary>
     public event Action? LeftClicked;
 
-    /// <summary>Where this entry sits on screen, in pixels — the anchor faded messages grow from (§4.7).</summary>
+    /// <summary>Where this entry sits on screen, in pixels — the anchor faded messages grow from.</summary>
     public (int X, int Y, int W, int H)? IconRect => _icon.IconRect();
 
     public void Show(AppSnapshot snapshot)
