@@ -395,7 +395,7 @@ public sealed partial class PluginService : IAsyncDisposable
         {
             // The count is checked before reading names, so an oversized array is refused without
             // building the list.
-            if (activeEl.GetArrayLength() > 32) return Outcome.Error(400, "too_many_signals", "At most 32 signals.");
+            if (activeEl.GetArrayLength() > PluginRules.MaxSignals) return Outcome.Error(400, "too_many_signals", "At most 32 signals.");
             var names = new List<string>();
             foreach (var item in activeEl.EnumerateArray())
             {
@@ -455,11 +455,11 @@ public sealed partial class PluginService : IAsyncDisposable
             if (hex is null) return Outcome.Error(400, "bad_color", "color must be #RRGGBB.");
             color = Rgb.Hex(hex);
         }
-        var duration = 1500;
+        var duration = PluginEffects.DefaultDurationMs;
         // When durationMs is absent, 1500 ms is used. TryGetInt32 overwrites duration only when
         // the field is present.
         if (body.TryGetProperty("durationMs", out var durationEl)
-            && (durationEl.ValueKind != JsonValueKind.Number || !durationEl.TryGetInt32(out duration) || duration is < 200 or > 3000))
+            && (durationEl.ValueKind != JsonValueKind.Number || !durationEl.TryGetInt32(out duration) || duration is < PluginEffects.MinDurationMs or > PluginEffects.MaxDurationMs))
             return Outcome.Error(400, "bad_duration", "durationMs must be 200-3000.");
 
         // The alert time is stamped before the effect is shown, so an alert the meter ignores
@@ -517,7 +517,7 @@ public sealed partial class PluginService : IAsyncDisposable
         var source = why.Mode switch { EngineMode.Manual => "manual", EngineMode.Paused => "none", _ => Kind(why.Winner) };
         var body = new JsonObject
         {
-            ["level"] = LevelNode(paused ? (Status)(-1) : why.Shown), ["paused"] = paused, ["source"] = source,
+            ["level"] = LevelNode(paused ? Status.Off : why.Shown), ["paused"] = paused, ["source"] = source,
         };
         // Says which plugin won only when one of this plugin's own signals, named "id/...", is at
         // the winning level. Other plugins' wins stay anonymous.

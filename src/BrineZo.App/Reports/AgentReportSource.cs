@@ -54,7 +54,7 @@ public sealed class AgentReportSource : IAgentReportSource
         // session state that is also named files-working.
         if (agents.Enabled && agents.Tools.Claude.Mode != AgentConnection.Hooks)
         {
-            byState["files-working"] = ClaudeSessionFiles.CountWorking(paths.ClaudeFolder, now, 50000);
+            byState["files-working"] = ClaudeSessionFiles.CountWorking(paths.ClaudeFolder, now, ClaudeSessionFiles.MaxFiles);
         }
         // The report is always marked available here; the note alone tells the reader that the
         // source is switched off.
