@@ -531,8 +531,8 @@ public sealed partial class PluginService : IAsyncDisposable
     }
 
     static JsonNode? LevelNode(Status level) => PluginRules.ApiLevel(level) is int n
-        ? (JsonNode)JsonValue.Create(n)!
-        : (JsonNode)JsonValue.Create((string)PluginRules.ApiLevel(level)!)!;
+        ? JsonValue.Create(n)
+        : JsonValue.Create((string)PluginRules.ApiLevel(level)!)!;
 
     JsonObject SignalsBody(PluginEntry plugin, PluginSource source)
     {
