@@ -481,8 +481,7 @@ public sealed class AssistantSetup
     public async Task<IReadOnlyList<AssistantApp>> RepairAsync(CancellationToken ct = default)
     {
         var repaired = new List<AssistantApp>();
-        var both = new[] { AssistantApp.ClaudeDesktop, AssistantApp.ClaudeCode };
-        foreach (var app in both)
+        foreach (var app in new[] { AssistantApp.ClaudeDesktop, AssistantApp.ClaudeCode })
         {
             var status = Status(app);
             if (status.State != AssistantSetupState.ExeMissing)
@@ -521,8 +520,7 @@ public sealed class AssistantSetup
         try
         {
             // Runs even when Code's removal failed. Each app is handled on its own.
-            var answer = RemoveDesktop(paths, McpExe);
-            if (answer == AssistantResult.DesktopRunning)
+            if (RemoveDesktop(paths, McpExe) == AssistantResult.DesktopRunning)
                 _log?.LogWarning(
                     "Uninstall: Claude Desktop is running, so its brinezo entry stays (remove it by hand)");
         }

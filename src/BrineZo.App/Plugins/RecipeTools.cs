@@ -47,7 +47,7 @@ public sealed class RecipeTools
         {
             throw new ArgumentException("Not a bundled recipe.", nameof(recipe));
         }
-        IReadOnlyList<string> arguments = action switch
+        return action switch
         {
             RecipeAction.Install => ["install", recipe],
             RecipeAction.Stop => ["stop", recipe],
@@ -56,7 +56,6 @@ public sealed class RecipeTools
             RecipeAction.DontStartAtSignIn => ["autostart", recipe, "off"],
             _ => throw new ArgumentOutOfRangeException(nameof(action)),
         };
-        return arguments;
     }
 
     public async Task<RecipeList> ListAsync(CancellationToken ct = default)

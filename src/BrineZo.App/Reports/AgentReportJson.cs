@@ -71,8 +71,7 @@ public static partial class AgentReportJson
             return Clean(redacted, PathLike(), 260);
         }
         // Outside the user's profile: show only the filename.
-        string fileName = Path.GetFileName(path.Replace('/', '\\').TrimEnd('\\'));
-        return Clean(fileName, Word(), 32);
+        return Clean(Path.GetFileName(path.Replace('/', '\\').TrimEnd('\\')), Word(), 32);
     }
 
     /// <summary>
