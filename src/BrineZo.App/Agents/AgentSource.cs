@@ -259,9 +259,9 @@ public sealed partial class AgentSource : IStatusSource, IAsyncDisposable, ISett
                 // Stands in for "never read", so a tool's first refresh counts as a change, as
                 // long as no status has the value -1.
                 const HookStatus Unread = (HookStatus)(-1);
-                HookStatus otherwise;
-                lock (_hookStatus) otherwise = _hookStatus.GetValueOrDefault(tool, Unread);
-                changed |= RefreshHooks(tool) != otherwise;
+                HookStatus before;
+                lock (_hookStatus) before = _hookStatus.GetValueOrDefault(tool, Unread);
+                changed |= RefreshHooks(tool) != before;
             }
 
             // While Claude's hooks count as connected, its file count is held at 0, so hook

@@ -334,8 +334,8 @@ public sealed class AssistantSetup
         // the first is the one set-up writes to.
         for (int i = 0; i < paths.DesktopConfigs.Count; i++)
         {
-            var setting = RemoveByFile(_desktopFile, paths.DesktopConfigs[i], onlyAt);
-            if (i == 0) answer = setting;
+            var result = RemoveByFile(_desktopFile, paths.DesktopConfigs[i], onlyAt);
+            if (i == 0) answer = result;
         }
         _log?.LogInformation("Remove from Claude Desktop: {Result}", answer);
         return answer;
