@@ -334,8 +334,8 @@ public sealed class AssistantSetup
         // the first is the one set-up writes to.
         for (int i = 0; i < paths.DesktopConfigs.Count; i++)
         {
-            var setting = RemoveByFile(_desktopFile, paths.DesktopConfigs[i], onlyAt);
-            if (i == 0) answer = setting;
+            var result = RemoveByFile(_desktopFile, paths.DesktopConfigs[i], onlyAt);
+            if (i == 0) answer = result;
         }
         _log?.LogInformation("Remove from Claude Desktop: {Result}", answer);
         return answer;
@@ -481,8 +481,7 @@ public sealed class AssistantSetup
     public async Task<IReadOnlyList<AssistantApp>> RepairAsync(CancellationToken ct = default)
     {
         var repaired = new List<AssistantApp>();
-        var both = new[] { AssistantApp.ClaudeDesktop, AssistantApp.ClaudeCode };
-        foreach (var app in both)
+        foreach (var app in new[] { AssistantApp.ClaudeDesktop, AssistantApp.ClaudeCode })
         {
             var status = Status(app);
             if (status.State != AssistantSetupState.ExeMissing)
@@ -521,8 +520,7 @@ public sealed class AssistantSetup
         try
         {
             // Runs even when Code's removal failed. Each app is handled on its own.
-            var answer = RemoveDesktop(paths, McpExe);
-            if (answer == AssistantResult.DesktopRunning)
+            if (RemoveDesktop(paths, McpExe) == AssistantResult.DesktopRunning)
                 _log?.LogWarning(
                     "Uninstall: Claude Desktop is running, so its brinezo entry stays (remove it by hand)");
         }
