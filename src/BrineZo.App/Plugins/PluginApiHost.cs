@@ -272,7 +272,7 @@ public sealed class PluginApiHost : IAsyncDisposable
         }
         if (_service.Authenticated(approved.Id) is not { } plugin)
         {
-            await WriteAsync(stream, Outcome.Error(403, "plugin_off", "This plugin is switched off in BrineZo."), ct);
+            await WriteAsync(stream, Outcome.Error(403, PluginError.Stopped, "This plugin is switched off in BrineZo."), ct);
             return;
         }
         if (request.Method != "GET" || !request.Headers.TryGetValue("sec-websocket-key", out var key) || request.Path != Base + "events")
@@ -319,14 +319,14 @@ public sealed class PluginApiHost : IAsyncDisposable
         var signals = new List<PluginSignalEntry>();
         foreach (var signal in Items(body, "signals"))
         {
-            if (signals.Count == PluginRules.MaxSignals) return Bad("too_many_signals", "At most 32 signals.");
+            if (signals.Count == PluginRules.MaxSignals) return Bad(PluginError.TooManySignals, "At most 32 signals.");
             if (signal.ValueKind != JsonValueKind.Object || Text(signal, "name") is not { } name
                 || !PluginRules.IsValidSignal(name) || PluginRules.IsLevelSignal(name) || signals.Any(s => s.Name == name))
-                return Bad("bad_signal", "Each signal needs its own name: 1-48 of a-z, 0-9 and -, not a level's.");
+                return Bad(PluginError.BadSignal, "Each signal needs its own name: 1-48 of a-z, 0-9 and -, not a level's.");
             Status? suggest = null;
             if (signal.TryGetProperty("suggest", out var level) && level.ValueKind != JsonValueKind.Null
                 && (suggest = PluginRules.LevelFromApi(level)) is null)
-                return Bad("bad_level", "suggest must be 0-6 or \"flash\".");
+                return Bad(PluginError.BadLevel, "suggest must be 0-6 or \"flash\".");
             signals.Add(new PluginSignalEntry(name, PluginRules.CleanText(Text(signal, "label"), PluginRules.MaxLabelLength) ?? name, suggest));
         }
 

@@ -376,30 +376,30 @@ public sealed partial class PluginService : IAsyncDisposable
     internal Outcome SetSignals(PluginEntry plugin, JsonElement body)
     {
         var source = SwitchedOn(plugin) ? Plugins.Find(plugin.Id) : null;
-        if (source is null) return Outcome.Error(403, "plugin_off", "This plugin is switched off in BrineZo.");
+        if (source is null) return Outcome.Error(403, PluginError.Stopped, "This plugin is switched off in BrineZo.");
         if (!Wants(plugin, "signals")) return Outcome.Error(403, "not_allowed", "This plugin wasn't allowed to report signals.");
         // The ttl must be present and be a whole number that fits an int. Its 1-600 range is
         // checked by the source, which reports "bad_ttl".
         if (!body.TryGetProperty("ttlSeconds", out var ttlEl) || ttlEl.ValueKind != JsonValueKind.Number || !ttlEl.TryGetInt32(out var ttl))
-            return Outcome.Error(400, "bad_ttl", "ttlSeconds (1-600) is required.");
+            return Outcome.Error(400, PluginError.BadTtl, "ttlSeconds (1-600) is required.");
 
         string? problem;
         if (body.TryGetProperty("level", out var levelEl))
         {
             // When a body carries both "level" and "active", "level" wins.
             if (PluginRules.LevelFromApi(levelEl) is not { } level)
-                return Outcome.Error(400, "bad_level", "level must be 0-6 or \"flash\".");
+                return Outcome.Error(400, PluginError.BadLevel, "level must be 0-6 or \"flash\".");
             problem = source.SetLevel(level, ttl);
         }
         else if (body.TryGetProperty("active", out var activeEl) && activeEl.ValueKind == JsonValueKind.Array)
         {
             // The count is checked before reading names, so an oversized array is refused without
             // building the list.
-            if (activeEl.GetArrayLength() > PluginRules.MaxSignals) return Outcome.Error(400, "too_many_signals", "At most 32 signals.");
+            if (activeEl.GetArrayLength() > PluginRules.MaxSignals) return Outcome.Error(400, PluginError.TooManySignals, "At most 32 signals.");
             var names = new List<string>();
             foreach (var item in activeEl.EnumerateArray())
             {
-                if (item.ValueKind != JsonValueKind.String) return Outcome.Error(400, "bad_signal", "Signals are strings.");
+                if (item.ValueKind != JsonValueKind.String) return Outcome.Error(400, PluginError.BadSignal, "Signals are strings.");
                 names.Add(item.GetString()!);
             }
             problem = source.Set(names, ttl);
@@ -410,14 +410,14 @@ public sealed partial class PluginService : IAsyncDisposable
         {
             // Any other problem code from the source is a 400. Codes not listed below get the
             // signal-name message.
-            var status = problem == "plugin_off" ? 403 : 400;
+            var status = problem == PluginError.Stopped ? 403 : 400;
             var message = problem switch
             {
-                "bad_ttl" => "ttlSeconds must be 1-600.",
-                "unknown_signal" => "A signal wasn't declared at registration.",
-                "too_many_signals" => "At most 32 signals.",
-                "bad_level" => "level must be 0-6 or \"flash\".",
-                "plugin_off" => "This plugin is switched off in BrineZo.",
+                PluginError.BadTtl => "ttlSeconds must be 1-600.",
+                PluginError.UnknownSignal => "A signal wasn't declared at registration.",
+                PluginError.TooManySignals => "At most 32 signals.",
+                PluginError.BadLevel => "level must be 0-6 or \"flash\".",
+                PluginError.Stopped => "This plugin is switched off in BrineZo.",
                 _ => "Signal names are 1-48 of a-z, 0-9 and -.",
             };
             return Outcome.Error(status, problem, message);
@@ -428,7 +428,7 @@ public sealed partial class PluginService : IAsyncDisposable
     internal Outcome ClearSignals(PluginEntry plugin)
     {
         var source = Plugins.Find(plugin.Id);
-        if (source is null) return Outcome.Error(403, "plugin_off", "This plugin is switched off in BrineZo.");
+        if (source is null) return Outcome.Error(403, PluginError.Stopped, "This plugin is switched off in BrineZo.");
         // The switched-on check is skipped here, so a plugin can always withdraw what it reported
         // while a source for it still exists.
         source.Clear();                         // clearing is never an error
@@ -444,7 +444,7 @@ public sealed partial class PluginService : IAsyncDisposable
     internal async Task<Outcome> AlertAsync(PluginEntry plugin, JsonElement body)
     {
         if (!Wants(plugin, "effects")) return Outcome.Error(403, "not_allowed", "This plugin wasn't allowed to show effects.");
-        if (!SwitchedOn(plugin) || Plugins.Find(plugin.Id) is null) return Outcome.Error(403, "plugin_off", "This plugin is switched off in BrineZo.");
+        if (!SwitchedOn(plugin) || Plugins.Find(plugin.Id) is null) return Outcome.Error(403, PluginError.Stopped, "This plugin is switched off in BrineZo.");
         if (!body.TryGetProperty("effect", out var effectEl) || effectEl.ValueKind != JsonValueKind.String
             || PluginEffects.Parse(effectEl.GetString()) is not { } effect)
             return Outcome.Error(400, "bad_effect", "effect must be lip-pulse, star-sweep or flash-short.");
