@@ -15,7 +15,7 @@ public sealed partial class DecisionTrace
     private static partial Regex SignalWord();
 
     /// <summary>
-    /// "pluginid/flag" exactly as Validation.SplitKey writes them — lowercase,
+    /// "pluginid/flag" exactly as Signal.Plugin writes them — lowercase,
     /// at most 64 + 1 + 48. Shared by the store and the tray's Map entry. The
     /// signal key rides the schema-version-2 wire as its own parse.
     /// </summary>
