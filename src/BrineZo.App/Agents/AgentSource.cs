@@ -209,9 +209,7 @@ public sealed partial class AgentSource : IStatusSource, IAsyncDisposable, ISett
         var failed = new List<string>();
         foreach (var tool in AgentHooks.Tools)
         {
-            // Any tool other than "codex" takes Claude's mode.
-            if ((tool == "codex" ? settings.Sources.Agents.Tools.Codex.Mode
-                 : settings.Sources.Agents.Tools.Claude.Mode) != AgentConnection.Hooks) continue;
+            if (AgentSettings.Mode(settings.Sources.Agents, tool) != AgentConnection.Hooks) continue;
             RepairResult r;
             try { r = Hooks.Repair(tool, HelperPath, InstalledCopy); }
             catch (Exception ex)
