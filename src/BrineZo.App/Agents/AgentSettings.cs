@@ -7,11 +7,11 @@ public static class AgentSettings
 {
     /// Where the hook helper lands — the app's own folder.
     public static string HelperPath
-        => Path.Combine(AppContext.BaseDirectory, "bm-agent.exe");
+        => Path.Combine(AppContext.BaseDirectory, AgentProtocol.HelperFileName);
 
     /// The connection mode set for the named tool.
     public static AgentConnection Mode(AgentsSection agents, string tool)
-        => tool == "codex" ? agents.Tools.Codex.Mode : agents.Tools.Claude.Mode;
+        => tool == AgentProtocol.CodexTool ? agents.Tools.Codex.Mode : agents.Tools.Claude.Mode;
 
     /// <summary>
     /// Any tool other than "codex" updates the Claude section. The copy and the new Tools record
@@ -21,7 +21,7 @@ public static class AgentSettings
         AgentsSection agents, string tool, AgentConnection mode)
     {
         var copy = agents with { };
-        var tools = tool == "codex"
+        var tools = tool == AgentProtocol.CodexTool
             ? agents.Tools with { Codex = new AgentToolSection { Mode = mode } }
             : agents.Tools with { Claude = new AgentToolSection { Mode = mode } };
         return copy with { Tools = tools };
@@ -32,7 +32,7 @@ public static class AgentSettings
         IEnumerable<string> tools)
         => tools.Aggregate(agents,
             (a, tool) => WithMode(a, tool,
-                tool == "codex" ? AgentConnection.Off : AgentConnection.Files));
+                tool == AgentProtocol.CodexTool ? AgentConnection.Off : AgentConnection.Files));
 
     /// Best-effort teardown: BrineZo's hook entries and the agents folder.
     public static void RemoveOnUninstall(AgentPaths? paths = null)

@@ -264,7 +264,7 @@ public sealed partial class AgentSource : IStatusSource, IAsyncDisposable, ISett
 
             // While Claude's hooks count as connected, its file count is held at 0, so hook
             // sessions and session files aren't counted twice.
-            var claudeFiles = Connection(agents, "claude") == AgentConnection.Hooks ? 0
+            var claudeFiles = Connection(agents, AgentProtocol.ClaudeTool) == AgentConnection.Hooks ? 0
                 : ClaudeSessionFiles.CountWorking(Paths.ClaudeFolder, now);
             changed |= claudeFiles != _fileSessions;
             _fileSessions = claudeFiles;
@@ -286,9 +286,9 @@ public sealed partial class AgentSource : IStatusSource, IAsyncDisposable, ISett
         }
 
         // without connected hooks, Claude is counted from its own session files
-        var claudeFallback = Connection(agents, "claude") != AgentConnection.Hooks;
+        var claudeFallback = Connection(agents, AgentProtocol.ClaudeTool) != AgentConnection.Hooks;
         var heard = claudeFallback
-            ? new HashSet<string> { "claude" } : null;
+            ? new HashSet<string> { AgentProtocol.ClaudeTool } : null;
         var summary = AgentRules.Summarize(sessions, now, agents.WaitingOnFinish, heard,
             claudeFallback ? _fileSessions : 0);
         // ByTool is compared sorted by key, so a change in enumeration order alone doesn't raise

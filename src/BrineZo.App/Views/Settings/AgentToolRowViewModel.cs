@@ -32,11 +32,11 @@ public sealed partial class AgentToolRowViewModel : ObservableObject
 
     public string Name { get; }
 
-    public string Help => Tool == "codex"
+    public string Help => Tool == AgentProtocol.CodexTool
         ? "Connect adds BrineZo's hooks to Codex's hooks.json. Approve them once in Codex's /hooks."
         : "Connect adds BrineZo's hooks to Claude Code, so the meter knows when a session works or waits for you. Without it, only working sessions show.";
 
-    private string BaseGuideId => Tool == "codex" ? "S14c" : "S14b";
+    private string BaseGuideId => Tool == AgentProtocol.CodexTool ? "S14c" : "S14b";
 
     [ObservableProperty]
     public partial string GuideId { get; set; }
@@ -80,7 +80,7 @@ public sealed partial class AgentToolRowViewModel : ObservableObject
 
     public bool StatusProblem => StatusKind == BadgeKind.Problem;
 
-    private string Settings => Tool == "codex" ? "Codex's hooks.json" : "Claude Code's settings";
+    private string Settings => Tool == AgentProtocol.CodexTool ? "Codex's hooks.json" : "Claude Code's settings";
 
     public void Update(AgentsSection agents, bool enabled)
     {
@@ -119,7 +119,7 @@ public sealed partial class AgentToolRowViewModel : ObservableObject
                 case HookStatus.Connected:
                     // Hooks are written, but Codex hasn't reported yet, so they are read as still
                     // waiting for approval in /hooks.
-                    if (Tool == "codex" && !source.HasHeardFrom(Tool))
+                    if (Tool == AgentProtocol.CodexTool && !source.HasHeardFrom(Tool))
                     {
                         Status = "Open Codex and approve BrineZo in /hooks";
                         StatusKind = BadgeKind.Active;
@@ -160,7 +160,7 @@ public sealed partial class AgentToolRowViewModel : ObservableObject
         }
 
         CanConnect = true;
-        if (Tool == "claude")
+        if (Tool == AgentProtocol.ClaudeTool)
         {
             Status = "Watching session files · Connect for exact status" + counts;
             // Without hooks, Claude sessions are still seen through session files. The badge turns

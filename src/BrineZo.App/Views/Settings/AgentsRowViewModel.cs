@@ -38,8 +38,8 @@ public sealed partial class AgentsRowViewModel : SourceRowViewModel
         _source = source;
         // The default picker returns null, which makes PickAiColor a no-op.
         _pickColor = pickColor ?? ((_, _) => Task.FromResult<string?>(null));
-        Claude = new AgentToolRowViewModel("claude", "Claude Code", controller, source);
-        Codex = new AgentToolRowViewModel("codex", "Codex", controller, source);
+        Claude = new AgentToolRowViewModel(AgentProtocol.ClaudeTool, "Claude Code", controller, source);
+        Codex = new AgentToolRowViewModel(AgentProtocol.CodexTool, "Codex", controller, source);
         Help = HelpText;
         GuideId = "S14";
     }
