@@ -338,12 +338,17 @@ public sealed class CalendarLinkSource : IStatusSource, IAsyncDisposable, ISetti
         // Link ids come from storage, so state for links no longer stored never reaches the feed.
         // With zero links the feed entry is removed rather than set to an empty list.
         var ids = LoadLinks().Select(l => l.Id).ToHashSet();
-        List<CalendarEvent> merged;
-        lock (_lock)
-            merged = _state.Where(s => ids.Contains(s.Key)).SelectMany(s => s.Value.Events).ToList();
+        var merged = EventsOf(ids);
 
         if (ids.Count == 0) _feed.Remove(CalendarProvider.Link);
         else _feed.Update(CalendarProvider.Link, merged);
+    }
+
+    /// <summary>The events of the links with these ids, together; state kept for any other link is left out.</summary>
+    private List<CalendarEvent> EventsOf(IReadOnlySet<string> ids)
+    {
+        lock (_lock)
+            return _state.Where(s => ids.Contains(s.Key)).SelectMany(s => s.Value.Events).ToList();
     }
 
     private void Ok(LinkState state)
@@ -407,12 +412,10 @@ public sealed class CalendarLinkSource : IStatusSource, IAsyncDisposable, ISetti
         if (links.All(l => l.Health == SourceHealth.Waiting)) return new SourceState(Kind, SourceHealth.Waiting, "Checking…");
 
         // Show what one merged calendar would answer now, not the first link's opinion.
-        List<CalendarEvent> all;
         // A throwaway feed evaluates the merged events without touching the shared _feed. As in
         // Merge, only links still stored count.
-        lock (_lock) all = _state.Where(s => links.Any(l => l.Id == s.Key)).SelectMany(s => s.Value.Events).ToList();
         var preview = new CalendarFeed();
-        preview.Update(CalendarProvider.Link, all);
+        preview.Update(CalendarProvider.Link, EventsOf(links.Select(l => l.Id).ToHashSet()));
         var current = preview.Evaluate(_time.GetUtcNow(), _settings.ToCalendarRules());
         // Remark: "busy until busy" read as a bug; the meaning is "until the busy meeting ends".
         var status = current.Until is { } u
